@@ -1,0 +1,83 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+
+namespace Kingdee.BOS.App.LogService.LocalData
+{
+    /// <summary>
+    /// One row per user per month of login statistics, bulk-inserted into T_BAS_USERLOGINMONTH.
+    /// </summary>
+    public class UserLoginMonthRep
+    {
+        public int FID { get; set; }
+        public DateTime FMONTH { get; set; }
+        public Int64 FUSERID { get; set; }
+
+        public int FLOGINDAYS { get; set; }
+        public int FTOTALDURATION { get; set; }
+
+        public DateTime FEARLISTTIME { get; set; }
+
+        public int FTOPCOUNTS { get; set; }
+
+        public int FPUSHED { get; set; }
+
+        public UserLoginMonthRep()
+        {
+            this.FLOGINDAYS = 0;
+            this.FTOTALDURATION = 0;
+            this.FTOPCOUNTS = 0;
+            this.FPUSHED = 0;
+        }
+
+        /// <summary>
+        /// 用户登录月报入库datatable
+        /// </summary>
+        /// <returns></returns>
+        public DataTable PrepareDataTable()
+        {
+            // The column names and types must match the target table for the bulk insert.
+            DataTable dtTraceKey = new DataTable("T_BAS_USERLOGINMONTH")
+            {
+                Columns =
+                {
+                    new DataColumn("FID", typeof (int)),
+                    new DataColumn("FMONTH", typeof (DateTime)),
+                    new DataColumn("FUSERID", typeof (Int64)),
+                    new DataColumn("FLOGINDAYS", typeof (int)),
+                    new DataColumn("FTOTALDURATION", typeof (int)),
+                    new DataColumn("FEARLISTTIME", typeof (DateTime)),
+                    new DataColumn("FTOPCOUNTS", typeof (int)),
+                    new DataColumn("FPUSHED", typeof (int)),
+                }
+            };
+            return dtTraceKey;
+        }
+
+        /// <summary>
+        /// 转换成DataTable
+        /// </summary>
+        public DataTable ConvertToDataTable(List<UserLoginMonthRep> repItems, int[] fIds)
+        {
+            DataTable tmpDt = this.PrepareDataTable();
+            for (int i = 0; i < repItems.Count; i++)
+            {
+                DataRow dr3 = tmpDt.NewRow();
+                // The row is added before its fields are set; the columns have no constraints, so
+                // the empty row is accepted.
+                tmpDt.Rows.Add(dr3);
+                UserLoginMonthRep rep = repItems[i];
+              
+                dr3["FID"] = fIds[i];
+                dr3["FMONTH"] = rep.FMONTH;
+                dr3["FUSERID"] = rep.FUSERID;
+                dr3["FLOGINDAYS"] = rep.FLOGINDAYS;
+                dr3["FTOTALDURATION"] = rep.FTOTALDURATION;
+                dr3["FEARLISTTIME"] = rep.FEARLISTTIME;
+                dr3["FTOPCOUNTS"] = rep.FTOPCOUNTS;
+                dr3["FPUSHED"] = rep.FPUSHED;
+            }
+            return tmpDt;
+        }
+    }
+}

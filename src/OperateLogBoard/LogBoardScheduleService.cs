@@ -1,0 +1,87 @@
+using Kingdee.BOS.BusinessEntity.OperateLogBoard;
+using Kingdee.BOS.Contracts;
+using Kingdee.BOS.Core.Metadata;
+using Kingdee.BOS.Log;
+using Kingdee.BOS.Orm.DataEntity;
+using Kingdee.BOS.Util;
+using System;
+using System.Collections.Generic;
+
+namespace Kingdee.BOS.App.LogService.OperateLogBoard
+{
+    public class LogBoardScheduleService : IScheduleService
+    {
+        /// <summary>
+        /// Caps how many missing earlier days one run may fill.
+        /// </summary>
+        private const int HISTORYDAYS = 10;
+        public void Run(Context ctx, Kingdee.BOS.Core.Schedule schedule)
+        {
+            try
+            {
+                LogBoardWriter writer = new LogBoardWriter(ctx);
+                LogBoardReader reader = new LogBoardReader(ctx);
+                // Backfill walks backwards from the oldest stored day, so each run extends history
+                // further into the past.
+                DateTime latestDate = reader.GetLogBoadEarlistDate();
+                // Deletes the one-day slice that has just passed the 365-day retention window.
+                writer.ClearHistroy(DateTime.Now.AddDays(-365), DateTime.Now.AddDays(-364));
+                DateTime yesterday = DateTime.Now.AddDays(-1);
+                // Skipping a day that already has rows keeps reruns from inserting yesterday
+                // twice.
+                if (!reader.IsExistObjOpDayStastic(yesterday))
+                {
+                    var logBoadDayLog = reader.GetOperateLogDay(yesterday, false);
+                    writer.BatchInsertLogBoardDay(logBoadDayLog);
+                }
+
+                var logSrv = ServiceFactory.GetLogService(ctx);
+                var rule = logSrv.GetOperateLogRule(ctx);
+                int currCount = HISTORYDAYS;
+                // The counter only drops when a day actually gets rows, so empty days do not use
+                // up the allowance; the loop ends on the 365-day limit instead.
+                while (currCount > 0)
+                {
+                    latestDate = latestDate.AddDays(-1);
+                    // Stops at the retention window so the backfill does not rebuild days the
+                    // purge above would delete.
+                    if (latestDate < DateTime.Now.AddDays(-365))
+                    {
+                        break;
+                    }
+
+                    if (!reader.IsExistObjOpDayStastic(latestDate))
+                    {
+                        List<ObjOperateDayStastic> logBoadDayLog = new List<ObjOperateDayStastic>();
+                        logBoadDayLog.AddRange(reader.GetOperateLogDay(latestDate, false));
+                        // Without a separate log database, older rows are read from the backup
+                        // tables in the same database; with one, the same day is read from the log
+                        // database's main tables.
+                        if (!rule.enableLogDBBackup)
+                        {
+                            //从作业表做数据处理.
+                            logBoadDayLog.AddRange(reader.GetOperateLogMultiDays(latestDate, latestDate, true));
+                        }
+                        else if (rule.enableLogDBBackup && ctx.LogDBContext != null)
+                        {
+                            LogBoardReader bkDbReader = new LogBoardReader(ctx.LogDBContext);
+                            logBoadDayLog.AddRange(bkDbReader.GetOperateLogMultiDays(latestDate, latestDate, false));
+                        }
+
+                        if (logBoadDayLog != null && logBoadDayLog.Count > 0)
+                        {
+                            writer.BatchInsertLogBoardDay(logBoadDayLog);
+                            currCount--;
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                // Errors are logged and swallowed so a failed run does not stop the scheduler;
+                // data inserted before the failure stays.
+                LoggerWithContext.Error(ctx, "BAS", string.Format("LogBoardScheduleService Error:{0}", ex.Message), ex);
+            }
+        }
+    }
+}
