@@ -1,0 +1,2 @@
+-- Schema of the tables that the log service's jobs read and write (PostgreSQL, plainest working form).
+-- One file for the business database and the log database: every table is created in both.
