@@ -90,7 +90,7 @@ namespace Kingdee.BOS.App.LogService.LocalData
             // by both inserts.
             var clearSql = string.Format("delete from T_BAS_STCUSERPROCESS where FMONTH={{ts'{0}'}} ", lastMonth.ToString(("yyyy-MM-dd HH:mm:ss")));
 
-            ServiceHelper.DBServiceHelper.Execute(ctx, clearSql);
+            Kingdee.BOS.ServiceHelper.DBServiceHelper.Execute(ctx, clearSql);
         }
 
         /// <summary>
@@ -117,7 +117,7 @@ namespace Kingdee.BOS.App.LogService.LocalData
 
                 // Only KDException is caught; the history count below still runs after a logged
                 // failure here.
-                if (ServiceHelper.DBServiceHelper.Execute(ctx, insertSql) >= 0)
+                if (Kingdee.BOS.ServiceHelper.DBServiceHelper.Execute(ctx, insertSql) >= 0)
                 {
                     LoggerWithContext.Info(ctx, "UserProcessStatisticsTask", "Statistics From T_WF_PROCINST Successfully");
                 }
@@ -150,7 +150,7 @@ namespace Kingdee.BOS.App.LogService.LocalData
                         , curMonth.AddMonths(-1).ToString(("yyyy-MM-dd HH:mm:ss"))
                         , curMonth.ToString(("yyyy-MM-dd HH:mm:ss")));
 
-                if (ServiceHelper.DBServiceHelper.Execute(ctx, insertSql) >= 0)
+                if (Kingdee.BOS.ServiceHelper.DBServiceHelper.Execute(ctx, insertSql) >= 0)
                 {
                     LoggerWithContext.Info(ctx, "UserProcessStatisticsTask", "Statistics From T_WF_PROCINSTHIS Successfully");
                 }

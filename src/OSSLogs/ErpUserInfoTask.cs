@@ -15,7 +15,7 @@ namespace Kingdee.BOS.App.LogService.OSSLogs
     /// </summary>
     internal class ErpUserInfoTask : IOSSLogUploadTask
     {
-        public void Run(Context ctx, Core.Schedule schedule)
+        public void Run(Context ctx, BOS.Core.Schedule schedule)
         {
             // Only runs on the first day of the month, so the job's other days skip user
             // statistics entirely.

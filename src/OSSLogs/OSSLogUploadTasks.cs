@@ -10,9 +10,6 @@ namespace Kingdee.BOS.App.LogService.OSSLogs
     /// </summary>
     internal class OSSLogUploadTasks
     {
-        /// <summary>
-        /// ErpUserInfoTask is not in this list, so it runs only if invoked elsewhere.
-        /// </summary>
         List<IOSSLogUploadTask> _tasks;
         public OSSLogUploadTasks()
         {
@@ -20,9 +17,10 @@ namespace Kingdee.BOS.App.LogService.OSSLogs
 
             _tasks.Add(new TableRowCountsTask());
             _tasks.Add(new UserLoginLogoutTask());
+            _tasks.Add(new ErpUserInfoTask());
         }
 
-        public void Run(Context ctx, Core.Schedule schedule)
+        public void Run(Context ctx, BOS.Core.Schedule schedule)
         {
             foreach (var t in _tasks)
             {

@@ -13,7 +13,7 @@ namespace Kingdee.BOS.App.LogService.OSSLogs
     /// </summary>
     internal class TableRowCountsTask : IOSSLogUploadTask
     {
-        public void Run(Context ctx, Core.Schedule schedule)
+        public void Run(Context ctx, BOS.Core.Schedule schedule)
         {
             PutStatisticData(ctx);
         }

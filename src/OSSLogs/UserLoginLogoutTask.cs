@@ -19,7 +19,7 @@ namespace Kingdee.BOS.App.LogService.OSSLogs
         /// </summary>
         /// <param name="ctx"></param>
         /// <param name="schedule"></param>
-        public void Run(Context ctx, Core.Schedule schedule)
+        public void Run(Context ctx, BOS.Core.Schedule schedule)
         {
 
 

@@ -7,7 +7,7 @@ namespace Kingdee.BOS
     {
         MSSQL = 1, MSSqlServer = 1, MS_SQL_Server = 1,
         Oracle = 2, Oracle9 = 2, Oracle10 = 2,
-        DB = 3,
+        DB = 3, DB2 = 3,
         DM = 4,
         KINGBASE = 5, KINGBASEDB = 5, KingbaseR = 5, KingbaseR6 = 5,
         HighGo = 6,
