@@ -357,7 +357,7 @@ namespace Kingdee.BOS.App.LogService
                         beginTime = detail.FLoginTime;
                         firstDetail = detail;
 
-                        if (i == count - 1)
+                        if (i == count - 1 && endTime == null)
                         {
                             needLast = false;
                         }

@@ -93,9 +93,9 @@ namespace Kingdee.BOS.App.LogService.LocalData
                     {
                         rep.FUSERID = Convert.ToInt64(((object)r["FUSERID"]).ToString());
                         DateTime tempStart = Convert.ToDateTime(((object)r["FLOGINTIME"]).ToString());
-                        // Login days are counted by calendar date, not by the 6 a.m. cycle, so a
-                        // 02:00 login counts as its own day.
-                        daysHashSet.Add(tempStart.ToString("yyyyMMdd"));
+                        // Login days are counted by the 6 a.m. cycle, so a 02:00 login counts
+                        // toward the day before.
+                        daysHashSet.Add(tempStart.AddHours(-6).ToString("yyyyMMdd"));
                         if (!string.IsNullOrWhiteSpace(((object)r["FLOGOFFTIME"]).ToString()))
                         {
                             DateTime tempEnd = Convert.ToDateTime(((object)r["FLOGOFFTIME"]).ToString());

@@ -59,6 +59,7 @@ namespace Kingdee.BOS.App.LogService.OSSLogs
                     {
                         ScanErpUserProperty(ctx, orgUserDs, dr, organistions, usergroups, roles, s);
                     }
+                    usergroups.AddRange(orgUserDs.Tables["group"].AsEnumerable().Where(go => go["FPKID"].ToString() == dr["FPRIMARYGROUP"].ToString()).Select(s => s.Field<String>("FNAME")));
                     string dot = '\u0003'.ToString();
                     ErpUserInfoLog log = new ErpUserInfoLog(LOGITEM)
                     {
@@ -149,11 +150,6 @@ namespace Kingdee.BOS.App.LogService.OSSLogs
                     .Where(or => or.Field<Int64>("FORGID").ToString() == orgstr)
                     .Select(s => s.Field<String>("FNAME"))
                     .ToArray());
-                // Group rows are matched by FPKID against the organisation id passed in orgstr.
-                grouplst.AddRange(ds.Tables["group"].AsEnumerable()
-                    .Where(go => go.Field<Int64>("FPKID").ToString() == orgstr)
-                    .Select(s => s.Field<String>("FNAME"))
-                    .ToArray());
                 // Roles are filtered by both organisation and user, since the role query returns
                 // every user's roles per organisation.
                 rolelst.AddRange(ds.Tables["role"].AsEnumerable()
@@ -165,10 +161,6 @@ namespace Kingdee.BOS.App.LogService.OSSLogs
             {
                 orglst.AddRange(ds.Tables["org"].AsEnumerable()
                     .Where(or => or.Field<Int32>("FORGID").ToString() == orgstr)
-                    .Select(s => s.Field<String>("FNAME"))
-                    .ToArray());
-                grouplst.AddRange(ds.Tables["group"].AsEnumerable()
-                    .Where(go => go.Field<Int32>("FPKID").ToString() == orgstr)
                     .Select(s => s.Field<String>("FNAME"))
                     .ToArray());
                 rolelst.AddRange(ds.Tables["role"].AsEnumerable()
