@@ -1,6 +1,6 @@
-// Stand-in for platform helpers: LocaleValue (a text by locale), Util's SequentialGuid, ObjectUtils, StringUtils
-// and CacheUtil (an in-process cache), Resource's ResManager, ServiceHelper's TimeServiceHelper (the server clock)
-// and DataCenterService (IsPublicCloud from the setting of that name).
+// Stand-in for platform helpers: LocaleValue (a text by locale), Util's SequentialGuid, StringUtils and CacheUtil
+// (an in-process cache), Resource's ResManager, ServiceHelper's DataCenterService (IsPublicCloud from the setting
+// of that name).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -39,21 +39,6 @@ namespace Kingdee.BOS.Util
         public static Guid NewGuid() { return Guid.NewGuid(); }
     }
 
-    public static partial class ObjectUtils
-    {
-        /// <summary>True for null, DBNull and blank text.</summary>
-        public static bool IsNullOrEmptyOrWhiteSpace(object value)
-        {
-            return value == null || value is DBNull || string.IsNullOrWhiteSpace(value.ToString());
-        }
-
-        /// <summary>"" for null and DBNull, else the value's text.</summary>
-        public static string GetString(object value)
-        {
-            return value == null || value is DBNull ? "" : value.ToString();
-        }
-    }
-
     public static partial class StringUtils
     {
         public static bool IsNullOrEmptyOrWhiteSpace(this string value) { return string.IsNullOrWhiteSpace(value); }
@@ -89,11 +74,6 @@ namespace Kingdee.BOS.Resource
 
 namespace Kingdee.BOS.ServiceHelper
 {
-    public static partial class TimeServiceHelper
-    {
-        public static DateTime GetSystemDateTime(Context ctx) { return DateTime.Now; }
-    }
-
     public static partial class DataCenterService
     {
         public static bool IsPublicCloud() { return Settings.Get("IsPublicCloud", false); }
