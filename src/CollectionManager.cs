@@ -166,9 +166,7 @@ namespace Kingdee.BOS.App.LogService
                 string typeStr;
                 if (!config.TryGetValue("type", string.Empty, out typeStr))
                 {
-                    // This returns rather than continues, so one entry without "type" stops every
-                    // entry after it from loading.
-                    return;
+                    continue;
                 }
                 InfoCollectorEnum type;
                 string myLic;
@@ -442,8 +440,12 @@ namespace Kingdee.BOS.App.LogService
             {
                 return;
             }
-            // Only the number of gathered records is handed to the assistant here.
             assistant.BeginCollect(behaviorsCount);
+            foreach (var b in behaviors)
+            {
+                assistant.CollectInfoForSend(b, collectSize);
+            }
+            assistant.EndCollect();
         }
 
 

@@ -99,6 +99,7 @@ namespace Kingdee.BOS.App.LogService
 
         public void CollectDirectly(Context ctx, List<UserBehavior> behaviors)
         {
+            SaveTCInfo(ctx, behaviors.SelectMany(b => b.Content as List<CounterInfo> ?? new List<CounterInfo>()).ToList());
         }
 
         public object AdjustContent(object content)

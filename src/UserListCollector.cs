@@ -298,7 +298,6 @@ namespace Kingdee.BOS.App.LogService
                         if (ctx.DatabaseType == DatabaseType.Oracle)
                         {
                             orgnames.AddRange(ds.Tables["org"].AsEnumerable().Where(or => or.Field<long>("FORGID").ToString() == orgstr).Select(s => s.Field<string>("FNAME")).ToArray());
-                            groupnames.AddRange(ds.Tables["group"].AsEnumerable().Where(go => go.Field<long>("FPKID").ToString() == orgstr).Select(s => s.Field<string>("FNAME")).ToArray());
                             // Roles are taken only where both the organisation and the user match,
                             // so each role is tied to the organisation it was granted in.
                             rolenames.AddRange(ds.Tables["role"].AsEnumerable().Where(ro => ro.Field<long>("FORGID").ToString() == orgstr && ro.Field<long>("FUSERID").ToString() == dr["FUSERID"].ToString()).Select(s => s.Field<string>("FNAME")).ToArray());
@@ -306,11 +305,11 @@ namespace Kingdee.BOS.App.LogService
                         else
                         {
                             orgnames.AddRange(ds.Tables["org"].AsEnumerable().Where(or => or.Field<int>("FORGID").ToString() == orgstr).Select(s => s.Field<string>("FNAME")).ToArray());
-                            groupnames.AddRange(ds.Tables["group"].AsEnumerable().Where(go => go.Field<int>("FPKID").ToString() == orgstr).Select(s => s.Field<string>("FNAME")).ToArray());
                             rolenames.AddRange(ds.Tables["role"].AsEnumerable().Where(ro => ro.Field<int>("FORGID").ToString() == orgstr && ro.Field<int>("FUSERID").ToString() == dr["FUSERID"].ToString()).Select(s => s.Field<string>("FNAME")).ToArray());
                         }
 
                     }
+                    groupnames.AddRange(ds.Tables["group"].AsEnumerable().Where(go => go["FPKID"].ToString() == dr["FPRIMARYGROUP"].ToString()).Select(s => s.Field<string>("FNAME")).ToArray());
                     // Eight fields per user, each record ending with a pipe. Lists within a field
                     // are joined with "、" so they stay apart from the comma field separators.
                     usss.AppendFormat("{0},{1},{2},{3},{4},{5},{6},{7}|",
