@@ -20,7 +20,7 @@ namespace Kingdee.BOS.Util
 
     public static partial class StringUtils
     {
-        public static bool EqualsIgnoreCase(string a, string b)
+        public static bool EqualsIgnoreCase(this string a, string b)
         {
             return string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
         }
