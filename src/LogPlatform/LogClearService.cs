@@ -78,7 +78,7 @@ namespace Kingdee.BOS.App.LogService.LogPlatform
                         // Each pass picks a fresh set of up to 1000 IDs, which keeps every DELETE
                         // statement small.
                         string delSql = @"DELETE FROM T_BAS_LAYOUTLOG WHERE FID IN(
-                                      SELECT TOP 1000 FID FROM T_BAS_LAYOUTLOG WHERE FMODIFICATIONTIME < @EndTime) ";
+                                      SELECT TOP 1000 FID FROM T_BAS_LAYOUTLOG WHERE FMODIFICATIONTIME <= @EndTime) ";
                         DBUtils.Execute(ctx, delSql, param);
                     }
                 }

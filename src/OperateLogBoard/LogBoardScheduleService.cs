@@ -25,7 +25,7 @@ namespace Kingdee.BOS.App.LogService.OperateLogBoard
                 // further into the past.
                 DateTime latestDate = reader.GetLogBoadEarlistDate();
                 // Deletes the one-day slice that has just passed the 365-day retention window.
-                writer.ClearHistroy(DateTime.Now.AddDays(-365), DateTime.Now.AddDays(-364));
+                writer.ClearHistroy(DateTime.Now.AddDays(-366), DateTime.Now.AddDays(-365));
                 DateTime yesterday = DateTime.Now.AddDays(-1);
                 // Skipping a day that already has rows keeps reruns from inserting yesterday
                 // twice.
