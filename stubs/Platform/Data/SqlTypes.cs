@@ -46,7 +46,8 @@ namespace Kingdee.BOS.Orm.Metadata.DataEntity
 
 namespace Kingdee.BOS.Orm.DataEntity
 {
-    /// <summary>One row: values by column name, ignoring case; SQL NULL reads as null.</summary>
+    /// <summary>One row: values by column name, ignoring case; SQL NULL reads as null. JSON: an object of its values.</summary>
+    [Newtonsoft.Json.JsonConverter(typeof(DynamicObjectJsonConverter))]
     public partial class DynamicObject
     {
         private readonly Dictionary<string, object> values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
@@ -64,6 +65,28 @@ namespace Kingdee.BOS.Orm.DataEntity
         }
 
         public bool Contains(string name) { return values.ContainsKey(name); }
+
+        internal IEnumerable<KeyValuePair<string, object>> Values { get { return values; } }
+    }
+
+    internal sealed class DynamicObjectJsonConverter : Newtonsoft.Json.JsonConverter
+    {
+        public override bool CanRead { get { return false; } }
+        public override bool CanConvert(Type objectType) { return typeof(DynamicObject).IsAssignableFrom(objectType); }
+        public override object ReadJson(Newtonsoft.Json.JsonReader reader, Type objectType, object existingValue, Newtonsoft.Json.JsonSerializer serializer)
+        {
+            throw new NotSupportedException();
+        }
+        public override void WriteJson(Newtonsoft.Json.JsonWriter writer, object value, Newtonsoft.Json.JsonSerializer serializer)
+        {
+            writer.WriteStartObject();
+            foreach (KeyValuePair<string, object> kv in ((DynamicObject)value).Values)
+            {
+                writer.WritePropertyName(kv.Key);
+                serializer.Serialize(writer, kv.Value);
+            }
+            writer.WriteEndObject();
+        }
     }
 
     public partial class DynamicObjectCollection : Collection<DynamicObject>
