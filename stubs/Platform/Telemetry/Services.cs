@@ -41,8 +41,6 @@ namespace Kingdee.BOS.Stubs
         public string GetUserRegistrationCode(Context ctx, bool flag) { return null; }
         public string GetSoftwareUniqueCode(Context ctx) { return Settings.Get("SoftwareUniqueCode", ""); }
         public string GetProductVersion(Context ctx) { return Settings.Get("ProductVersion", ""); }
-        public bool NeedContinueSend(Context ctx, bool force) { throw new NotSupportedException("IDataCenterService.NeedContinueSend"); }
-        public string GetCloudValidatePara(Context ctx) { throw new NotSupportedException("IDataCenterService.GetCloudValidatePara"); }
     }
 
     public partial class UserServiceStandIn : IUserService { }
