@@ -111,12 +111,13 @@ namespace Kingdee.BOS.App.Data
             if (dt == null || dt.Rows.Count == 0) return;
             InBatch(ctx, insertSql, (conn, tx) =>
             {
+                PgStatement st = KsqlTranslator.Translate(insertSql);
                 foreach (DataRow row in dt.Rows)
                 {
                     if (row.RowState == DataRowState.Deleted) continue;
                     List<SqlParam> ps = dt.Columns.Cast<DataColumn>()
                         .Select(c => new SqlParam("@" + c.ColumnName, KDDbType.String, row[c])).ToList();
-                    NonQuery(conn, tx, insertSql, ps, 0);
+                    NonQuery(conn, tx, st, insertSql, ps, 0);
                 }
             });
         }
@@ -213,9 +214,14 @@ namespace Kingdee.BOS.App.Data
 
         private static int NonQuery(NpgsqlConnection conn, NpgsqlTransaction tx, string sql, IList<SqlParam> paramList, int timeoutSeconds)
         {
+            return NonQuery(conn, tx, null, sql, paramList, timeoutSeconds);
+        }
+
+        private static int NonQuery(NpgsqlConnection conn, NpgsqlTransaction tx, PgStatement st, string sql, IList<SqlParam> paramList, int timeoutSeconds)
+        {
             try
             {
-                PgStatement st = KsqlTranslator.Translate(sql);
+                if (st == null) st = KsqlTranslator.Translate(sql);
                 if (st.Condition != null)
                 {
                     bool exists;
