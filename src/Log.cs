@@ -1464,7 +1464,7 @@ namespace Kingdee.BOS.App.LogService
                 {
                     //1、初始化参数,配置进度
                     parseResult = double.TryParse(userSetting["count"] != null ? userSetting["count"].ToString() : string.Empty, out count);
-                    path = userSetting.ContainsKey("path") ? (userSetting["path"] == null ? path : userSetting["path"].ToString()) : string.Empty;
+                    path = userSetting.ContainsKey("path") ? (userSetting["path"] == null ? path : userSetting["path"].ToString()) : path;
                     bool.TryParse(userSetting.ContainsKey("enablefilebackup") ? userSetting["enablefilebackup"].ToString() : string.Empty, out enableFileBackup);
                     bool.TryParse(userSetting.ContainsKey("backToFileServer") ? userSetting["backToFileServer"].ToString() : string.Empty, out backToFileServer);
                     bool.TryParse(userSetting.ContainsKey("forcefilebackup") ? userSetting["forcefilebackup"].ToString() : string.Empty, out forceBackup);
