@@ -21,9 +21,11 @@ namespace Kingdee.BOS.Stubs.Cloud
         private readonly string configFile;
         private readonly string uploadFolder;
         private readonly string customName;
-        private readonly string uploadReply;
         private int uploads;
         private int keepAlives;
+
+        /// <summary>The answer to an upload: the sender goes on only if it contains "description".</summary>
+        public string UploadReply { get; set; }
 
         /// <summary>Keep-alive requests answered so far.</summary>
         public int KeepAlives { get { return keepAlives; } }
@@ -34,7 +36,7 @@ namespace Kingdee.BOS.Stubs.Cloud
             this.configFile = configFile;
             this.uploadFolder = uploadFolder;
             this.customName = customName;
-            this.uploadReply = uploadReply;
+            UploadReply = uploadReply;
             Directory.CreateDirectory(uploadFolder);
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             listener.Start();
@@ -90,7 +92,7 @@ namespace Kingdee.BOS.Stubs.Cloud
                     int n = Interlocked.Increment(ref uploads);
                     File.WriteAllText(Path.Combine(uploadFolder,
                         string.Format("{0:yyyyMMdd-HHmmss-fff}-{1:D4}.json", DateTime.Now, n)), body, new UTF8Encoding(false));
-                    Reply(c, 200, uploadReply);
+                    Reply(c, 200, UploadReply);
                     break;
                 case "/productmodel/customname":
                     Reply(c, 200, JsonConvert.SerializeObject(new { Successful = true, Result = customName }));
