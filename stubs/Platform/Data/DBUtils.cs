@@ -301,7 +301,11 @@ namespace Kingdee.BOS.App.Data
         private readonly TransactionScope scope;
         public KDTransactionScope(TransactionScopeOption option) { scope = new TransactionScope(option); }
         public void Complete() { scope.Complete(); }
-        public void Dispose() { scope.Dispose(); }
+        public void Dispose()
+        {
+            try { scope.Dispose(); }
+            catch (TransactionException ex) { throw new KDException("DB", "The transaction failed: " + ex.Message, ex); }
+        }
     }
 
     /// <summary>A database session: the session tables created inside are dropped at its end.</summary>

@@ -95,7 +95,11 @@ namespace Kingdee.BOS.App.Data
             if (t.IsInstanceOfType(value)) return value;
             if (t == typeof(string)) return Convert.ToString(value, CultureInfo.CurrentCulture);
             if (t.IsEnum) return Enum.ToObject(t, Convert.ToInt64(value, CultureInfo.InvariantCulture));
-            if (t == typeof(bool) && value is string) return ((string)value).Trim() == "1" || bool.Parse((string)value);
+            if (t == typeof(bool) && value is string)
+            {
+                string b = ((string)value).Trim();
+                return b == "1" || (b != "0" && bool.Parse(b));
+            }
             if (t == typeof(Guid)) return Guid.Parse(value.ToString());
             if (value is string && t != typeof(char) && t != typeof(DateTime))
                 return Convert.ChangeType(((string)value).Trim(), t, CultureInfo.InvariantCulture);
