@@ -131,7 +131,7 @@ namespace Kingdee.BOS.App.LogService.OSSLogs
         }
 
         /// <summary>
-        /// 遍历出该用户的组织、组、财务组织&角色
+        /// 遍历出该用户的组织、财务组织&角色
         /// </summary>
         /// <param name="ctx"></param>
         /// <param name="ds"></param>
