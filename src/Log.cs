@@ -1015,7 +1015,7 @@ namespace Kingdee.BOS.App.LogService
                 do
                 {
                     var sqlStr = $@"SELECT top {iLineCount} O.FID,  O.fname, O.FINTERID, O.FSERVERHOSTNAME, O.FCLIENTGATEWAYIP,  flogonorgname,  forgid, O.FDATETIME,  fsubsystemname, O.FCOMPUTERNAME,
-                                                        O.FIPADDRESS, O.FDESCRIPTION, O.FCLIENTIP, O.FGATEWAYIP, fenvironmentname, fobjecttypename, O.FOPERATENAME, FBKDATETIME, fbkusername ,OSUB.FENCODEID, OSUB.FTIMECONSUMING
+                                                        O.FIPADDRESS, O.FDESCRIPTION, O.FCLIENTIP, O.FGATEWAYIP, fenvironmentname, fobjecttypename, O.FOPERATENAME, FBKDATETIME, fbkusername ,OSUB.FENCODEID, OSUB.FTIMECONSUMING, O.FCLIENTTYPE
                                              FROM {tableName}  O
                                              left join {"T_BAS_OPERATELOG_S"} Osub on O.fid=Osub.fid
                                                where YEAR(FDATETIME)*100+MONTH(FDATETIME)='{month}' order by FDATETIME   ";
@@ -1044,6 +1044,7 @@ namespace Kingdee.BOS.App.LogService
                             nRow["fbkusername"] = reader[18].ToString();
                             nRow["FENCODEID"] = reader[19].ToString();
                             nRow["FTIMECONSUMING"] = reader[20].ToString();
+                            nRow["FClientType"] = reader[21].ToString();
                         }
                     }
                     if (logInfodt.Rows.Count == 0)
@@ -2075,13 +2076,13 @@ namespace Kingdee.BOS.App.LogService
                                                 inner join (select top 50000 fid from {0} )t on t.fid=Z.fid";
 
                     string sqlstr = string.Format(logInfo, tempTable, tableName, isBackLogTable ? "Z.FBKDatetime" : "NOW() as FBKDatetime",
-                                                  isBackLogTable ? "Z.FBKUserId" : ctx.UserId.ToString(), logSubTableName);
+                                                  isBackLogTable ? "Z.FBKUserId" : logId.ToString(), logSubTableName);
 
                     var enewXmlObjs = GetInitInfo(ctx);
                     if (enewXmlObjs == null || enewXmlObjs.Count() == 0)
                     {
                         sqlstr = string.Format($@"select Z.FID,Z.FUserId,sec.FNAME,Z.FLogonOrgId,Z.FBizOrgId,Z.FDatetime,Z.FSubsystemId,Z.FComputerName,Z.FIPAddress,Z.FDescription,Z.FEnvironment,
-                                                Z.FObjectTypeId,Z.FOperateName,{(isBackLogTable ? "Z.FBKDatetime" : "NOW() as FBKDatetime")},{(isBackLogTable ? "Z.FBKUserId" : ctx.UserId.ToString())} as FBKUserId,Z.FCLIENTIP,Z.FGateWayIP,Z.FClientType,Z.FCLIENTGATEWAYIP,Z.FSERVERHOSTNAME,Z.FINTERID,Z.FLogonOrgId as FORGID,logs.FENCODEID,logs.FTIMECONSUMING FROM {tableName} Z    
+                                                Z.FObjectTypeId,Z.FOperateName,{(isBackLogTable ? "Z.FBKDatetime" : "NOW() as FBKDatetime")},{(isBackLogTable ? "Z.FBKUserId" : logId.ToString())} as FBKUserId,Z.FCLIENTIP,Z.FGateWayIP,Z.FClientType,Z.FCLIENTGATEWAYIP,Z.FSERVERHOSTNAME,Z.FINTERID,Z.FLogonOrgId as FORGID,logs.FENCODEID,logs.FTIMECONSUMING FROM {tableName} Z    
                                                 left join {logSubTableName} logs on logs.fid = z.fid
                                                 left join T_SEC_USER sec on Z.FUserId=sec.FUserId
                                                 inner join (select top 50000 fid from {tempTable} )t on t.fid=Z.fid");
@@ -2241,13 +2242,13 @@ namespace Kingdee.BOS.App.LogService
                                                 inner join (select top 50000 fid from {0} )t on t.fid=Z.fid";
 
                     string sqlstr = string.Format(logInfo, tempTable, tableName, isBackLogTable ? "Z.FBKDatetime" : "NOW() as FBKDatetime",
-                                                  isBackLogTable ? "Z.FBKUserId" : ctx.UserId.ToString(), logSubTableName);
+                                                  isBackLogTable ? "Z.FBKUserId" : logId.ToString(), logSubTableName);
 
                     var enewXmlObjs = GetInitInfo(ctx);
                     if (enewXmlObjs == null || enewXmlObjs.Count() == 0)
                     {
                         sqlstr = string.Format($@"select Z.FID,Z.FUserId,sec.FNAME,Z.FLogonOrgId,Z.FBizOrgId,Z.FDatetime,Z.FSubsystemId,Z.FComputerName,Z.FIPAddress,Z.FDescription,Z.FEnvironment,
-                                                Z.FObjectTypeId,Z.FOperateName,{(isBackLogTable ? "Z.FBKDatetime" : "NOW() as FBKDatetime")},{(isBackLogTable ? "Z.FBKUserId" : ctx.UserId.ToString())} as FBKUserId,Z.FCLIENTIP,Z.FGateWayIP,Z.FClientType,Z.FCLIENTGATEWAYIP,Z.FSERVERHOSTNAME,Z.FINTERID,logs.FENCODEID, logs.FTIMECONSUMING FROM {tableName} Z    
+                                                Z.FObjectTypeId,Z.FOperateName,{(isBackLogTable ? "Z.FBKDatetime" : "NOW() as FBKDatetime")},{(isBackLogTable ? "Z.FBKUserId" : logId.ToString())} as FBKUserId,Z.FCLIENTIP,Z.FGateWayIP,Z.FClientType,Z.FCLIENTGATEWAYIP,Z.FSERVERHOSTNAME,Z.FINTERID,logs.FENCODEID, logs.FTIMECONSUMING FROM {tableName} Z    
                                                 left join {logSubTableName} logs on logs.fid = z.fid
                                                 left join T_SEC_USER sec on Z.FUserId=sec.FUserId
                                                 inner join (select top 50000 fid from {tempTable} )t on t.fid=Z.fid");
@@ -2533,7 +2534,7 @@ namespace Kingdee.BOS.App.LogService
                                     AddLogSubRow(logllist_[iLog], ref dtSubLog, newRow);
                                 }
 
-                                string sql = string.Format(@"insert into {0}(FID,FENCODEID,FTIMECONSUMING) values(@FID,@FENCODEID,@FTIMECONSUMING)", tableName);
+                                string sql = string.Format(@"insert into {0}(FID,FENCODEID,FTIMECONSUMING) values(@FID,@FENCODEID,@FTIMECONSUMING)", subSysTabName);
                                 DBUtils.BulkInserts(ctx.LogDBContext, sql, string.Empty, dtSubLog);
 
                                 var sqlList = new List<SqlObject>
