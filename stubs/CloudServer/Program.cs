@@ -27,6 +27,9 @@ namespace Kingdee.BOS.Stubs.Cloud
         /// <summary>The answer to an upload: the sender goes on only if it contains "description".</summary>
         public string UploadReply { get; set; }
 
+        /// <summary>Where each request is noted (the console when run as a program).</summary>
+        public TextWriter Log { get; set; }
+
         /// <summary>Keep-alive requests answered so far.</summary>
         public int KeepAlives { get { return keepAlives; } }
 
@@ -55,8 +58,9 @@ namespace Kingdee.BOS.Stubs.Cloud
             string folder = Path.Combine(baseDir, (string)s["UploadFolder"] ?? "cloud-uploads");
             string name = (string)s["CustomName"] ?? "Local customer";
             string reply = (string)s["UploadReply"];
-            using (reply == null ? new CloudServer(port, config, folder, name) : new CloudServer(port, config, folder, name, reply))
+            using (var server = reply == null ? new CloudServer(port, config, folder, name) : new CloudServer(port, config, folder, name, reply))
             {
+                server.Log = Console.Out;
                 Console.WriteLine("Listening on http://127.0.0.1:" + port + "/, uploads in " + folder);
                 Thread.Sleep(Timeout.Infinite);
             }
@@ -81,7 +85,7 @@ namespace Kingdee.BOS.Stubs.Cloud
             string route = Regex.Replace(c.Request.Url.AbsolutePath, "/+", "/").TrimEnd('/').ToLowerInvariant();
             string body;
             using (var r = new StreamReader(c.Request.InputStream, Encoding.UTF8)) body = r.ReadToEnd();
-            Console.WriteLine(c.Request.HttpMethod + " " + c.Request.Url.PathAndQuery + " (" + body.Length + " chars)");
+            if (Log != null) Log.WriteLine(c.Request.HttpMethod + " " + c.Request.Url.PathAndQuery + " (" + body.Length + " chars)");
             switch (route)
             {
                 case "/kcloudlog/config":
