@@ -27,16 +27,19 @@ namespace Kingdee.BOS.App.LogService.OperateLogBoard
                 // Deletes the one-day slice that has just passed the 365-day retention window.
                 writer.ClearHistroy(DateTime.Now.AddDays(-366), DateTime.Now.AddDays(-365));
                 DateTime yesterday = DateTime.Now.AddDays(-1);
+                var logSrv = ServiceFactory.GetLogService(ctx);
+                var rule = logSrv.GetOperateLogRule(ctx);
                 // Skipping a day that already has rows keeps reruns from inserting yesterday
                 // twice.
                 if (!reader.IsExistObjOpDayStastic(yesterday))
                 {
                     var logBoadDayLog = reader.GetOperateLogDay(yesterday, false);
+                    // A backup may already have moved yesterday's rows: read them where the backfill below reads them.
+                    if (!rule.enableLogDBBackup) logBoadDayLog.AddRange(reader.GetOperateLogMultiDays(yesterday, yesterday, true));
+                    else if (ctx.LogDBContext != null) logBoadDayLog.AddRange(new LogBoardReader(ctx.LogDBContext).GetOperateLogMultiDays(yesterday, yesterday, false));
                     writer.BatchInsertLogBoardDay(logBoadDayLog);
                 }
 
-                var logSrv = ServiceFactory.GetLogService(ctx);
-                var rule = logSrv.GetOperateLogRule(ctx);
                 int currCount = HISTORYDAYS;
                 // The counter only drops when a day actually gets rows, so empty days do not use
                 // up the allowance; the loop ends on the 365-day limit instead.

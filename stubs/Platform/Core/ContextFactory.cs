@@ -30,7 +30,8 @@ namespace Kingdee.BOS.Stubs
                 TenantId = Settings.Get("TenantId", ""),
                 DataCenterName = Settings.Get("DataCenterName", Settings.Get("DBId", "kd_biz")),
                 DataCenterNumber = Settings.Get("DataCenterNumber", ""),
-                CurrentOrganizationInfo = new OrganizationInfo { ID = Settings.Get("OrgId", 1L), Name = Settings.Get("OrgName", "") }
+                CurrentOrganizationInfo = new OrganizationInfo { ID = Settings.Get("OrgId", 1L), Name = Settings.Get("OrgName", "") },
+                ClientInfo = Settings.Get<ClientInfo>("ClientInfo", null)
             };
         }
     }
