@@ -148,7 +148,7 @@ public class UploadTests : IClassFixture<DbFixture>, IDisposable
     }
 
     [Fact]
-    public void GenSendParameters_GenuineCheckFirst_ThenBlocksOfSingleBlockSize_LicenceRecordLast()
+    public void GenSendParameters_GenuineCheckFirst_ThenBlocksOfSingleBlockSize()
     {
         Context ctx = NewCtx();
         var service = new CloudAnalyseData();
@@ -166,15 +166,44 @@ public class UploadTests : IClassFixture<DbFixture>, IDisposable
         Assert.All(sends, s => Assert.Equal(url + "kdcs/syslog/log/no_format?client_id=&client_secret=", s["url"]));
         List<JArray> blocks = sends.Select(s => JArray.Parse((string)s["data"])).ToList();
         Assert.Equal(new[] { 2, 2, 1 }, Sizes(blocks));
-        // The licence record (1st and 15th, once a day) closes the last block; its details are never ready.
-        var lic = blocks.SelectMany(b => b).Where(e => (string)e["logtype"] == "licinfo").ToList();
-        if (lic.Count > 0)
-        {
-            Assert.Same(lic.Single(), blocks.Last().Last());
-            Assert.Equal("", (string)JObject.Parse((string)lic[0]["message"])["LicInfo"]);
-        }
-        if (DateTime.Now.Day != 1 && DateTime.Now.Day != 15) Assert.Empty(lic);
         Assert.Equal(1L, Rows(ctx));   // the blank row is neither sent nor deleted
+    }
+
+    // The licence record goes out on the 1st and the 15th, closing the last block: run through the host example
+    // under a faked clock (package faketime). Its details are never ready.
+    [Theory]
+    [InlineData("2026-12-01 10:00:00", true)]
+    [InlineData("2026-12-14 10:00:00", false)]
+    public void GenSendParameters_LicenceRecordClosesTheLastBlockOnItsDays(string now, bool licence)
+    {
+        Context ctx = NewCtx();
+        new CloudAnalyseData().GetSendInfo(ctx, Config(2, 5), false);
+        Seed(ctx, 3);
+        string settings = Path.Combine(dir, "settings.json");
+        JObject s = (JObject)Settings.Data.DeepClone();
+        s["BizConnection"] = ctx.ConnectionString;
+        s["LogConnection"] = "";
+        s["DBId"] = ctx.DBId;
+        File.WriteAllText(settings, s.ToString());
+        string bin = Path.GetDirectoryName(new Uri(typeof(UploadTests).Assembly.CodeBase).LocalPath);
+        var info = new System.Diagnostics.ProcessStartInfo("faketime", "\"" + now + "\" mono \"" + Path.Combine(bin, "Host.exe")
+            + "\" CloudAnalyseData GenSendParameters") { RedirectStandardOutput = true, UseShellExecute = false };
+        info.EnvironmentVariables["KD_SETTINGS"] = settings;
+        info.EnvironmentVariables["FAKETIME_DONT_FAKE_MONOTONIC"] = "1";
+        var process = System.Diagnostics.Process.Start(info);
+        JArray p = JArray.Load(new Newtonsoft.Json.JsonTextReader(new StringReader(process.StandardOutput.ReadToEnd())));
+        process.WaitForExit();
+
+        List<JArray> blocks = p.Skip(1).Select(x => JArray.Parse((string)x["data"])).ToList();
+        Assert.Equal(new[] { 2, 1 }, Sizes(blocks));
+        JToken last = blocks.Last().Last();
+        Assert.Equal(licence, (string)last["logtype"] == "licinfo");
+        if (licence)
+        {
+            JObject detail = JObject.Parse((string)last["message"]);
+            Assert.Equal(ctx.DBId, (string)detail["Account"]);
+            Assert.Equal("", (string)detail["LicInfo"]);
+        }
     }
 
     [Fact]
