@@ -44,7 +44,7 @@ namespace Kingdee.BOS.App.Core
         public DynamicObjectCollection QueryParametersByKey(Context ctx, List<string> keys)
         {
             return DBUtils.ExecuteDynamicObject(ctx,
-                "/*dialect*/ SELECT FUSERID AS FUserId, FPARAMETERS FROM T_BAS_USERPARAMETER WHERE FPARAMETEROBJID = ANY(@KEYS) ORDER BY FUSERID",
+                "/*dialect*/ SELECT CAST(FUSERID AS int) AS FUserId, FPARAMETERS FROM T_BAS_USERPARAMETER WHERE FPARAMETEROBJID = ANY(@KEYS) ORDER BY FUSERID",
                 null, null, System.Data.CommandType.Text, new SqlParam("@KEYS", KDDbType.String, (keys ?? new List<string>()).ToArray()));
         }
 
