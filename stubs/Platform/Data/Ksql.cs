@@ -120,6 +120,8 @@ namespace Kingdee.BOS.App.Data
             s = Regex.Replace(s, @"\{\s*ts\s*" + Mark + @"(\d+)" + Mark + @"\s*\}", m =>
                 "TIMESTAMP '" + ParseTimestamp(literals[int.Parse(m.Groups[1].Value)]).ToString("yyyy-MM-dd HH:mm:ss.FFFFFFF", CultureInfo.InvariantCulture) + "'", I);
             s = Regex.Replace(s, @"\bISNULL\s*\(", "COALESCE(", I);
+            // INSERT INTO T (cols) value(...) -> VALUES
+            s = Regex.Replace(s, @"\)\s*VALUE\s*\(", ") VALUES (", I);
             // TABLE(fn_StrSplit(@p, ',', n)) -> fn_StrSplit(@p, ',', n): a set-returning function in FROM
             Match t;
             while ((t = Regex.Match(s, @"\bTABLE\s*\(\s*(?=fn_StrSplit\s*\()", I)).Success)
