@@ -3,12 +3,15 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using Kingdee.BOS;
 using Kingdee.BOS.Core;
 using Kingdee.BOS.JSON;
 using Kingdee.BOS.Log;
 using Kingdee.BOS.Stubs;
+using Kingdee.BOS.Stubs.Cloud;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -62,18 +65,27 @@ INSERT INTO T_META_FORMENUMITEM (FID, FVALUE) VALUES ('af6f30ae-8ad4-45d5-9fa9-6
 
         private readonly DbFixture db;
         private readonly JObject savedSettings;
+        private readonly CloudServer site;
 
+        /// <summary>The management site's replacement answers the customer name; the cloud log API is not there,
+        /// so the background sender stops at once.</summary>
         public CollectionTests(DbFixture db)
         {
             this.db = db;
             savedSettings = (JObject)Settings.Data.DeepClone();
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            site = new CloudServer(port, Path.Combine(Path.GetTempPath(), "none.json"), Path.GetTempPath(), "Collect customer");
+            Settings.Set("KDConfiguration.ManagementSiteUrl", "http://127.0.0.1:" + port + "/");
             Settings.Set("KDConfiguration.KingdeeApiUrl", "http://127.0.0.1:1/");
-            Settings.Set("KDConfiguration.ManagementSiteUrl", "http://127.0.0.1:1/");
             Settings.Set("KDConfiguration.ComputeSiteUrl", "http://127.0.0.1:1/");
         }
 
         public void Dispose()
         {
+            site.Dispose();
             Settings.Load(savedSettings);
         }
 
@@ -144,6 +156,7 @@ INSERT INTO T_META_FORMENUMITEM (FID, FVALUE) VALUES ('af6f30ae-8ad4-45d5-9fa9-6
             Context ctx = Fresh(seed: SourceRows);
             Run(ctx, "{\"configs\":[" + AllTypes(2, 3, 4, 6, 7, 8, 11, 14, 15, 16, 17, 18, 181) + "]}");
 
+            Assert.Equal("Collect customer", ctx.CustomName);
             Assert.Equal(new long[] { 4, 7, 8, 11, 15, 16, 17, 17, 17, 18, 181 }, Types(ctx));
             Assert.Equal(0, Count(ctx, "SELECT count(*) FROM T_BAS_INFOCOLLECTION WHERE FCONTENT IS NULL OR length(FCONTENT) < 40"));
             Assert.Equal(0, Count(ctx, "SELECT (SELECT count(*) FROM T_BAS_CLIENTTYPESTATISTIC) + (SELECT count(*) FROM T_BAS_UIPATTERNSTATISTIC)"

@@ -75,7 +75,7 @@ namespace Kingdee.BOS.Stubs.Cloud
                 try { c = listener.GetContext(); }
                 catch (Exception) { return; }
                 try { Answer(c); }
-                catch (Exception ex) { Reply(c, 500, ex.Message); }
+                catch (Exception ex) { try { Reply(c, 500, ex.Message); } catch (Exception) { } }
             }
         }
 
