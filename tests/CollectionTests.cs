@@ -241,7 +241,8 @@ INSERT INTO T_META_FORMENUMITEM (FID, FVALUE) VALUES ('af6f30ae-8ad4-45d5-9fa9-6
             string output = p.StandardOutput.ReadToEnd();
             p.WaitForExit();
             File.Delete(settings);
-            JArray records = JArray.Parse(output);
+            // The records come first; the runtime may add a line of its own at exit under the faked clock.
+            JArray records = JArray.Load(new Newtonsoft.Json.JsonTextReader(new StringReader(output)));
             if (fragment == null) Assert.Empty(records);
             else Assert.Contains(fragment, string.Join("|", records.Select(r => (string)r["Content"])));
         }
