@@ -169,14 +169,18 @@ INSERT INTO T_META_FORMENUMITEM (FID, FVALUE) VALUES ('af6f30ae-8ad4-45d5-9fa9-6
             Assert.Equal(1, Count(ctx, "SELECT count(*) FROM T_BAS_USEREXPERIENCEFORSEND WHERE FSTATUS = '1' AND FOPERATIONCOUNT = 2 AND FAVGRESPONSE = 200"));
         }
 
-        // Without a stored config nothing runs; the collectors keep their rows.
-        [Fact]
-        public void RunWithoutConfigCollectsNothing()
+        // A new manager (GetInstance) loads the config that an earlier process stored in ICINFOConfig; without one
+        // nothing runs and the collectors keep their rows.
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void RunUsesTheStoredConfig(bool stored)
         {
             Context ctx = Fresh(seed: SourceRows);
+            if (stored) db.Exec(ctx, "INSERT INTO T_BAS_USERPARAMETER VALUES ('ICINFOConfig', -1, '', '" + Config(Entry(17, "[]")) + "')");
             Run(ctx, "{}");
-            Assert.Empty(Types(ctx));
-            Assert.Equal(4, Count(ctx, "SELECT count(*) FROM T_BAS_ONLINEACTIONSTATISTIC"));
+            Assert.Equal(stored ? new long[] { 17, 17, 17 } : new long[0], Types(ctx));
+            Assert.Equal(stored ? 0 : 4, Count(ctx, "SELECT count(*) FROM T_BAS_ONLINEACTIONSTATISTIC"));
         }
 
         [Theory]
