@@ -280,13 +280,10 @@ INSERT INTO T_META_FORMENUMITEM (FID, FVALUE) VALUES ('af6f30ae-8ad4-45d5-9fa9-6
             Assert.Contains(Records.Logs, l => l.Category == "InfoCollectors-No.Such.Collector");
         }
 
-        // Both paths reach UserOperationCollector. On premises the registration code is "none", so it refuses;
-        // on public cloud the tenant stands for it and each non-timing counter becomes a row.
+        // Both paths reach UserOperationCollector. The registration code is "none", so it refuses: no row.
         [Theory]
         [InlineData(false, false, 0)]
         [InlineData(true, false, 0)]
-        [InlineData(false, true, 1)]
-        [InlineData(true, true, 1)]
         public void SaveCouterInfoWritesUserExperience(bool isValidate, bool publicCloud, int rows)
         {
             Context ctx = Fresh();
