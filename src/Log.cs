@@ -624,6 +624,7 @@ namespace Kingdee.BOS.App.LogService
                             nRow["FTIMECONSUMING"] = ObjectUtils.GetString(reader[21]);
                         }
                     }
+                    if (logInfodt.Rows.Count == 0) break;
 
                     // 导出操作日志Excel
                     using (ExcelHelper helper = new ExcelHelper())

@@ -243,6 +243,21 @@ namespace Kingdee.BOS.App.LogService.Tests
         }
 
         [Fact]
+        public void AMonthOfExactly200000RowsGivesOneFile()   // L5: no empty file after the last full chunk
+        {
+            Exec("insert into T_BAS_OPERATELOGBK(FID,FDATETIME,FUSERID,FLOGONORGID,FENVIRONMENT,FOPERATENAME,FBKDATETIME,FBKUSERID) select md5(g::text), "
+                + "date_trunc('month', now()) - interval '3 months' + g * interval '1 second', 100001, 1, '1', 'Save', now(), 100001 from generate_series(1, 200000) g");
+            string path = Path.Combine(folder, "big");
+            Directory.CreateDirectory(path);
+            Rule("{\"count\":0.0001,\"enablefilebackup\":true,\"backuprightnow\":true,\"path\":\"" + path + "\"}");
+
+            Assert.True(log.BackupLog(ctx).Backuped);
+
+            Assert.Single(Directory.GetFiles(path));
+            Assert.Equal(0L, Count(ctx, "select count(*) from T_BAS_OPERATELOGBK"));
+        }
+
+        [Fact]
         public void ClosedFileBackupGateMovesLiveLogsToTheBackupTableInstead()
         {
             log.BatchWriteLog(ctx, new List<LogObject> { Obj("Audit", "1"), Obj("Delete", "2") });

@@ -1,9 +1,11 @@
 // Stand-in for the platform's Excel export (ExcelHelper): it hands the rows on to the Open XML SDK
-// (DocumentFormat.OpenXml), which writes a real xlsx workbook of one sheet.
+// (DocumentFormat.OpenXml), which makes a real xlsx workbook of one sheet (the rows streamed into its worksheet part).
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using System.Text;
+using System.Xml;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
@@ -68,40 +70,46 @@ namespace Kingdee.BOS.ExcelToolHelper
 
         private int LastRow() { int last = -1; foreach (int k in rows.Keys) last = k; return last; }
 
+        // The Open XML SDK makes the package and its parts; the sheet's rows are streamed into the worksheet part,
+        // so that large exports stay quick and small in memory.
         private void Write(Stream stream)
         {
+            const string ns = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
             using (var doc = SpreadsheetDocument.Create(stream, SpreadsheetDocumentType.Workbook))
             {
+                doc.CompressionOption = System.IO.Packaging.CompressionOption.SuperFast;
                 WorkbookPart wb = doc.AddWorkbookPart();
-                wb.Workbook = new Workbook();
                 WorksheetPart ws = wb.AddNewPart<WorksheetPart>();
-                var data = new SheetData();
-                foreach (var pair in rows)
+                using (Stream part = ws.GetStream(FileMode.Create))
+                using (XmlWriter w = XmlWriter.Create(part, new XmlWriterSettings { Encoding = new UTF8Encoding(false) }))
                 {
-                    var row = new Row { RowIndex = (uint)(pair.Key + 1) };
-                    for (int i = 0; i < pair.Value.Count; i++)
+                    w.WriteStartDocument();
+                    w.WriteStartElement("worksheet", ns);
+                    w.WriteStartElement("sheetData", ns);
+                    foreach (var pair in rows)
                     {
-                        row.Append(new Cell
+                        w.WriteStartElement("row", ns);
+                        w.WriteAttributeString("r", (pair.Key + 1).ToString());
+                        foreach (string value in pair.Value)
                         {
-                            CellReference = ColumnName(i) + (pair.Key + 1),
-                            DataType = CellValues.InlineString,
-                            InlineString = new InlineString(new Text(pair.Value[i] ?? string.Empty) { Space = SpaceProcessingModeValues.Preserve })
-                        });
+                            w.WriteStartElement("c", ns);
+                            w.WriteAttributeString("t", "inlineStr");
+                            w.WriteStartElement("is", ns);
+                            w.WriteStartElement("t", ns);
+                            w.WriteAttributeString("xml", "space", null, "preserve");
+                            w.WriteString(value ?? string.Empty);
+                            w.WriteEndElement();
+                            w.WriteEndElement();
+                            w.WriteEndElement();
+                        }
+                        w.WriteEndElement();
                     }
-                    data.Append(row);
+                    w.WriteEndElement();
+                    w.WriteEndElement();
                 }
-                ws.Worksheet = new Worksheet(data);
-                Sheets sheets = wb.Workbook.AppendChild(new Sheets());
-                sheets.Append(new Sheet { Id = wb.GetIdOfPart(ws), SheetId = 1, Name = "Sheet1" });
+                wb.Workbook = new Workbook(new Sheets(new Sheet { Id = wb.GetIdOfPart(ws), SheetId = 1, Name = "Sheet1" }));
                 wb.Workbook.Save();
             }
-        }
-
-        private static string ColumnName(int index)
-        {
-            string name = string.Empty;
-            for (int n = index + 1; n > 0; n = (n - 1) / 26) name = (char)('A' + (n - 1) % 26) + name;
-            return name;
         }
 
         public void Dispose() { rows.Clear(); }
