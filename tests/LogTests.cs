@@ -13,7 +13,7 @@ using Xunit;
 namespace Kingdee.BOS.App.LogService.Tests
 {
     /// <summary>The operation-log service (src/Log.cs) as the application server calls it, each test on fresh databases.</summary>
-    public class LogTests : IClassFixture<DbFixture>
+    public class LogTests : IClassFixture<DbFixture>, IDisposable
     {
         private const string RuleKey = "BOS_OperateLogBKRule";
         private readonly DbFixture fx;
@@ -38,6 +38,8 @@ namespace Kingdee.BOS.App.LogService.Tests
             Settings.Set("WebSitePath", folder);
             KDConfiguration.Current.YunZhiJiaMsgClearTime = DateTime.Now.Hour;
         }
+
+        public void Dispose() { if (Directory.Exists(folder)) Directory.Delete(folder, true); }
 
         private void Exec(string sql) { fx.Exec(ctx, sql); }
         private long Count(Context c, string sql) { return Convert.ToInt64(fx.Scalar(c, sql)); }
