@@ -114,6 +114,7 @@ INSERT INTO T_META_FORMENUMITEM (FID, FVALUE) VALUES ('af6f30ae-8ad4-45d5-9fa9-6
             Assert.Equal(0, service.GetSendInfo(ctx, JSONObject.Parse(config), false).Count);
             var param = Kingdee.BOS.App.ServiceHelper.GetService<Kingdee.BOS.Contracts.IUserParameterService>();
             param.Save(ctx, "SendInBackground", -1, "", "", true);
+            UploadTests.NewSender();
             service.Run(ctx, new Schedule());
             // The background sender finds no cloud log API and stops: wait for it to clear its flag.
             for (int i = 0; i < 100 && param.Load(ctx, "SendInBackground", -1, "") != "0"; i++) System.Threading.Thread.Sleep(50);

@@ -47,6 +47,15 @@ public class UploadTests : IClassFixture<DbFixture>, IDisposable
         Directory.CreateDirectory(dir);
         File.WriteAllText(Path.Combine(dir, "config.json"), Config(2, 2).ToJSONString());
         server = new CloudServer(port, Path.Combine(dir, "config.json"), Path.Combine(dir, "up"), "Test customer");
+        NewSender();
+    }
+
+    /// <summary>The sender is one per process and keeps the databases it was given; each test starts with a new one,
+    /// as a new server process would, so no database of an earlier test (since dropped) is still queued.</summary>
+    internal static void NewSender()
+    {
+        typeof(CloudAnalyseData).Assembly.GetType("Kingdee.BOS.App.LogService.BackgroundUESender")
+            .GetField("_self", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
     }
 
     public void Dispose()
