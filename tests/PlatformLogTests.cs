@@ -255,14 +255,22 @@ namespace Kingdee.BOS.App.LogService.Tests
         public void LogBoardBuildsYesterdayAlsoWhenTheBackupHasMovedItsRows()
         {
             // P3: after the nightly backup, yesterday's rows are in the backup tables; the backfill never comes back to it.
-            DateTime y = DateTime.Now.Date.AddDays(-1);
+            // A day split between the live and the backup tables gets one row per type and operation, yesterday and backfilled.
+            DateTime y = DateTime.Now.Date.AddDays(-1), b = y.AddDays(-6);
             SeedBoard(1, "BD_X", "Save", y.AddDays(-5), 1, 1, 1);
             SeedOperateLog("T_BAS_OPERATELOGBK", "k1", y.AddHours(1), "BD_A", "Save", 4);
             SeedOperateLog("T_BAS_OPERATELOGBK", "k2", y.AddHours(2), "BD_A", "Save", 6);
+            SeedOperateLog("T_BAS_OPERATELOG", "a1", y.AddHours(3), "BD_A", "Save", 20);
+            SeedOperateLog("T_BAS_OPERATELOGBK", "k3", b.AddHours(1), "BD_A", "Save", 50);
+            SeedOperateLog("T_BAS_OPERATELOG", "a2", b.AddHours(2), "BD_A", "Save", 100);
+            SeedOperateLog("T_BAS_OPERATELOG", "a3", b.AddHours(3), "BD_A", "Save", 300);
 
             new LogBoardScheduleService().Run(ctx, null);
 
-            Assert.Equal(y.ToString("MM-dd 00:00") + "/BD_A/Save/2/10/5", Board("FOBJECTTYPEID = 'BD_A'"));
+            Assert.Equal($"{b:MM-dd 00:00}/BD_A/Save/3/450/150;{y:MM-dd 00:00}/BD_A/Save/3/30/10", Board("FOBJECTTYPEID = 'BD_A'"));
+            var trend = new LogBoardService().GetObjOpTimeTrend(ctx, new ObjOperatesAvgTimePara { ObjectTypeId = "BD_A", BeginTime = y, EndTime = y,
+                OperateNames = new List<string> { "Save" } });
+            Assert.Equal(10m, trend.OperatesDateAvgTimes.Single().OperateAvgTimes.Single().AvgTimeConsumed);
         }
 
         [Fact]

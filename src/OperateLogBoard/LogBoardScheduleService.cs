@@ -37,7 +37,7 @@ namespace Kingdee.BOS.App.LogService.OperateLogBoard
                     // A backup may already have moved yesterday's rows: read them where the backfill below reads them.
                     if (!rule.enableLogDBBackup) logBoadDayLog.AddRange(reader.GetOperateLogMultiDays(yesterday, yesterday, true));
                     else if (ctx.LogDBContext != null) logBoadDayLog.AddRange(new LogBoardReader(ctx.LogDBContext).GetOperateLogMultiDays(yesterday, yesterday, false));
-                    writer.BatchInsertLogBoardDay(logBoadDayLog);
+                    writer.BatchInsertLogBoardDay(MergeByKey(logBoadDayLog));
                 }
 
                 int currCount = HISTORYDAYS;
@@ -73,7 +73,7 @@ namespace Kingdee.BOS.App.LogService.OperateLogBoard
 
                         if (logBoadDayLog != null && logBoadDayLog.Count > 0)
                         {
-                            writer.BatchInsertLogBoardDay(logBoadDayLog);
+                            writer.BatchInsertLogBoardDay(MergeByKey(logBoadDayLog));
                             currCount--;
                         }
                     }
@@ -85,6 +85,31 @@ namespace Kingdee.BOS.App.LogService.OperateLogBoard
                 // data inserted before the failure stays.
                 LoggerWithContext.Error(ctx, "BAS", string.Format("LogBoardScheduleService Error:{0}", ex.Message), ex);
             }
+        }
+
+        /// <summary>
+        /// The live and the backup reads are grouped each on its own; a day split between them gets one row per
+        /// object type and operation.
+        /// </summary>
+        private static List<ObjOperateDayStastic> MergeByKey(List<ObjOperateDayStastic> dayLogs)
+        {
+            Dictionary<ObjOperateKey, ObjOperateDayStastic> merged = new Dictionary<ObjOperateKey, ObjOperateDayStastic>();
+            foreach (var item in dayLogs)
+            {
+                ObjOperateKey key = new ObjOperateKey() { ObjectTypeId = item.ObjectTypeId, OperateName = item.OperateName };
+                if (!merged.ContainsKey(key))
+                {
+                    merged[key] = item;
+                    continue;
+                }
+
+                var stastic = merged[key];
+                stastic.SumTimeConsumed += item.SumTimeConsumed;
+                stastic.NumOfTimes += item.NumOfTimes;
+                stastic.AvgTimeConsumed = stastic.SumTimeConsumed / stastic.NumOfTimes;
+            }
+
+            return new List<ObjOperateDayStastic>(merged.Values);
         }
     }
 }
