@@ -2,7 +2,7 @@
 // class, builds the Context from settings.json, calls the method and prints what it returns as JSON.
 //   mono Host.exe [--stay SECONDS] <class> <method> [argument ...]
 // An argument is JSON, or @file for JSON in a file. Where the parameter is object, the argument names its type:
-// TypeName:JSON or List<TypeName>:JSON (the JSON part may be @file too).
+// TypeName:JSON or List<TypeName>:JSON (the JSON part may be @file too); inside an object member, by "$type".
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -79,15 +79,25 @@ namespace Kingdee.BOS.Host
             if (type == typeof(object))
             {
                 int colon = value.IndexOf(':');
-                string name = value.Substring(0, colon);
-                bool isList = name.StartsWith("List<") && name.EndsWith(">");
-                Type element = FindType(isList ? name.Substring(5, name.Length - 6) : name);
-                type = isList ? typeof(List<>).MakeGenericType(element) : element;
+                type = TypeOf(value.Substring(0, colon));
                 value = value.Substring(colon + 1);
             }
             if (value.StartsWith("@")) value = File.ReadAllText(value.Substring(1));
             if (type == typeof(string) && !value.TrimStart().StartsWith("\"")) return value;
-            return JsonConvert.DeserializeObject(value, type);
+            return JsonConvert.DeserializeObject(value, type, new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto, SerializationBinder = new ShortNames() });
+        }
+
+        private static Type TypeOf(string name)
+        {
+            bool isList = name.StartsWith("List<") && name.EndsWith(">");
+            Type element = FindType(isList ? name.Substring(5, name.Length - 6) : name);
+            return isList ? typeof(List<>).MakeGenericType(element) : element;
+        }
+
+        // A typed value inside an object member: {"$type":"TypeName",...} or {"$type":"List<TypeName>","$values":[...]}.
+        private class ShortNames : Newtonsoft.Json.Serialization.DefaultSerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName) => TypeOf(typeName);
         }
 
         private static Type FindType(string name)
