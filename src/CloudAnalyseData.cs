@@ -146,7 +146,7 @@ namespace Kingdee.BOS.App.LogService
                 {
                     // syncTime must match "yyyy-MM-dd HH:mm:ss" exactly; a mismatch throws and is
                     // handled by the catch below.
-                    DateTime syncTime = DateTime.ParseExact(json["syncTime"].ToString(), "yyyy-MM-dd HH:mm:ss",System.Globalization.CultureInfo.CurrentCulture);
+                    DateTime syncTime = DateTime.ParseExact(json["syncTime"].ToString(), "yyyy-MM-dd HH:mm:ss",System.Globalization.CultureInfo.InvariantCulture);
 
                     if (syncTime.AddDays(3) < DateTime.Now)
                     {

@@ -79,21 +79,26 @@ namespace Kingdee.BOS.App.LogService
             InitManager();
         }
         private static CollectionManager _collectionManager;
+        private static readonly object _instanceLock = new object();
         /// <summary>
         /// The first caller's context builds the collectors and reads the plug-in table. Later
         /// callers only swap the context and assistant, so collectors and settings are never
-        /// rebuilt here.
+        /// rebuilt here. The collecting and sending methods work with the context they are given
+        /// and an assistant of their own, so a swap does not reach a running call.
         /// </summary>
         public static CollectionManager GetInstance(Context ctx)
         {
-            if (_collectionManager != null)
+            lock (_instanceLock)
             {
-                _collectionManager._ctx = ctx;
-                _collectionManager.assistant = new CollectorAssistant(ctx);
+                if (_collectionManager != null)
+                {
+                    _collectionManager._ctx = ctx;
+                    _collectionManager.assistant = new CollectorAssistant(ctx);
+                    return _collectionManager;
+                }
+                _collectionManager = new CollectionManager(ctx);
                 return _collectionManager;
             }
-            _collectionManager = new CollectionManager(ctx);
-            return _collectionManager;
         }
 
         private void InitManager()
@@ -278,7 +283,7 @@ namespace Kingdee.BOS.App.LogService
                 if (Enum.TryParse("2", out tmpInfoEnum))
                 {
                     json["logtype"] = tmpInfoEnum.ToString().ToLower();
-                    json["message"] = aa.GetLicDetail(_ctx).ToString();
+                    json["message"] = aa.GetLicDetail(ctx).ToString();
                     curArr.Add(json);
                 }
             }
@@ -340,6 +345,7 @@ namespace Kingdee.BOS.App.LogService
         /// </summary>
         public void CollectInBackground(Context ctx)
         {
+            var assistant = new CollectorAssistant(ctx);
             var gobalCtx = Kingdee.BOS.ServiceHelper.DataCenterService.GetGlobalDCIDByContext(ctx);
 
             var configs = _infoConfigs;
@@ -433,7 +439,7 @@ namespace Kingdee.BOS.App.LogService
             }
 
             //在此清除无用的信息
-            ClearUnuseLessInfo(importentCollectors);
+            ClearUnuseLessInfo(ctx, importentCollectors);
 
             int behaviorsCount = behaviors.Count();
             if (behaviorsCount == 0)
@@ -453,7 +459,7 @@ namespace Kingdee.BOS.App.LogService
         /// Expires old rows except important types, and empties the table first when it holds more
         /// than recordCount rows.
         /// </summary>
-        public void ClearUnuseLessInfo(JSONArray importentCollectors)
+        public void ClearUnuseLessInfo(Context ctx, JSONArray importentCollectors)
         {
 
             string unClearTypes=string.Empty;
@@ -481,23 +487,23 @@ namespace Kingdee.BOS.App.LogService
             }
 
             //数据量过大时直接清掉无用的采集数据(预防患者在极小时间内数据剧烈增长时保证其顺利登录)
-            var total=DBUtils.ExecuteScalar<int>(_ctx," SELECT COUNT(1) FROM T_BAS_INFOCOLLECTION ",0);
+            var total=DBUtils.ExecuteScalar<int>(ctx," SELECT COUNT(1) FROM T_BAS_INFOCOLLECTION ",0);
             // Past 1,000,000 rows everything is removed, important types included.
             if (total > recordCount)
             {
-                DBUtils.Execute(_ctx," TRUNCATE TABLE T_BAS_INFOCOLLECTION ");
+                DBUtils.Execute(ctx," TRUNCATE TABLE T_BAS_INFOCOLLECTION ");
             }
             //清理过期数据 
-            DBUtils.Execute(_ctx, deleteExpireAgoData+ unClearTypes, new List<SqlParam>() {
+            DBUtils.Execute(ctx, deleteExpireAgoData+ unClearTypes, new List<SqlParam>() {
                 new SqlParam("@FPERIOD", KDDbType.DateTime, DateTime.Now.AddDays(keepDuration)) });
             //压缩表性能   sql 约定 ：  /*dialect*/ 后的Sql语句，根据不同数据库执行不同分支
-            if (_ctx.DatabaseType == Kingdee.BOS.DatabaseType.MSSqlServer)
+            if (ctx.DatabaseType == Kingdee.BOS.DatabaseType.MSSqlServer)
             {
-                DBUtils.Execute(_ctx, "/*dialect*/ dbcc dbreindex(T_BAS_INFOCOLLECTION)");
+                DBUtils.Execute(ctx, "/*dialect*/ dbcc dbreindex(T_BAS_INFOCOLLECTION)");
             }
-            if (_ctx.DatabaseType == Kingdee.BOS.DatabaseType.Oracle || _ctx.DatabaseType == Kingdee.BOS.DatabaseType.KingbaseR6 || _ctx.DatabaseType == Kingdee.BOS.DatabaseType.DM)
+            if (ctx.DatabaseType == Kingdee.BOS.DatabaseType.Oracle || ctx.DatabaseType == Kingdee.BOS.DatabaseType.KingbaseR6 || ctx.DatabaseType == Kingdee.BOS.DatabaseType.DM)
             {
-                DBUtils.Execute(_ctx, "/*dialect*/ analyze table T_BAS_INFOCOLLECTION compute statistics");
+                DBUtils.Execute(ctx, "/*dialect*/ analyze table T_BAS_INFOCOLLECTION compute statistics");
             }
         }
 
@@ -605,6 +611,7 @@ namespace Kingdee.BOS.App.LogService
         /// </summary>
         private void CollectByManager(Context ctx, List<UserBehavior> behaviors, int collectCount, int collectSize)
         {
+            var assistant = new CollectorAssistant(ctx);
             int count = behaviors.Count();
             if (count == 0)
             {

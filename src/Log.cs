@@ -2564,7 +2564,7 @@ namespace Kingdee.BOS.App.LogService
                                 {
                                   new SqlObject(string.Format($"delete from {tableName}  WHERE EXISTS(select 1 from ( SELECT top 50000 fid FROM {tempTable})t WHERE t.fid={tableName}.fid )", tableName, tempTable), new List<SqlParam>()),
                                 };
-                                DBUtils.ExecuteBatch(ctx.LogDBContext, sqlList);
+                                DBUtils.ExecuteBatch(ctx, sqlList);
                                 sqlList.Clear();
                                 sqlList.Add(new SqlObject("delete from " + tempTable + " where fid in ( select top " + maxRecordNumber + " fid from " + tempTable + " )", new List<SqlParam>()));
                                 DBUtils.ExecuteBatch(ctx, sqlList);

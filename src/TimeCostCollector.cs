@@ -18,7 +18,7 @@ namespace Kingdee.BOS.App.LogService
         /// The statement's parameter names match the columns built by PrepareDataTCTable, and
         /// BulkInserts fills them from the table's rows.
         /// </summary>
-        private const string insertSQLTimeCostSql = @"INSERT INTO T_BAS_SQLTIMECOST (FID, FSQL, FEXCUTETIME, FTIMECOST) value(@FID, @FSQL, @FEXCUTETIME, @FTIMECOST)";
+        private const string insertSQLTimeCostSql = @"INSERT INTO T_BAS_SQLTIMECOST (FID, FSQL, FEXCUTETIME, FTIMECOST) VALUES(@FID, @FSQL, @FEXCUTETIME, @FTIMECOST)";
 
         /// <summary>
         /// Column order must match the object arrays built in SaveTCInfo: ID, SQL text, execute

@@ -129,24 +129,25 @@ namespace Kingdee.BOS.App.LogService
             
             using (var ds = DBUtils.ExecuteDataSet(ctx, sqllist, tablename.ToArray()))
             {
-                // This is an inner join on user id, so users with no role row are left out. A user
-                // with N role rows yields N records, one per role and organisation pair.
-                var datas = ds.Tables["user"].AsEnumerable().Join
+                // One record per user, also for a user with no role row: the roles are the user's
+                // role rows and the organisations those rows are granted in. Ids are compared as
+                // strings, since Oracle returns them as long and other databases as int.
+                var datas = ds.Tables["user"].AsEnumerable().GroupJoin
                     (
                     ds.Tables["role"].AsEnumerable(),
-                    us => us.Field<int>("FUSERID"),
-                    rol => rol.Field<int>("FUSERID"),
-                    (us, rol) => new
+                    us => us["FUSERID"].ToString(),
+                    rol => rol["FUSERID"].ToString(),
+                    (us, rols) => new
                     {
                         FUSERACCOUNT = us.Field<string>("FUSERACCOUNT"),
                         FName = us.Field<string>("FName"),
                         FPHONE = us.Field<string>("FPHONE"),
                         FEMAIL = us.Field<string>("FEMAIL"),
                         FPASSPORTID = us.Field<string>("FPASSPORTID"),
-                        ORFNAME = string.Join(",",ds.Tables["org"].AsEnumerable().Where(m=>m.Field<int>("FORGID")== rol.Field<int>("FORGID")).Select(row=>row.Field<string>("FNAME")).ToArray()),
-                        ROFNAME = string.Join(",", ds.Tables["role"].AsEnumerable().Where(m => m.Field<int>("FUSERID") == us.Field<int>("FUSERID")).Select(row => row.Field<string>("FNAME")).ToArray()),
+                        ORFNAME = string.Join("、",ds.Tables["org"].AsEnumerable().Where(m=>rols.Any(rol => m["FORGID"].ToString()== rol["FORGID"].ToString())).Select(row=>row.Field<string>("FNAME")).ToArray()),
+                        ROFNAME = string.Join("、", rols.Select(row => row.Field<string>("FNAME")).ToArray()),
                         GRFNAME =
-                        string.Join(",", ds.Tables["group"].AsEnumerable().Where(m => m.Field<int>("FPKID") == us.Field<int>("FPRIMARYGROUP")).Select(row => row.Field<string>("FNAME")).ToArray()),
+                        string.Join("、", ds.Tables["group"].AsEnumerable().Where(m => m["FPKID"].ToString() == us["FPRIMARYGROUP"].ToString()).Select(row => row.Field<string>("FNAME")).ToArray()),
                         FDESCRIPTION = us.Field<string>("FDESCRIPTION"),
                     }
                     );
@@ -154,7 +155,7 @@ namespace Kingdee.BOS.App.LogService
                 foreach (var item in datas)
                 {
                     // Nine comma-separated fields per user, each record ending with a pipe. Name
-                    // lists inside a field are also comma-joined.
+                    // lists inside a field are joined with "、", as in the background collection.
                     usss.AppendFormat("{0},{1},{2},{3},{4},{5},{6},{7},{8}|", item.FUSERACCOUNT,item.FName,item.FPHONE,item.FEMAIL,item.FPASSPORTID,item.ORFNAME,item.ROFNAME, item.GRFNAME,item.FDESCRIPTION);
                     i++;
                     // Every 10 records are sent as one batch. For example, 23 records give batches

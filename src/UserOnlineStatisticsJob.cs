@@ -31,12 +31,11 @@ namespace Kingdee.BOS.App.LogService
             var firstExecute = service.Load(ctx, key, -1L, "");
 
             // Until the "UserOnlineStatisticsJob" parameter holds "1", the window widens to three
-            // months; the flag is saved at once, so only the first run does the backfill.
+            // months; Run saves the flag after the rebuild, so only the first good run backfills.
             if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(firstExecute) || !StringUtils.EqualsIgnoreCase(firstExecute.ToString(), "1"))
             {
                 _time_start = DateTime.Today.AddMonths(-3).ToString("yyyy-MM-dd HH:mm:ss");
                 _time_end = DateTime.Today.AddDays(1).ToString("yyyy-MM-dd HH:mm:ss");
-                service.Save(ctx, key, -1L, "1", "", true);
             }
             // Runs after the window is set because the update filters on _time_start; calling it
             // earlier would compare against an empty string.
@@ -54,6 +53,8 @@ namespace Kingdee.BOS.App.LogService
             {
                 InitExecuteDuration(ctx);
                 SyncUserOnlineDetails(ctx);
+                // The backfill counts as done only once the rebuild has gone through.
+                ServiceHelper.GetService<IUserParameterService>().Save(ctx, "UserOnlineStatisticsJob", -1L, "1", "", true);
             }
 
         }
@@ -485,7 +486,7 @@ namespace Kingdee.BOS.App.LogService
         {
             // Starts one day after _time_start, matching the rows kept by
             // FixUserOnlineDetailsGroup, so the oldest loaded day is left as it was.
-            string time = Convert.ToDateTime(_time_start).AddDays(1).ToString();
+            string time = Convert.ToDateTime(_time_start).AddDays(1).ToString("yyyy-MM-dd HH:mm:ss");
             string sql = string.Format("delete from {0} where FLoginTime between {{ts'{1}'}} and {{ts'{2}'}}", TABLE_USERONLINE_DETAIL, time, _time_end);
             DBUtils.Execute(ctx, sql);
         }

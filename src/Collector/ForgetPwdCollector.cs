@@ -48,9 +48,9 @@ namespace Kingdee.BOS.App.LogService.Collector
             string prod_reg_code = string.Empty;
             prod_reg_code = isCloudOrOnPremise ? ctx.TenantId : service.GetUserRegistrationCode(ctx, false);
             IDBService dbService = ServiceFactory.GetDBService(ctx);
-            // Reading at most 540000 rows in FID order keeps this select and the later delete on
-            // the same rows, provided no older rows arrive in between.
-            string sqlcom = @"select top 540000 FUSERID, FCLIENTTYPE, FSENDMETHOR, FISRESETPWD, FSTCTIME from T_BAS_FORGETPWDSTATISTIC order by FID asc";
+            // Reads at most 540000 rows in FID order; the delete below takes no row past the
+            // largest FID read here.
+            string sqlcom = @"select top 540000 FID, FUSERID, FCLIENTTYPE, FSENDMETHOR, FISRESETPWD, FSTCTIME from T_BAS_FORGETPWDSTATISTIC order by FID asc";
             var dynamicObjectCoolection = dbService.ExecuteDynamicObject(ctx, sqlcom, (IDataEntityType)null, (IDictionary<string, System.Type>)null, CommandType.Text);
             // Rows sharing one FSTCTIME string form one group, and that string becomes the batch's
             // stcdate.
@@ -61,8 +61,8 @@ namespace Kingdee.BOS.App.LogService.Collector
             }
             // Runs after all batches are built, so a failure while building leaves the rows to be
             // read again next time.
-            string sqlCom2 = "delete from T_BAS_FORGETPWDSTATISTIC where fid in (select top 540000 FID FROM T_BAS_FORGETPWDSTATISTIC order by FID asc)";
-            dbService.Execute(ctx, sqlCom2);
+            string sqlCom2 = "delete from T_BAS_FORGETPWDSTATISTIC where FID <= @MaxFid";
+            Kingdee.BOS.App.Data.DBUtils.Execute(ctx, sqlCom2, new SqlParam("@MaxFid", KDDbType.Int64, dynamicObjectCoolection.Select(d => Convert.ToInt64(d["FID"])).DefaultIfEmpty(0).Max()));
             return userBehaviors;
         }
         

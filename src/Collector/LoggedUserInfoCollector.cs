@@ -68,7 +68,7 @@ namespace Kingdee.BOS.App.LogService.Collector
                     Content = jsonObject.ToJSONString()
                 });
             }
-            WriteDebugLog("logger user colloect data count:", ubs.Count);
+            WriteDebugLog("logger user colloect data count:{0}", ubs.Count);
             // The delete runs after the batches are built but before the caller uploads them. If
             // the upload fails, those hours are lost. Read and delete use the same endTime, so
             // rows written after the cutoff survive.

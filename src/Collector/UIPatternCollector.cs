@@ -62,9 +62,9 @@ namespace Kingdee.BOS.App.LogService.Collector
                 regCode = dcmService.GetUserRegistrationCode(ctx,false);
             }
             var dbService = ServiceFactory.GetDBService(ctx);
-            // The delete below uses the same top 540000 by FID ascending as this query, so both
-            // must keep the same limit and ordering to remove exactly the rows just read.
-            string querySql= string.Format(@"select top 540000 FUSERID, FPASSPORTID, FCLIENTTYPE, FUIPATTERN, FSTCDATE from T_BAS_UIPATTERNSTATISTIC order by FID asc");
+            // Reads at most 540000 rows by FID ascending; the delete below takes no row past the
+            // largest FID read here, so rows stored meanwhile stay for the next run.
+            string querySql= string.Format(@"select top 540000 FID, FUSERID, FPASSPORTID, FCLIENTTYPE, FUIPATTERN, FSTCDATE from T_BAS_UIPATTERNSTATISTIC order by FID asc");
             var pageData = dbService.ExecuteDynamicObject(ctx, querySql);
             // Each distinct FSTCDATE value becomes its own series of reports, with the date
             // written as "stcdate".
@@ -74,8 +74,8 @@ namespace Kingdee.BOS.App.LogService.Collector
                 AppendUserBehavior(prod_inst_code, regCode, group, ref myBehaviors);
             }
             //删除采集好的数据
-            string deleteSql = string.Format(@"delete from T_BAS_UIPATTERNSTATISTIC where fid in (select top 540000 FID FROM T_BAS_UIPATTERNSTATISTIC order by FID asc)");
-            dbService.Execute(ctx,deleteSql);
+            string deleteSql = "delete from T_BAS_UIPATTERNSTATISTIC where FID <= @MaxFid";
+            Kingdee.BOS.App.Data.DBUtils.Execute(ctx, deleteSql, new SqlParam("@MaxFid", KDDbType.Int64, pageData.Select(d => Convert.ToInt64(d["FID"])).DefaultIfEmpty(0).Max()));
             return myBehaviors;
         }
 

@@ -61,7 +61,7 @@ namespace Kingdee.BOS.App.LogService.Collector
             }
             var dbService = ServiceFactory.GetDBService(ctx);
             // The query has no row limit, so the whole table is loaded into memory at once.
-            string querySql = @"SELECT FUSERID,FInst_Code,FOperationTime,FIsAgree,FDBID,FCLIENTTYPE,FIPADDRESS,FVERSION FROM T_BAS_USERPRIVACYSTATICS ORDER BY FID ASC";
+            string querySql = @"SELECT FID,FUSERID,FInst_Code,FOperationTime,FIsAgree,FDBID,FCLIENTTYPE,FIPADDRESS,FVERSION FROM T_BAS_USERPRIVACYSTATICS ORDER BY FID ASC";
             var pageData = dbService.ExecuteDynamicObject(ctx, querySql);
             // Rows are grouped by the exact FOperationTime value, so rows that differ in time by
             // any amount land in separate reports.
@@ -70,10 +70,9 @@ namespace Kingdee.BOS.App.LogService.Collector
             {
                 AppendUserBehavior(prod_inst_code, regCode, group, ref myBehaviors);
             }          
-            // TRUNCATE removes every row, including any row inserted after the query above ran,
-            // which is then never reported.
-            string deleteSql = string.Format(@"TRUNCATE TABLE T_BAS_USERPRIVACYSTATICS");
-            dbService.Execute(ctx,deleteSql);
+            // Only the rows read above go; a row stored after the query stays for the next run.
+            string deleteSql = "DELETE FROM T_BAS_USERPRIVACYSTATICS WHERE FID <= @MaxFid";
+            Kingdee.BOS.App.Data.DBUtils.Execute(ctx, deleteSql, new SqlParam("@MaxFid", KDDbType.Int64, pageData.Select(d => Convert.ToInt64(d["FID"])).DefaultIfEmpty(0).Max()));
             return myBehaviors;
         }
 

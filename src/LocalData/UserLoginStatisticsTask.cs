@@ -43,8 +43,8 @@ namespace Kingdee.BOS.App.LogService.LocalData
                 List<UserLoginMonthRep> repItems = new List<UserLoginMonthRep>();
                 FillUserLoginMonthReport(ctx, curMonth, dicTopCounts, repItems);  //统计上月登录数据
 
-                // The delete runs after the fill, so if the fill fails, the old rows are removed
-                // and nothing takes their place.
+                // The delete runs after the fill; a failed fill or request count ends the run
+                // here, so last month's rows stay as they were.
                 ClearLastMonthData(ctx, curMonth);  //清除上月已有的统计结果
 
                 InsertUserLoginMonthReport(ctx, repItems);  //批量插入统计结果
@@ -131,6 +131,7 @@ namespace Kingdee.BOS.App.LogService.LocalData
             catch (KDException ex)
             {
                 LoggerWithContext.Error(ctx, "UserLoginStatisticsTask", "UserLoginMonthReport Fill In Failed", ex);
+                throw;
             }
         }
 
@@ -172,6 +173,7 @@ namespace Kingdee.BOS.App.LogService.LocalData
             catch (KDException ex)
             {
                 LoggerWithContext.Error(ctx, "UserLoginStatisticsTask", "TopCounts Query Failed", ex);
+                throw;
             }
 
             return dicTop;

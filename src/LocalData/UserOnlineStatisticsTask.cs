@@ -42,6 +42,9 @@ namespace Kingdee.BOS.App.LogService.LocalData
             InitExecuteDuration(ctx);
 
             StatisticsUsedModules(ctx);
+
+            // The backfill counts as done only once a rebuild has gone through.
+            ServiceHelper.GetService<IUserParameterService>().Save(ctx, "UserOnlineStatisticsTask", -1, "1");
         }
         private void InitExecuteDuration(Context ctx)
         {
@@ -57,16 +60,12 @@ namespace Kingdee.BOS.App.LogService.LocalData
             var service = ServiceHelper.GetService<IUserParameterService>();
             var result = service.Load(ctx, parameter, -1, "");
             // Until the user parameter reads "1", the window widens to three months back so the
-            // first run backfills; the flag is then saved so later runs use only the two-day
-            // window.
+            // first run backfills; the flag is saved after the rebuild so later runs use only the
+            // two-day window.
             if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(result) || !StringUtils.EqualsIgnoreCase(result.ToString(), "1"))
             {
                 _time_start = DateTime.Today.AddMonths(-3).ToString("yyyy-MM-dd HH:mm:ss");
                 _time_end = DateTime.Today.AddDays(1).ToString("yyyy-MM-dd HH:mm:ss");
-
-                // The flag is saved before any statistics run, so a failure in the rebuild that
-                // follows still leaves later runs on the short window.
-                service.Save(ctx, parameter, -1, "1");
             }
         }
 

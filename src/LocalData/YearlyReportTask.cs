@@ -306,7 +306,7 @@ namespace Kingdee.BOS.App.LogService.LocalData
 
 			//上游流程人员统计 - UpStreamCounts为次数，UpStreamId为流程发起人员
 			string msSql5 = "/*dialect*/ update Te set Te.UpStreamCounts= Td.counts, Te.UpStreamId= Td.FORIGINATORID from T_BAS_YEARLYREPORT Te inner join\r\n" +
-						  "(select FORIGINATORID, FRECEIVERID, count(1) counts, ROW_NUMBER() over(partition by FRECEIVERID order by count(1)) as franks from \r\n" +
+						  "(select FORIGINATORID, FRECEIVERID, count(1) counts, ROW_NUMBER() over(partition by FRECEIVERID order by count(1) desc) as franks from \r\n" +
 						  "(select * from \r\n" +
 						  "(select distinct P.FORIGINATORID, I.FRECEIVERID, A.FOBJECTTYPEID, P.FPROCINSTID FROM T_WF_PROCINST P \r\n" +
 						  "INNER JOIN T_WF_ASSIGN S ON S.FPROCINSTID=P.FPROCINSTID\r\n" +
@@ -326,7 +326,7 @@ namespace Kingdee.BOS.App.LogService.LocalData
 						  ")Td on Td.FRECEIVERID=Te.FUserId and franks=1 ";
 
 			string orSql5 = @"/*dialect*/ merge into T_BAS_YEARLYREPORT Te
-                using(select FORIGINATORID, FRECEIVERID, count(1) counts, ROW_NUMBER() over(partition by FRECEIVERID order by count(1)) as franks from 
+                using(select FORIGINATORID, FRECEIVERID, count(1) counts, ROW_NUMBER() over(partition by FRECEIVERID order by count(1) desc) as franks from 
                 (select * from 
                 (select distinct P.FORIGINATORID, I.FRECEIVERID, A.FOBJECTTYPEID, P.FPROCINSTID FROM T_WF_PROCINST P 
                 INNER JOIN T_WF_ASSIGN S ON S.FPROCINSTID=P.FPROCINSTID
@@ -356,8 +356,8 @@ namespace Kingdee.BOS.App.LogService.LocalData
 			}
 
 			//下游流程人员统计
-			string msSql6 = "/*dialect*/ update Te set Te.UpStreamCounts= Td.counts, Te.UpStreamId= Td.FRECEIVERID from T_BAS_YEARLYREPORT Te inner join\r\n" +
-						  "(select FORIGINATORID, FRECEIVERID, count(1) counts, ROW_NUMBER() over(partition by FORIGINATORID order by count(1)) as franks from \r\n" +
+			string msSql6 = "/*dialect*/ update Te set Te.DownStreamCounts= Td.counts, Te.DownStreamId= Td.FRECEIVERID from T_BAS_YEARLYREPORT Te inner join\r\n" +
+						  "(select FORIGINATORID, FRECEIVERID, count(1) counts, ROW_NUMBER() over(partition by FORIGINATORID order by count(1) desc) as franks from \r\n" +
 						  "(select * from \r\n" +
 						  "(select distinct P.FORIGINATORID, I.FRECEIVERID, A.FOBJECTTYPEID, P.FPROCINSTID FROM T_WF_PROCINST P \r\n" +
 						  "INNER JOIN T_WF_ASSIGN S ON S.FPROCINSTID=P.FPROCINSTID\r\n" +
@@ -377,7 +377,7 @@ namespace Kingdee.BOS.App.LogService.LocalData
 						  ")Td on Td.FORIGINATORID=Te.FUserId and franks=1 ";
 
 			string orSql6 = @"/*dialect*/ merge into T_BAS_YEARLYREPORT Te
-                using(select FORIGINATORID, FRECEIVERID, count(1) counts, ROW_NUMBER() over(partition by FORIGINATORID order by count(1)) as franks from 
+                using(select FORIGINATORID, FRECEIVERID, count(1) counts, ROW_NUMBER() over(partition by FORIGINATORID order by count(1) desc) as franks from 
                 (select * from 
                 (select distinct P.FORIGINATORID, I.FRECEIVERID, A.FOBJECTTYPEID, P.FPROCINSTID FROM T_WF_PROCINST P 
                 INNER JOIN T_WF_ASSIGN S ON S.FPROCINSTID=P.FPROCINSTID
@@ -396,7 +396,7 @@ namespace Kingdee.BOS.App.LogService.LocalData
                 )Tc group by FORIGINATORID,FRECEIVERID
                 )Td on (Td.FORIGINATORID=Te.FUserId and franks=1)
                 when matched then
-                  update set Te.UpStreamCounts=Td.counts, Te.UpStreamId=Td.FRECEIVERID ";
+                  update set Te.DownStreamCounts=Td.counts, Te.DownStreamId=Td.FRECEIVERID ";
 			if (ctx.DatabaseType == DatabaseType.MSSQL)
 			{
 				DBUtils.ExecuteWithTime(ctx, msSql6, null, 1800);

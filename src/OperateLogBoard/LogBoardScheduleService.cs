@@ -24,8 +24,9 @@ namespace Kingdee.BOS.App.LogService.OperateLogBoard
                 // Backfill walks backwards from the oldest stored day, so each run extends history
                 // further into the past.
                 DateTime latestDate = reader.GetLogBoadEarlistDate();
-                // Deletes the one-day slice that has just passed the 365-day retention window.
-                writer.ClearHistroy(DateTime.Now.AddDays(-366), DateTime.Now.AddDays(-365));
+                // Deletes every day from the earliest stored one up to the 365-day retention window,
+                // so days left by runs that did not happen go as well.
+                writer.ClearHistroy(latestDate.AddDays(-1), DateTime.Now.AddDays(-365));
                 DateTime yesterday = DateTime.Now.AddDays(-1);
                 var logSrv = ServiceFactory.GetLogService(ctx);
                 var rule = logSrv.GetOperateLogRule(ctx);

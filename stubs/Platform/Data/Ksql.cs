@@ -116,12 +116,10 @@ namespace Kingdee.BOS.App.Data
             const RegexOptions I = RegexOptions.IgnoreCase;
             // [name] -> name
             s = Regex.Replace(s, @"\[([A-Za-z_][A-Za-z0-9_]*)\]", "$1");
-            // {ts'...'} -> TIMESTAMP '...'; the text may be ISO or the thread culture's DateTime.ToString()
+            // {ts'...'} -> TIMESTAMP '...'; the text must be the escape's own form, yyyy-mm-dd hh:mi:ss
             s = Regex.Replace(s, @"\{\s*ts\s*" + Mark + @"(\d+)" + Mark + @"\s*\}", m =>
                 "TIMESTAMP '" + ParseTimestamp(literals[int.Parse(m.Groups[1].Value)]).ToString("yyyy-MM-dd HH:mm:ss.FFFFFFF", CultureInfo.InvariantCulture) + "'", I);
             s = Regex.Replace(s, @"\bISNULL\s*\(", "COALESCE(", I);
-            // INSERT INTO T (cols) value(...) -> VALUES
-            s = Regex.Replace(s, @"\)\s*VALUE\s*\(", ") VALUES (", I);
             // TABLE(fn_StrSplit(@p, ',', n)) -> fn_StrSplit(@p, ',', n): a set-returning function in FROM
             Match t;
             while ((t = Regex.Match(s, @"\bTABLE\s*\(\s*(?=fn_StrSplit\s*\()", I)).Success)
@@ -171,8 +169,6 @@ namespace Kingdee.BOS.App.Data
             string text = literal.Substring(1, literal.Length - 2).Replace("''", "'").Trim();
             DateTime d;
             if (DateTime.TryParseExact(text, DateFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out d)) return d;
-            if (DateTime.TryParse(text, CultureInfo.CurrentCulture, DateTimeStyles.None, out d)) return d;
-            if (DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.None, out d)) return d;
             throw new FormatException("Not a timestamp: {ts" + literal + "}");
         }
 
