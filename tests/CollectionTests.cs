@@ -17,15 +17,17 @@ using Xunit;
 
 namespace Kingdee.BOS.App.LogService.Tests
 {
-    /// <summary>A plug-in collector, named in T_BAS_ICPLUGININFO.</summary>
+    /// <summary>A plug-in collector, named in T_BAS_ICPLUGININFO; with Hold set, it waits there once it has signalled Entered.</summary>
     public class TestPlugInCollector : IInfoCollector
     {
+        public static System.Threading.ManualResetEventSlim Hold, Entered = new System.Threading.ManualResetEventSlim();
         public InfoCollectorEnum InfoCollector => (InfoCollectorEnum)50;
         public bool IsCollectByManager => true;
         public void CollectDirectly(Context ctx, List<UserBehavior> behaviors) { }
         public object AdjustContent(object content) { return content; }
         public List<UserBehavior> CollectInBackground(Context ctx, List<CollectorConfig> configs)
         {
+            if (Hold != null) { Entered.Set(); Hold.Wait(); }
             return new List<UserBehavior> { new UserBehavior { InfoCollector = InfoCollector, Content = "{\"plugin\":1}" } };
         }
     }
@@ -356,6 +358,27 @@ INSERT INTO T_META_FORMENUMITEM (FID, FVALUE) VALUES ('af6f30ae-8ad4-45d5-9fa9-6
             Context ctx = Fresh(seed: "INSERT INTO T_BAS_ICPLUGININFO VALUES ('Kingdee.BOS.App.LogService.Tests.TestPlugInCollector, Kingdee.BOS.App.LogService.Tests')");
             Run(ctx, Config(Entry(0, "[" + Global + "]"), Entry(50, "[]")));
             Assert.Equal(new long[] { 50 }, Types(ctx));
+        }
+
+        // Another database's call while a run collects does not move the run's records (or its pruning) to that database.
+        [Fact]
+        public void CollectionStaysOnItsDatabaseWhenAnotherDatabaseCallsMeanwhile()
+        {
+            Context other = Fresh();
+            Context ctx = Fresh(seed: "INSERT INTO T_BAS_ICPLUGININFO VALUES ('Kingdee.BOS.App.LogService.Tests.TestPlugInCollector, Kingdee.BOS.App.LogService.Tests')");
+            TestPlugInCollector.Entered.Reset();
+            TestPlugInCollector.Hold = new System.Threading.ManualResetEventSlim();
+            try
+            {
+                var run = System.Threading.Tasks.Task.Run(() => Run(ctx, Config(Entry(0, "[" + Global + "]"), Entry(50, "[]"))));
+                Assert.True(TestPlugInCollector.Entered.Wait(30000));
+                new CloudAnalyseData().GetICConfigFromService(other);
+                TestPlugInCollector.Hold.Set();
+                run.Wait();
+            }
+            finally { TestPlugInCollector.Hold = null; }
+            Assert.Equal(new long[] { 50 }, Types(ctx));
+            Assert.Empty(Types(other));
         }
     }
 }
