@@ -110,8 +110,8 @@ namespace Kingdee.BOS.App.LogService.Tests
             Assert.Equal(36, Text("select FID from T_BAS_OPERATIVETRACK where FDATE=" + Ts(y) + " limit 1").Length);
             Assert.Equal(Today.Day == 1 ? "11/BD_A/10/ 11/BD_B/1/ 12/BD_A/1/ 12/BD_B/1/" : "11/BD_A/8/ 12/BD_B/1/", Text($"select string_agg(FUSERID||'/'||FOBJECTTYPEID||'/'||FCOUNTS||'/'||coalesce(FGROWTH::text,''), ' ' order by FUSERID,FOBJECTTYPEID) from T_BAS_OPERATIVETRACKMONTH where FMONTH={Ts(Pre)}"));
             Assert.Null(Text("select FID from T_BAS_OPERATIVETRACK where FID='gone'"));
-            // The growth update has no form for this database: the empty statement fails and is logged (OperativeTrackFromLogTask.cs:133).
-            Assert.Single(errors, e => e.Message == "OperativeTrackMonth Update Growth" && e.Exception is KDException);
+            // The growth update has no form for this database: nothing is executed, and nothing fails.
+            Assert.DoesNotContain(errors, e => e.Message == "OperativeTrackMonth Update Growth");
         }
 
         [Fact]

@@ -130,7 +130,7 @@ namespace Kingdee.BOS.App.LogService.LocalData
                 DateTime preMonth = thisMonth.AddMonths(-1);
 
                 string sqlM = "";
-                // Other database types leave sqlM empty, and an empty statement is then executed.
+                // Other database types leave sqlM empty, and then nothing is executed.
                 if (ctx.DatabaseType == DatabaseType.MS_SQL_Server)
                 {
                     sqlM = $@"/*dialect*/ update T_a set T_a.fgrowth= 
@@ -158,7 +158,7 @@ namespace Kingdee.BOS.App.LogService.LocalData
                              where  T_a.fmonth=TO_DATE('{preMonth.ToString("yyyy-MM-dd HH:mm:ss")}','YYYY-MM-DD HH24:MI:SS')";
                 }
 
-                if (DBServiceHelper.Execute(ctx, sqlM) >= 0)
+                if (!string.IsNullOrEmpty(sqlM) && DBServiceHelper.Execute(ctx, sqlM) >= 0)
                 {
                     LoggerWithContext.Info(ctx, "OperativeTrackFromLogTask", $"Run: OperativeTrackMonth Update Growth Successfully");
                 }
