@@ -60,7 +60,7 @@ namespace Kingdee.BOS.App.LogService.Collector
 
             //只取540000条数据上传，超出一起上传的数据量[5M]在ue转发服务端无法接受。
             //改为540000条数据发送完成后再删除，防止出错数据无法恢复
-            string sql = "select top 540000 FUSERID, FPASSPORTID, FCLIENTTYPE, FAUTHENTICATIONTYPE, FSTCDATE from T_BAS_CLIENTTYPESTATISTIC order by FID asc";
+            string sql = "select top 540000 FID, FUSERID, FPASSPORTID, FCLIENTTYPE, FAUTHENTICATIONTYPE, FSTCDATE from T_BAS_CLIENTTYPESTATISTIC order by FID asc";
             // Rows are grouped by statistic date; each group becomes one or more behaviors.
             var staticData = dbService.ExecuteDynamicObject(ctx, sql).GroupBy(g => g["FSTCDATE"]);
            
@@ -70,8 +70,9 @@ namespace Kingdee.BOS.App.LogService.Collector
             }
 
             //删除540000条取出数据
-            sql = "delete from T_BAS_CLIENTTYPESTATISTIC where fid in (select top 540000 FID FROM T_BAS_CLIENTTYPESTATISTIC order by FID asc)";
-            dbService.Execute(ctx, sql);
+            // Only up to the largest FID read above, so rows stored meanwhile stay for the next run.
+            sql = "delete from T_BAS_CLIENTTYPESTATISTIC where FID <= @MaxFid";
+            Kingdee.BOS.App.Data.DBUtils.Execute(ctx, sql, new SqlParam("@MaxFid", KDDbType.Int64, staticData.SelectMany(g => g).Select(d => Convert.ToInt64(d["FID"])).DefaultIfEmpty(0).Max()));
 
             return userBehaviors;
         }
