@@ -3,6 +3,10 @@ using Kingdee.BOS.ServiceHelper;
 using Kingdee.BOS.Contracts;
 using Kingdee.BOS.JSON;
 using Kingdee.BOS.Core.Enums;
+using Kingdee.BOS.Orm.DataEntity;
+using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace Kingdee.BOS.App.LogService
 {
@@ -29,6 +33,16 @@ namespace Kingdee.BOS.App.LogService
             jsonObj.Add("productver", productExtendInfo.ProductVer);
             jsonObj.Add("prodinstcode", productExtendInfo.ProductInstanceID);
             return jsonObj;
+        }
+
+        /// <summary>
+        /// Deletes a statistic table's rows up to the largest FID among the rows read, so rows stored
+        /// after the read stay for the next run.
+        /// </summary>
+        public static void DeleteReadRows(Context ctx, string tableName, IEnumerable<DynamicObject> readRows)
+        {
+            long maxFid = readRows.Select(d => Convert.ToInt64(d["FID"])).DefaultIfEmpty(0).Max();
+            Kingdee.BOS.App.Data.DBUtils.Execute(ctx, "delete from " + tableName + " where FID <= @MaxFid", new SqlParam("@MaxFid", KDDbType.Int64, maxFid));
         }
     }
 

@@ -71,8 +71,7 @@ namespace Kingdee.BOS.App.LogService.Collector
 
             //删除540000条取出数据
             // Only up to the largest FID read above, so rows stored meanwhile stay for the next run.
-            sql = "delete from T_BAS_CLIENTTYPESTATISTIC where FID <= @MaxFid";
-            Kingdee.BOS.App.Data.DBUtils.Execute(ctx, sql, new SqlParam("@MaxFid", KDDbType.Int64, staticData.SelectMany(g => g).Select(d => Convert.ToInt64(d["FID"])).DefaultIfEmpty(0).Max()));
+            CollectorHelper.DeleteReadRows(ctx, "T_BAS_CLIENTTYPESTATISTIC", staticData.SelectMany(g => g));
 
             return userBehaviors;
         }

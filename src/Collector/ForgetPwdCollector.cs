@@ -61,8 +61,7 @@ namespace Kingdee.BOS.App.LogService.Collector
             }
             // Runs after all batches are built, so a failure while building leaves the rows to be
             // read again next time.
-            string sqlCom2 = "delete from T_BAS_FORGETPWDSTATISTIC where FID <= @MaxFid";
-            Kingdee.BOS.App.Data.DBUtils.Execute(ctx, sqlCom2, new SqlParam("@MaxFid", KDDbType.Int64, dynamicObjectCoolection.Select(d => Convert.ToInt64(d["FID"])).DefaultIfEmpty(0).Max()));
+            CollectorHelper.DeleteReadRows(ctx, "T_BAS_FORGETPWDSTATISTIC", dynamicObjectCoolection);
             return userBehaviors;
         }
         

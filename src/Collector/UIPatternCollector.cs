@@ -74,8 +74,7 @@ namespace Kingdee.BOS.App.LogService.Collector
                 AppendUserBehavior(prod_inst_code, regCode, group, ref myBehaviors);
             }
             //删除采集好的数据
-            string deleteSql = "delete from T_BAS_UIPATTERNSTATISTIC where FID <= @MaxFid";
-            Kingdee.BOS.App.Data.DBUtils.Execute(ctx, deleteSql, new SqlParam("@MaxFid", KDDbType.Int64, pageData.Select(d => Convert.ToInt64(d["FID"])).DefaultIfEmpty(0).Max()));
+            CollectorHelper.DeleteReadRows(ctx, "T_BAS_UIPATTERNSTATISTIC", pageData);
             return myBehaviors;
         }
 

@@ -71,8 +71,7 @@ namespace Kingdee.BOS.App.LogService.Collector
                 AppendUserBehavior(prod_inst_code, regCode, group, ref myBehaviors);
             }          
             // Only the rows read above go; a row stored after the query stays for the next run.
-            string deleteSql = "DELETE FROM T_BAS_USERPRIVACYSTATICS WHERE FID <= @MaxFid";
-            Kingdee.BOS.App.Data.DBUtils.Execute(ctx, deleteSql, new SqlParam("@MaxFid", KDDbType.Int64, pageData.Select(d => Convert.ToInt64(d["FID"])).DefaultIfEmpty(0).Max()));
+            CollectorHelper.DeleteReadRows(ctx, "T_BAS_USERPRIVACYSTATICS", pageData);
             return myBehaviors;
         }
 
