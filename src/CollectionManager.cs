@@ -82,7 +82,7 @@ namespace Kingdee.BOS.App.LogService
         private static readonly object _instanceLock = new object();
         /// <summary>
         /// The first caller's context builds the collectors and reads the plug-in table. Later
-        /// callers only swap the context and assistant, so collectors and settings are never
+        /// callers only swap the context, so collectors and settings are never
         /// rebuilt here. The collecting and sending methods work with the context they are given
         /// and an assistant of their own, so a swap does not reach a running call.
         /// </summary>
@@ -93,7 +93,6 @@ namespace Kingdee.BOS.App.LogService
                 if (_collectionManager != null)
                 {
                     _collectionManager._ctx = ctx;
-                    _collectionManager.assistant = new CollectorAssistant(ctx);
                     return _collectionManager;
                 }
                 _collectionManager = new CollectionManager(ctx);
@@ -148,7 +147,6 @@ namespace Kingdee.BOS.App.LogService
                     LoggerWithContext.Error(_ctx, string.Format("InfoCollectors-{0}", tempInfo), ex.Message, ex);
                 }
             }
-            assistant = new CollectorAssistant(_ctx);
         }
 
         private void LoadParam(Dictionary<InfoCollectorEnum,List<CollectorConfig>> infoConfigs )
@@ -642,8 +640,6 @@ namespace Kingdee.BOS.App.LogService
             // Reached whenever BeginCollect ran, since every per-record failure is caught.
             assistant.EndCollect();
         }
-
-        private CollectorAssistant assistant;
 
         #region 用户发送控制
         /// <summary>
