@@ -71,9 +71,9 @@ namespace Kingdee.BOS.App.LogService.LogPlatform
                 int rows = DBUtils.ExecuteScalar<int>(ctx, sql, 0, param);
                 if (rows > 0)
                 {
-                    int num = 1000;
-                    int num2 = rows % num == 0 ? rows / num : rows / num + 1;
-                    for (int i = 0; i < num2; i++)
+                    int batchSize = 1000;
+                    int passes = rows % batchSize == 0 ? rows / batchSize : rows / batchSize + 1;
+                    for (int i = 0; i < passes; i++)
                     {
                         // Each pass picks a fresh set of up to 1000 IDs, which keeps every DELETE
                         // statement small.
@@ -112,9 +112,9 @@ namespace Kingdee.BOS.App.LogService.LogPlatform
                 int rows = DBUtils.ExecuteScalar<int>(ctx.LogDBContext, sql, 0, param);
                 if (rows > 0)
                 {
-                    int num = 1000;
-                    int num2 = rows % num == 0 ? rows / num : rows / num + 1;
-                    for (int i = 0; i < num2; i++)
+                    int batchSize = 1000;
+                    int passes = rows % batchSize == 0 ? rows / batchSize : rows / batchSize + 1;
+                    for (int i = 0; i < passes; i++)
                     {
                         string delSql = @"DELETE FROM T_BAS_PLUGINLOG WHERE FID IN(
                                       SELECT TOP 1000 FID FROM T_BAS_PLUGINLOG WHERE FCREATETIME <= @EndTime ) ";
@@ -167,10 +167,10 @@ namespace Kingdee.BOS.App.LogService.LogPlatform
                 int rows = DBUtils.ExecuteScalar<int>(ctx.LogDBContext, sql, 0, param);
                 if (rows > 0)
                 {
-                    int num = 1000;
+                    int batchSize = 1000;
                     // ceil(rows/1000). For example, 1000 gives 1 pass and 1001 gives 2.
-                    int num2 = rows % num == 0 ? rows / num : rows / num + 1;
-                    for (int i = 0; i < num2; i++)
+                    int passes = rows % batchSize == 0 ? rows / batchSize : rows / batchSize + 1;
+                    for (int i = 0; i < passes; i++)
                     {
                         // The same strSql and @EndTime are reused, so each pass deletes within
                         // exactly the filter that was counted.
@@ -229,9 +229,9 @@ namespace Kingdee.BOS.App.LogService.LogPlatform
                 int rows = DBUtils.ExecuteScalar<int>(ctx.LogDBContext, sql, 0, param);
                 if (rows > 0)
                 {
-                    int num = 1000;
-                    int num2 = rows % num == 0 ? rows / num : rows / num + 1;
-                    for (int i = 0; i < num2; i++)
+                    int batchSize = 1000;
+                    int passes = rows % batchSize == 0 ? rows / batchSize : rows / batchSize + 1;
+                    for (int i = 0; i < passes; i++)
                     {
                         // Each pass re-selects up to 1000 IDs under the counted filter.
                         string delSql = string.Format(@"DELETE FROM T_BAS_SCHEDULELOG WHERE FID IN( SELECT TOP 1000 FID FROM T_BAS_SCHEDULELOG WHERE {0} ) ", strSql);
