@@ -41,8 +41,8 @@ namespace Kingdee.BOS.App.LogService
         public void Persistence(Context _ctx, string[] strArray)
         {
             // On public cloud nothing is queued, so no timings are ever stored there.
-            bool dataCenter = DataCenterService.IsPublicCloud();//公有云不记录执行语句时间
-            if (dataCenter)
+            bool isPublicCloud = DataCenterService.IsPublicCloud();//公有云不记录执行语句时间
+            if (isPublicCloud)
             {
                 return;
             }
