@@ -305,11 +305,11 @@ namespace Kingdee.BOS.App.LogService.OperateLogBoard
         public List<ObjOperateDayStastic> GetOperateLogDay(DateTime time, bool isReadBK = false)
         {
             string baseTbl = isReadBK ? "T_BAS_OPERATELOGBK" : "T_BAS_OPERATELOG";
-            string suffix = isReadBK ? "T_BAS_OPERATELOGBK_S" : "T_BAS_OPERATELOG_S";
+            string subTbl = isReadBK ? "T_BAS_OPERATELOGBK_S" : "T_BAS_OPERATELOG_S";
             List<ObjOperateDayStastic> dayStastcis = new List<ObjOperateDayStastic>();
             // The left join keeps log rows without a timing row; their missing time parses as zero
             // but still counts as one call.
-            string sqlStr = $"SELECT L.FID,L.FOBJECTTYPEID,L.FOPERATENAME,S.FTIMECONSUMING,L.FDATETIME FROM {baseTbl} L \r\nLEFT JOIN {suffix} S ON L.FID=S.FID\r\nWHERE L.FDATETIME>=@FBEGINTIME AND L.FDATETIME<@FENDTIME";
+            string sqlStr = $"SELECT L.FID,L.FOBJECTTYPEID,L.FOPERATENAME,S.FTIMECONSUMING,L.FDATETIME FROM {baseTbl} L \r\nLEFT JOIN {subTbl} S ON L.FID=S.FID\r\nWHERE L.FDATETIME>=@FBEGINTIME AND L.FDATETIME<@FENDTIME";
             List<SqlParam> ps = new List<SqlParam>();
             ps.Add(new SqlParam("@FBEGINTIME", KDDbType.DateTime, time.Date));
             // A half-open range [day, next day) catches every time of the day without counting
