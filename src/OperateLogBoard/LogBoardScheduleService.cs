@@ -23,10 +23,10 @@ namespace Kingdee.BOS.App.LogService.OperateLogBoard
                 LogBoardReader reader = new LogBoardReader(ctx);
                 // Backfill walks backwards from the oldest stored day, so each run extends history
                 // further into the past.
-                DateTime latestDate = reader.GetLogBoadEarlistDate();
+                DateTime earliestDate = reader.GetLogBoadEarlistDate();
                 // Deletes every day from the earliest stored one up to the 365-day retention window,
                 // so days left by runs that did not happen go as well.
-                writer.ClearHistroy(latestDate.AddDays(-1), DateTime.Now.AddDays(-365));
+                writer.ClearHistroy(earliestDate.AddDays(-1), DateTime.Now.AddDays(-365));
                 DateTime yesterday = DateTime.Now.AddDays(-1);
                 var logSrv = ServiceFactory.GetLogService(ctx);
                 var rule = logSrv.GetOperateLogRule(ctx);
@@ -46,30 +46,30 @@ namespace Kingdee.BOS.App.LogService.OperateLogBoard
                 // up the allowance; the loop ends on the 365-day limit instead.
                 while (currCount > 0)
                 {
-                    latestDate = latestDate.AddDays(-1);
+                    earliestDate = earliestDate.AddDays(-1);
                     // Stops at the retention window so the backfill does not rebuild days the
                     // purge above would delete.
-                    if (latestDate < DateTime.Now.AddDays(-365))
+                    if (earliestDate < DateTime.Now.AddDays(-365))
                     {
                         break;
                     }
 
-                    if (!reader.IsExistObjOpDayStastic(latestDate))
+                    if (!reader.IsExistObjOpDayStastic(earliestDate))
                     {
                         List<ObjOperateDayStastic> logBoadDayLog = new List<ObjOperateDayStastic>();
-                        logBoadDayLog.AddRange(reader.GetOperateLogDay(latestDate, false));
+                        logBoadDayLog.AddRange(reader.GetOperateLogDay(earliestDate, false));
                         // Without a separate log database, older rows are read from the backup
                         // tables in the same database; with one, the same day is read from the log
                         // database's main tables.
                         if (!rule.enableLogDBBackup)
                         {
                             //从作业表做数据处理.
-                            logBoadDayLog.AddRange(reader.GetOperateLogMultiDays(latestDate, latestDate, true));
+                            logBoadDayLog.AddRange(reader.GetOperateLogMultiDays(earliestDate, earliestDate, true));
                         }
                         else if (rule.enableLogDBBackup && ctx.LogDBContext != null)
                         {
                             LogBoardReader bkDbReader = new LogBoardReader(ctx.LogDBContext);
-                            logBoadDayLog.AddRange(bkDbReader.GetOperateLogMultiDays(latestDate, latestDate, false));
+                            logBoadDayLog.AddRange(bkDbReader.GetOperateLogMultiDays(earliestDate, earliestDate, false));
                         }
 
                         if (logBoadDayLog != null && logBoadDayLog.Count > 0)
