@@ -925,7 +925,7 @@ namespace Kingdee.BOS.App.LogService
         private FileUploadResult UploadAttachment(Context ctx, string fileName, byte[] dataBuff)
         {
             UpDownloadService service = new UpDownloadService();
-            int num = 0;
+            int offset = 0;
             int length = 0;
             string fileId = default(string);
             byte[] buffer = null;
@@ -934,12 +934,12 @@ namespace Kingdee.BOS.App.LogService
                 Success = false,
                 Message = "len less then dateBuff length",
             };
-            while (num < dataBuff.Length)
+            while (offset < dataBuff.Length)
             {
-                length = ((dataBuff.Length - num) >= 4096 ? 4096 : (dataBuff.Length - num));
+                length = ((dataBuff.Length - offset) >= 4096 ? 4096 : (dataBuff.Length - offset));
                 buffer = new byte[length];
-                Array.Copy(dataBuff, num, buffer, 0, length);
-                num += length;
+                Array.Copy(dataBuff, offset, buffer, 0, length);
+                offset += length;
                 using (MemoryStream ms = new MemoryStream(buffer))
                 {
                     TFileInfo fileInfo = new TFileInfo()
@@ -947,7 +947,7 @@ namespace Kingdee.BOS.App.LogService
                         FileId = fileId,
                         FileName = fileName,
                         CTX = ctx,
-                        Last = num >= dataBuff.Length,
+                        Last = offset >= dataBuff.Length,
                         Stream = ms
                     };
 
