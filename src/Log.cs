@@ -2091,12 +2091,12 @@ namespace Kingdee.BOS.App.LogService
 
                     while (executetask)
                     {
-                        DynamicObjectCollection logllist_ = DBUtils.ExecuteDynamicObject(ctx, sqlstr);
+                        DynamicObjectCollection logRows = DBUtils.ExecuteDynamicObject(ctx, sqlstr);
                         using (var tran = new KDTransactionScope(TransactionScopeOption.Suppress))
                         {
                             try
                             {
-                                BackUpToLogDB(ctx, logllist_);
+                                BackUpToLogDB(ctx, logRows);
                                 var sqlList = new List<SqlObject>()
                                 {
                                 new SqlObject(string.Format($"delete from {tableName}  WHERE EXISTS(select 1 from ( SELECT top 50000 fid FROM {tempTable})t WHERE t.fid={tableName}.fid )", tableName, tempTable), new List<SqlParam>()),
@@ -2257,12 +2257,12 @@ namespace Kingdee.BOS.App.LogService
 
                     while (executetask)
                     {
-                        DynamicObjectCollection logllist_ = DBUtils.ExecuteDynamicObject(ctx, sqlstr);
+                        DynamicObjectCollection logRows = DBUtils.ExecuteDynamicObject(ctx, sqlstr);
                         using (var tran = new KDTransactionScope(TransactionScopeOption.Suppress))
                         {
                             try
                             {
-                                BackUpToLogDB(ctx, logllist_);
+                                BackUpToLogDB(ctx, logRows);
                                 var sqlList = new List<SqlObject>
                                 {
                                     new SqlObject(string.Format($"delete from {tableName} WHERE EXISTS(select 1 from ( SELECT top 50000 fid FROM {tempTable})t WHERE t.fid={tableName}.fid )", tableName, tempTable), new List<SqlParam>()),
@@ -2354,8 +2354,8 @@ namespace Kingdee.BOS.App.LogService
                             string sqlstr = string.Format(logInfo, strTemporaryTableName, tableName, isBackLogTable ? "Z.FBKDatetime" : "NOW() as FBKDatetime",
                                 isBackLogTable ? "Z.FBKUserId" : ctx.UserId.ToString(), halfLogCont, logSubTableName);
 
-                            DynamicObjectCollection logllist_ = DBUtils.ExecuteDynamicObject(ctx, sqlstr);
-                            BackUpToLogDB(ctx, logllist_);
+                            DynamicObjectCollection logRows = DBUtils.ExecuteDynamicObject(ctx, sqlstr);
+                            BackUpToLogDB(ctx, logRows);
                             var sqlList = new List<SqlObject>
                             {
                                 new SqlObject(string.Format($"delete from {tableName}  WHERE EXISTS(select 1 from ( SELECT top {halfLogCont} fid FROM {strTemporaryTableName})t WHERE t.fid={tableName}.fid )", tableName, strTemporaryTableName), new List<SqlParam>()),
@@ -2524,15 +2524,15 @@ namespace Kingdee.BOS.App.LogService
                         {
                             using (var tran = new KDTransactionScope(TransactionScopeOption.Suppress))
                             {
-                                DynamicObjectCollection logllist_ = DBUtils.ExecuteDynamicObject(ctx, sqlstr);
+                                DynamicObjectCollection logRows = DBUtils.ExecuteDynamicObject(ctx, sqlstr);
                                 string subSysTabName = "t_bas_operateLog_s";
 
                                 var dtSubLog = CreateLogSubDataTable(subSysTabName);
                                 DataRow newRow = null;
-                                for (int iLog = 0; iLog < logllist_.Count; iLog++)
+                                for (int iLog = 0; iLog < logRows.Count; iLog++)
                                 {
                                     //添加表的插入数据
-                                    AddLogSubRow(logllist_[iLog], ref dtSubLog, newRow);
+                                    AddLogSubRow(logRows[iLog], ref dtSubLog, newRow);
                                 }
 
                                 string sql = string.Format(@"insert into {0}(FID,FENCODEID,FTIMECONSUMING) values(@FID,@FENCODEID,@FTIMECONSUMING)", subSysTabName);
@@ -2547,7 +2547,7 @@ namespace Kingdee.BOS.App.LogService
                                 Thread.Sleep(500);
                                 tran.Complete();
 
-                                if (logllist_.Count == 0)
+                                if (logRows.Count == 0)
                                 {
                                     executetask = false;
                                 }
