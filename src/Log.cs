@@ -1961,8 +1961,7 @@ namespace Kingdee.BOS.App.LogService
             IDBService dbService = ServiceFactory.GetDBService(ctx);
             string parameterObjId = "BAS_LogDBTableConfig";
             string sqlStr = string.Format("SELECT * from T_BAS_SYSPARAMETER where fparameterobjid='{0}'", parameterObjId);
-            var enewXmlObjs = dbService.ExecuteDynamicObject(ctx, sqlStr);
-            return enewXmlObjs;
+            return dbService.ExecuteDynamicObject(ctx, sqlStr);
         }
         /// <summary>
         /// 设置日志库字段类型和默认值是否满足
@@ -1982,8 +1981,8 @@ namespace Kingdee.BOS.App.LogService
                 var updateSqlList = new List<string>();
                 try
                 {
-                    var enewXmlObjs = GetInitInfo(ctx);
-                    if (enewXmlObjs == null || (enewXmlObjs?.Count() == 0))
+                    var tableConfigRows = GetInitInfo(ctx);
+                    if (tableConfigRows == null || (tableConfigRows?.Count() == 0))
                     {
                         string parameterObjId = "BAS_LogDBTableConfig";
                         updateSqlList.Add("EXEC p_AlterColumn 'T_BAS_OPERATELOG', 'FENVIRONMENT', 'NVARCHAR(50)', 'NULL', '1111' ;");
@@ -2079,8 +2078,8 @@ namespace Kingdee.BOS.App.LogService
                     string sqlstr = string.Format(logInfo, tempTable, tableName, isBackLogTable ? "Z.FBKDatetime" : "NOW() as FBKDatetime",
                                                   isBackLogTable ? "Z.FBKUserId" : logId.ToString(), logSubTableName);
 
-                    var enewXmlObjs = GetInitInfo(ctx);
-                    if (enewXmlObjs == null || enewXmlObjs.Count() == 0)
+                    var tableConfigRows = GetInitInfo(ctx);
+                    if (tableConfigRows == null || tableConfigRows.Count() == 0)
                     {
                         sqlstr = string.Format($@"select Z.FID,Z.FUserId,sec.FNAME,Z.FLogonOrgId,Z.FBizOrgId,Z.FDatetime,Z.FSubsystemId,Z.FComputerName,Z.FIPAddress,Z.FDescription,Z.FEnvironment,
                                                 Z.FObjectTypeId,Z.FOperateName,{(isBackLogTable ? "Z.FBKDatetime" : "NOW() as FBKDatetime")},{(isBackLogTable ? "Z.FBKUserId" : logId.ToString())} as FBKUserId,Z.FCLIENTIP,Z.FGateWayIP,Z.FClientType,Z.FCLIENTGATEWAYIP,Z.FSERVERHOSTNAME,Z.FINTERID,Z.FLogonOrgId as FORGID,logs.FENCODEID,logs.FTIMECONSUMING FROM {tableName} Z    
@@ -2245,8 +2244,8 @@ namespace Kingdee.BOS.App.LogService
                     string sqlstr = string.Format(logInfo, tempTable, tableName, isBackLogTable ? "Z.FBKDatetime" : "NOW() as FBKDatetime",
                                                   isBackLogTable ? "Z.FBKUserId" : logId.ToString(), logSubTableName);
 
-                    var enewXmlObjs = GetInitInfo(ctx);
-                    if (enewXmlObjs == null || enewXmlObjs.Count() == 0)
+                    var tableConfigRows = GetInitInfo(ctx);
+                    if (tableConfigRows == null || tableConfigRows.Count() == 0)
                     {
                         sqlstr = string.Format($@"select Z.FID,Z.FUserId,sec.FNAME,Z.FLogonOrgId,Z.FBizOrgId,Z.FDatetime,Z.FSubsystemId,Z.FComputerName,Z.FIPAddress,Z.FDescription,Z.FEnvironment,
                                                 Z.FObjectTypeId,Z.FOperateName,{(isBackLogTable ? "Z.FBKDatetime" : "NOW() as FBKDatetime")},{(isBackLogTable ? "Z.FBKUserId" : logId.ToString())} as FBKUserId,Z.FCLIENTIP,Z.FGateWayIP,Z.FClientType,Z.FCLIENTGATEWAYIP,Z.FSERVERHOSTNAME,Z.FINTERID,logs.FENCODEID, logs.FTIMECONSUMING FROM {tableName} Z    
@@ -2411,8 +2410,8 @@ namespace Kingdee.BOS.App.LogService
         {
             try
             {
-                var enewXmlObjs = GetInitInfo(ctx);
-                if (enewXmlObjs == null || enewXmlObjs.Count() == 0)
+                var tableConfigRows = GetInitInfo(ctx);
+                if (tableConfigRows == null || tableConfigRows.Count() == 0)
                 {
                     DataTable logInfodt = CreateLogDataTable();
                     DataTable dtSub = CreateLogDataSubBkTable();
