@@ -2012,16 +2012,16 @@ namespace Kingdee.BOS.App.LogService
                     LoggerWithContext.Error(ctx, "BOS SetLogDBTable", ex.Message, ex);
                 }
             },
-             (resul) =>
+             (result) =>
              {
                  CultureInfoUtils.SetCurrentLanguage(ctx);
-                 if (resul.Success)
+                 if (result.Success)
                  {
                      LoggerWithContext.Info(ctx, "BOS", "OperateLogListPlugIn backup success\r\n");
                  }
                  else
                  {
-                     LoggerWithContext.Error(ctx, "BOS", "OperateLogListPlugIn backup error\r\n", resul.Exception);
+                     LoggerWithContext.Error(ctx, "BOS", "OperateLogListPlugIn backup error\r\n", result.Exception);
                  }
              });
 
