@@ -81,8 +81,8 @@ namespace Kingdee.BOS.App.LogService
         {
             if (logObjects == null || logObjects.Count == 0) return;
             InitTimeConsuming(logObjects);
-            ITimeService timeServie = ServiceHelper.GetService<ITimeService>();
-            DateTime curTime = timeServie.GetSystemDateTime(ctx);
+            ITimeService timeService = ServiceHelper.GetService<ITimeService>();
+            DateTime curTime = timeService.GetSystemDateTime(ctx);
             string insertSql = @"insert into t_bas_operatelog (fid,fdatetime,fuserid,fbizorgid,flogonorgid,fcomputername,fipaddress,fsubsystemid,fdescription,fenvironment,FObjectTypeId,FOperateName,FCLIENTIP,FGateWayIP,FClientType,FCLIENTGATEWAYIP,FSERVERHOSTNAME,FINTERID) 
                 values(@fid,@fdatetime,@fuserid,@fbizorgid,@flogonorgid,@fcomputername,@fipaddress,@fsubsystemid,@fdescription,@fenvironment,@FObjectTypeId,@FOperateName,@FCLIENTIP,@FGateWayIP,@FClientType,@FCLIENTGATEWAYIP,@FSERVERHOSTNAME,@FINTERID)";
             string insertSubSql = "INSERT INTO T_BAS_OPERATELOG_S(FID,FENCODEID,FTIMECONSUMING) VALUES(@FID,@FENCODEID,@FTIMECONSUMING) ";
@@ -169,7 +169,7 @@ namespace Kingdee.BOS.App.LogService
                 }
                 else if (logTable.Rows.Count == 1)
                 {
-                    var log_List = new List<SqlParam>
+                    var logParams = new List<SqlParam>
                     {
                         new SqlParam("@FID",  KDDbType.String, dataRow["FID"]),
                         new SqlParam("@FDATETIME",  KDDbType.DateTime, dataRow["FDATETIME"]),
@@ -190,14 +190,14 @@ namespace Kingdee.BOS.App.LogService
                         new SqlParam("@FSERVERHOSTNAME", KDDbType.String,dataRow["FSERVERHOSTNAME"]),
                         new SqlParam("@FINTERID", KDDbType.String,dataRow["FINTERID"]),
                     };
-                    var log_sList = new List<SqlParam>()
+                    var logSubParams = new List<SqlParam>()
                     {
                         new SqlParam("@FID",  KDDbType.String, dataRow["FID"]),
                         new SqlParam("@FENCODEID", KDDbType.String, dataSubRow["FENCODEID"]),
                         new SqlParam("@FTIMECONSUMING", KDDbType.Double, dataSubRow["FTIMECONSUMING"])
                     };
-                    DBUtils.Execute(ctx, insertSql, log_List);
-                    DBUtils.Execute(ctx, insertSubSql, log_sList);
+                    DBUtils.Execute(ctx, insertSql, logParams);
+                    DBUtils.Execute(ctx, insertSubSql, logSubParams);
                 }
                 kDTransactionScope.Complete();
             }
