@@ -348,10 +348,10 @@ namespace Kingdee.BOS.App.LogService
 
             var enableBackupDate = DateTime.Now.Day == logrule.operateLogFileDay && DateTime.Now.Hour == Convert.ToInt32(logrule.backupToLogTime);
             var enableForce = logrule.forceFileBackup && DateTime.Now.Hour == Convert.ToInt32(logrule.backupToLogTime);
-            var startbykUpRightNow = logrule.backUpRightNow;
+            var startRightNow = logrule.backUpRightNow;
             var todayAlreadyBackup = (DateTime.Now.Month.ToString("d2") + DateTime.Now.Day.ToString("d2")) == logrule.lastBKDate;
 
-            if (startbykUpRightNow
+            if (startRightNow
                 || ((enableForce || enableBackupDate) && !todayAlreadyBackup))
             {
                 try
@@ -413,11 +413,11 @@ namespace Kingdee.BOS.App.LogService
         {
             var enableBackup = DateTime.Now.Day == logrule.backupDay && DateTime.Now.Hour == Convert.ToInt32(logrule.backupTime);
             var enableForce = logrule.forceFileBackup && DateTime.Now.Hour == Convert.ToInt32(logrule.backupTime);
-            var startbykUpRightNow = logrule.backUpRightNow;
+            var startRightNow = logrule.backUpRightNow;
             var todayAlreadyBackup = (DateTime.Now.Month.ToString("d2") + DateTime.Now.Day.ToString("d2")) == logrule.lastBKDate;
 
             string resultMsg = string.Empty;
-            if (startbykUpRightNow || ((enableForce || enableBackup) && !todayAlreadyBackup))
+            if (startRightNow || ((enableForce || enableBackup) && !todayAlreadyBackup))
             {
                 try
                 {
