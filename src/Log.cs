@@ -1194,10 +1194,10 @@ namespace Kingdee.BOS.App.LogService
 
                 using (new SessionScope())
                 {
-                    var logId = ctx.UserId;
-                    if (logId <= 0)
+                    var bkUserId = ctx.UserId;
+                    if (bkUserId <= 0)
                     {
-                        logId = FormConst.AdministratorID;
+                        bkUserId = FormConst.AdministratorID;
                     }
                     LoggerWithContext.Info(ctx, "BOS BackupLogToBkTable", "BackupLogToBkTable Start");
 
@@ -1223,7 +1223,7 @@ namespace Kingdee.BOS.App.LogService
                             var sqlList = new List<SqlObject>();
                             StringBuilder sqlb = new StringBuilder();
                             sqlb.AppendLine(@"  insert into t_bas_operateLogBK(FID,FUserId,FLogonOrgId,FBizOrgId,FDatetime,FSubsystemId,FComputerName,FIPAddress,FDescription,FEnvironment,FObjectTypeId,FOperateName,FBKDatetime,FBKUserId,FCLIENTIP,FGateWayIP,FClientType,FCLIENTGATEWAYIP,FSERVERHOSTNAME,FINTERID) ");
-                            sqlb.AppendLine(String.Format(@"  select t_bas_operateLog.FID,FUserId,FLogonOrgId,FBizOrgId,FDatetime,FSubsystemId,FComputerName,FIPAddress,FDescription,FEnvironment,FObjectTypeId,FOperateName,NOW() as FBKDatetime,{0} as FBKUserId,FCLIENTIP,FGateWayIP,FClientType,FCLIENTGATEWAYIP,FSERVERHOSTNAME,FINTERID from t_bas_operateLog", logId));
+                            sqlb.AppendLine(String.Format(@"  select t_bas_operateLog.FID,FUserId,FLogonOrgId,FBizOrgId,FDatetime,FSubsystemId,FComputerName,FIPAddress,FDescription,FEnvironment,FObjectTypeId,FOperateName,NOW() as FBKDatetime,{0} as FBKUserId,FCLIENTIP,FGateWayIP,FClientType,FCLIENTGATEWAYIP,FSERVERHOSTNAME,FINTERID from t_bas_operateLog", bkUserId));
                             sqlb.AppendLine(@" inner join (select top 500000 fid from " + tempTable + @")t on t.fid=t_bas_operateLog.fid");
                             sqlList.Add(new SqlObject(sqlb.ToString(), new List<SqlParam>()));
 
@@ -2051,10 +2051,10 @@ namespace Kingdee.BOS.App.LogService
                     string sqlcrate = string.Format("create table {0} (FID varchar(36) DEFAULT('') NOT NULL)", tempTable);
                     DBUtils.Execute(ctx, sqlcrate);
 
-                    var logId = ctx.UserId;
-                    if (logId <= 0)
+                    var bkUserId = ctx.UserId;
+                    if (bkUserId <= 0)
                     {
-                        logId = FormConst.AdministratorID;
+                        bkUserId = FormConst.AdministratorID;
                     }
 
                     string templateSql = string.Format("insert into " + tempTable + " (FID) select FID from {0}", tableName);
@@ -2076,13 +2076,13 @@ namespace Kingdee.BOS.App.LogService
                                                 inner join (select top 50000 fid from {0} )t on t.fid=Z.fid";
 
                     string sqlstr = string.Format(logInfo, tempTable, tableName, isBackLogTable ? "Z.FBKDatetime" : "NOW() as FBKDatetime",
-                                                  isBackLogTable ? "Z.FBKUserId" : logId.ToString(), logSubTableName);
+                                                  isBackLogTable ? "Z.FBKUserId" : bkUserId.ToString(), logSubTableName);
 
                     var tableConfigRows = GetInitInfo(ctx);
                     if (tableConfigRows == null || tableConfigRows.Count() == 0)
                     {
                         sqlstr = string.Format($@"select Z.FID,Z.FUserId,sec.FNAME,Z.FLogonOrgId,Z.FBizOrgId,Z.FDatetime,Z.FSubsystemId,Z.FComputerName,Z.FIPAddress,Z.FDescription,Z.FEnvironment,
-                                                Z.FObjectTypeId,Z.FOperateName,{(isBackLogTable ? "Z.FBKDatetime" : "NOW() as FBKDatetime")},{(isBackLogTable ? "Z.FBKUserId" : logId.ToString())} as FBKUserId,Z.FCLIENTIP,Z.FGateWayIP,Z.FClientType,Z.FCLIENTGATEWAYIP,Z.FSERVERHOSTNAME,Z.FINTERID,Z.FLogonOrgId as FORGID,logs.FENCODEID,logs.FTIMECONSUMING FROM {tableName} Z    
+                                                Z.FObjectTypeId,Z.FOperateName,{(isBackLogTable ? "Z.FBKDatetime" : "NOW() as FBKDatetime")},{(isBackLogTable ? "Z.FBKUserId" : bkUserId.ToString())} as FBKUserId,Z.FCLIENTIP,Z.FGateWayIP,Z.FClientType,Z.FCLIENTGATEWAYIP,Z.FSERVERHOSTNAME,Z.FINTERID,Z.FLogonOrgId as FORGID,logs.FENCODEID,logs.FTIMECONSUMING FROM {tableName} Z    
                                                 left join {logSubTableName} logs on logs.fid = z.fid
                                                 left join T_SEC_USER sec on Z.FUserId=sec.FUserId
                                                 inner join (select top 50000 fid from {tempTable} )t on t.fid=Z.fid");
@@ -2220,10 +2220,10 @@ namespace Kingdee.BOS.App.LogService
                     string sqlcrate = string.Format("create table {0} (FID varchar(36) DEFAULT('') NOT NULL)", tempTable);
                     DBUtils.Execute(ctx, sqlcrate);
 
-                    var logId = ctx.UserId;
-                    if (logId <= 0)
+                    var bkUserId = ctx.UserId;
+                    if (bkUserId <= 0)
                     {
-                        logId = FormConst.AdministratorID;
+                        bkUserId = FormConst.AdministratorID;
                     }
 
                     string templateSql = string.Format("insert into " + tempTable + " (FID) select FID from {0}", tableName);
@@ -2242,13 +2242,13 @@ namespace Kingdee.BOS.App.LogService
                                                 inner join (select top 50000 fid from {0} )t on t.fid=Z.fid";
 
                     string sqlstr = string.Format(logInfo, tempTable, tableName, isBackLogTable ? "Z.FBKDatetime" : "NOW() as FBKDatetime",
-                                                  isBackLogTable ? "Z.FBKUserId" : logId.ToString(), logSubTableName);
+                                                  isBackLogTable ? "Z.FBKUserId" : bkUserId.ToString(), logSubTableName);
 
                     var tableConfigRows = GetInitInfo(ctx);
                     if (tableConfigRows == null || tableConfigRows.Count() == 0)
                     {
                         sqlstr = string.Format($@"select Z.FID,Z.FUserId,sec.FNAME,Z.FLogonOrgId,Z.FBizOrgId,Z.FDatetime,Z.FSubsystemId,Z.FComputerName,Z.FIPAddress,Z.FDescription,Z.FEnvironment,
-                                                Z.FObjectTypeId,Z.FOperateName,{(isBackLogTable ? "Z.FBKDatetime" : "NOW() as FBKDatetime")},{(isBackLogTable ? "Z.FBKUserId" : logId.ToString())} as FBKUserId,Z.FCLIENTIP,Z.FGateWayIP,Z.FClientType,Z.FCLIENTGATEWAYIP,Z.FSERVERHOSTNAME,Z.FINTERID,logs.FENCODEID, logs.FTIMECONSUMING FROM {tableName} Z    
+                                                Z.FObjectTypeId,Z.FOperateName,{(isBackLogTable ? "Z.FBKDatetime" : "NOW() as FBKDatetime")},{(isBackLogTable ? "Z.FBKUserId" : bkUserId.ToString())} as FBKUserId,Z.FCLIENTIP,Z.FGateWayIP,Z.FClientType,Z.FCLIENTGATEWAYIP,Z.FSERVERHOSTNAME,Z.FINTERID,logs.FENCODEID, logs.FTIMECONSUMING FROM {tableName} Z    
                                                 left join {logSubTableName} logs on logs.fid = z.fid
                                                 left join T_SEC_USER sec on Z.FUserId=sec.FUserId
                                                 inner join (select top 50000 fid from {tempTable} )t on t.fid=Z.fid");
