@@ -542,14 +542,14 @@ namespace Kingdee.BOS.App.LogService
             if (dsYearMonth.Tables[0] != null)
             {
                 //判断需要保留的年月备份
-                string dtReserveValue = string.Empty;
+                string keptMonths = string.Empty;
                 for (int i = 0; i <= opreateLogBKLength; i++)
                 {
-                    dtReserveValue += (DateTime.Now.AddMonths(-i).Year * 100 + DateTime.Now.AddMonths(-i).Month).ToString() + ";";
+                    keptMonths += (DateTime.Now.AddMonths(-i).Year * 100 + DateTime.Now.AddMonths(-i).Month).ToString() + ";";
                 }
                 foreach (DataRow row in dsYearMonth.Tables[0].Rows)
                 {
-                    if (dtReserveValue.IndexOf(row[0].ToString()) > -1) { continue; }
+                    if (keptMonths.IndexOf(row[0].ToString()) > -1) { continue; }
                     yearMonthList.Add(row[0].ToString());
                 }
             }
@@ -721,14 +721,14 @@ namespace Kingdee.BOS.App.LogService
             if (dsYearMonth.Tables[0] != null)
             {
                 //判断需要保留的年月备份
-                string dtReserveValue = string.Empty;
+                string keptMonths = string.Empty;
                 for (int i = 0; i <= logrule.opreateLogBKLength; i++)
                 {
-                    dtReserveValue += (DateTime.Now.AddMonths(-i).Year * 100 + DateTime.Now.AddMonths(-i).Month).ToString() + ";";
+                    keptMonths += (DateTime.Now.AddMonths(-i).Year * 100 + DateTime.Now.AddMonths(-i).Month).ToString() + ";";
                 }
                 foreach (DataRow row in dsYearMonth.Tables[0].Rows)
                 {
-                    if (dtReserveValue.IndexOf(row[0].ToString()) > -1) { continue; }
+                    if (keptMonths.IndexOf(row[0].ToString()) > -1) { continue; }
                     yearMonthList.Add(row[0].ToString());
                 }
             }
@@ -980,14 +980,14 @@ namespace Kingdee.BOS.App.LogService
             if (dsYearMonth.Tables[0] != null)
             {
                 //判断需要保留的年月备份
-                string dtReserveValue = string.Empty;
+                string keptMonths = string.Empty;
                 for (int i = 0; i <= logrule.opreateLogBKLength; i++)
                 {
-                    dtReserveValue += (DateTime.Now.AddMonths(-i).Year * 100 + DateTime.Now.AddMonths(-i).Month).ToString() + ";";
+                    keptMonths += (DateTime.Now.AddMonths(-i).Year * 100 + DateTime.Now.AddMonths(-i).Month).ToString() + ";";
                 }
                 foreach (DataRow row in dsYearMonth.Tables[0].Rows)
                 {
-                    if (dtReserveValue.IndexOf(row[0].ToString()) > -1) { continue; }
+                    if (keptMonths.IndexOf(row[0].ToString()) > -1) { continue; }
                     yearMonthList.Add(row[0].ToString());
                 }
             }
