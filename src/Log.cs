@@ -643,10 +643,10 @@ namespace Kingdee.BOS.App.LogService
                     using (KDTransactionScope transScope = new KDTransactionScope(TransactionScopeOption.Required))
                     {
                         List<SqlObject> sqlList = new List<SqlObject>();
-                        StringBuilder deleteSQL2 = new StringBuilder();
-                        deleteSQL2.Clear();
-                        deleteSQL2.AppendFormat("Delete from {2} where fid in (select top {0} FID from {2} where YEAR(FDATETIME)*100+MONTH(FDATETIME)='{1}' order by FDATETIME asc)", iLineCount, month, tableName);
-                        sqlList.Add(new SqlObject(deleteSQL2.ToString(), new List<SqlParam>()));
+                        StringBuilder deleteSql = new StringBuilder();
+                        deleteSql.Clear();
+                        deleteSql.AppendFormat("Delete from {2} where fid in (select top {0} FID from {2} where YEAR(FDATETIME)*100+MONTH(FDATETIME)='{1}' order by FDATETIME asc)", iLineCount, month, tableName);
+                        sqlList.Add(new SqlObject(deleteSql.ToString(), new List<SqlParam>()));
                         DBUtils.ExecuteBatch(context, sqlList);
                         transScope.Complete();
                     }
@@ -903,10 +903,10 @@ namespace Kingdee.BOS.App.LogService
                     using (KDTransactionScope transScope = new KDTransactionScope(TransactionScopeOption.Required))
                     {
                         List<SqlObject> sqlList = new List<SqlObject>();
-                        StringBuilder deleteSQL2 = new StringBuilder();
-                        deleteSQL2.Clear();
-                        deleteSQL2.AppendFormat("Delete from {2} where fid in (select top {0} FID from {2} where YEAR(FDATETIME)*100+MONTH(FDATETIME)='{1}' order by FDATETIME asc)", iLineCount, month, tableName);
-                        sqlList.Add(new SqlObject(deleteSQL2.ToString(), new List<SqlParam>()));
+                        StringBuilder deleteSql = new StringBuilder();
+                        deleteSql.Clear();
+                        deleteSql.AppendFormat("Delete from {2} where fid in (select top {0} FID from {2} where YEAR(FDATETIME)*100+MONTH(FDATETIME)='{1}' order by FDATETIME asc)", iLineCount, month, tableName);
+                        sqlList.Add(new SqlObject(deleteSql.ToString(), new List<SqlParam>()));
                         DBUtils.ExecuteBatch(context, sqlList);
                         transScope.Complete();
                     }
@@ -1108,10 +1108,10 @@ namespace Kingdee.BOS.App.LogService
                     using (KDTransactionScope transScope = new KDTransactionScope(TransactionScopeOption.Required))
                     {
                         List<SqlObject> sqlList = new List<SqlObject>();
-                        StringBuilder deleteSQL2 = new StringBuilder();
-                        deleteSQL2.Clear();
-                        deleteSQL2.AppendFormat("Delete from {2} where fid in (select top {0} FID from {2} where YEAR(FDATETIME)*100+MONTH(FDATETIME)='{1}' order by FDATETIME asc)", iLineCount, month, "t_bas_operateLog");
-                        sqlList.Add(new SqlObject(deleteSQL2.ToString(), new List<SqlParam>()));
+                        StringBuilder deleteSql = new StringBuilder();
+                        deleteSql.Clear();
+                        deleteSql.AppendFormat("Delete from {2} where fid in (select top {0} FID from {2} where YEAR(FDATETIME)*100+MONTH(FDATETIME)='{1}' order by FDATETIME asc)", iLineCount, month, "t_bas_operateLog");
+                        sqlList.Add(new SqlObject(deleteSql.ToString(), new List<SqlParam>()));
                         DBUtils.ExecuteBatch(context, sqlList);
                         transScope.Complete();
                     }
