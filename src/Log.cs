@@ -2658,14 +2658,14 @@ namespace Kingdee.BOS.App.LogService
         {
             try
             {
-                DataTable subsystable = CreateObjectTypeTable();
-                string sqlsubsys = $"SELECT FPKID,FID,FLOCALEID,FNAME FROM T_META_OBJECTTYPE_L ";
-                using (IDataReader reader = DBUtils.ExecuteReader(ctx, sqlsubsys))
+                DataTable objectTypeTable = CreateObjectTypeTable();
+                string sqlObjectType = $"SELECT FPKID,FID,FLOCALEID,FNAME FROM T_META_OBJECTTYPE_L ";
+                using (IDataReader reader = DBUtils.ExecuteReader(ctx, sqlObjectType))
                 {
-                    subsystable.Clear();
+                    objectTypeTable.Clear();
                     while (reader.Read())
                     {
-                        DataRow nRow = subsystable.Rows.Add();
+                        DataRow nRow = objectTypeTable.Rows.Add();
                         nRow["FPKID"] = ObjectUtils.GetString(reader[0]);
                         nRow["FID"] = ObjectUtils.GetString(reader[1]);
                         nRow["FLOCALEID"] = int.Parse(ObjectUtils.GetString(reader[2]));
@@ -2676,7 +2676,7 @@ namespace Kingdee.BOS.App.LogService
                 string insertsql = @"Insert into T_META_OBJECTTYPEFORLOG_L (FPKID,FID,FLOCALEID,FNAME) 
                                      values(@FPKID,@FID,@FLOCALEID,@FNAME )";
                 DBUtils.Execute(ctx.LogDBContext, deleteSql);
-                DBUtils.BulkInserts(ctx.LogDBContext, insertsql, string.Empty, subsystable);
+                DBUtils.BulkInserts(ctx.LogDBContext, insertsql, string.Empty, objectTypeTable);
             }
             catch (Exception ex)
             {
@@ -2688,17 +2688,17 @@ namespace Kingdee.BOS.App.LogService
         {
             try
             {
-                DataTable subsystable = CreateFormenumItemTable();
+                DataTable enumItemTable = CreateFormenumItemTable();
                 string enumId = "6e38ee01-84ba-439d-9f20-ca75a0e806f2";
-                string sqlsubsys = string.Format("SELECT A.FENUMID,b.FLOCALEID,b.FCAPTION,A.FVALUE FROM T_META_FORMENUMITEM a left join T_META_FORMENUMITEM_l b on a.FENUMID=b.FENUMID where a.FID='{0}' ", enumId);
+                string sqlEnumItem = string.Format("SELECT A.FENUMID,b.FLOCALEID,b.FCAPTION,A.FVALUE FROM T_META_FORMENUMITEM a left join T_META_FORMENUMITEM_l b on a.FENUMID=b.FENUMID where a.FID='{0}' ", enumId);
 
-                using (IDataReader reader = DBUtils.ExecuteReader(ctx, sqlsubsys))
+                using (IDataReader reader = DBUtils.ExecuteReader(ctx, sqlEnumItem))
                 {
-                    subsystable.Clear();
+                    enumItemTable.Clear();
                     while (reader.Read())
                     {
                         var pkid = Guid.NewGuid().ToString();
-                        DataRow nRow = subsystable.Rows.Add();
+                        DataRow nRow = enumItemTable.Rows.Add();
                         nRow["FPKID"] = pkid;
                         nRow["FENUMID"] = ObjectUtils.GetString(reader[0]);
                         nRow["FLOCALEID"] = int.Parse(ObjectUtils.GetString(reader[1]));
@@ -2710,7 +2710,7 @@ namespace Kingdee.BOS.App.LogService
                 string insertsql = @"Insert into T_META_FORMENUMITEMFORLOG_l (FPKID,FENUMID,FLOCALEID,FCAPTION,FVALUE) 
                                      values(@FPKID,@FENUMID,@FLOCALEID,@FCAPTION,@FVALUE )";
                 DBUtils.Execute(ctx.LogDBContext, deleteSql);
-                DBUtils.BulkInserts(ctx.LogDBContext, insertsql, string.Empty, subsystable);
+                DBUtils.BulkInserts(ctx.LogDBContext, insertsql, string.Empty, enumItemTable);
             }
             catch (Exception ex)
             {
