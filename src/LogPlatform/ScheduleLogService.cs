@@ -113,19 +113,19 @@ namespace Kingdee.BOS.App.LogService.LogPlatform
                 return " ";
             }
             LocaleValue localeValue = GetScheduleTypeNameById(ctx, taskId);
-            string _val;
+            string nameResult;
             // The user's locale is tried first, then LocaleValue's own ToString, and finally a
             // single space.
-            if (localeValue.TryGetValue(ctx.UserLocale.LCID, out _val) && !string.IsNullOrWhiteSpace(_val))
+            if (localeValue.TryGetValue(ctx.UserLocale.LCID, out nameResult) && !string.IsNullOrWhiteSpace(nameResult))
             {
-                return _val;
+                return nameResult;
             }
             else
             {
-                _val = localeValue.ToString();
-                if (!string.IsNullOrWhiteSpace(_val))
+                nameResult = localeValue.ToString();
+                if (!string.IsNullOrWhiteSpace(nameResult))
                 {
-                    return _val;
+                    return nameResult;
                 }
             }
 
