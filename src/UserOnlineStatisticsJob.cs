@@ -303,21 +303,21 @@ namespace Kingdee.BOS.App.LogService
             lastLoginTime = detail.FLoginTime;
             lastLogoutTime = detail.FLogoutTime;
         }
-        private void FixUserOnlineDetail(List<UserOnlineDetail> ds)
+        private void FixUserOnlineDetail(List<UserOnlineDetail> details)
         {
             try
             {
                 // Sorted by logout descending; a null logout sorts last.
-                ds = ds.OrderByDescending(detail => detail.FLogoutTime).ToList();
+                details = details.OrderByDescending(detail => detail.FLogoutTime).ToList();
                 List<UserOnlineDetail> result = new List<UserOnlineDetail>();
                 UserOnlineDetail firstDetail = null;
                 DateTime? endTime = null;
                 DateTime? beginTime = null;
-                var count = ds.Count();
+                var count = details.Count();
                 bool needLast = true;
                 for (var i = 0; i < count; i++)
                 {
-                    var detail = ds[i];
+                    var detail = details[i];
                     if (firstDetail == null)
                     {
                         firstDetail = detail;
@@ -380,8 +380,8 @@ namespace Kingdee.BOS.App.LogService
                 {
                     // Continuous duration is copied onto the records by FID; absorbed records keep
                     // their default.
-                    var dd = ds.FirstOrDefault(a => a.FID == item.FID);
-                    dd.FContinueOnlineDuration = item.FContinueOnlineDuration;
+                    var record = details.FirstOrDefault(a => a.FID == item.FID);
+                    record.FContinueOnlineDuration = item.FContinueOnlineDuration;
                 }
 
             }
