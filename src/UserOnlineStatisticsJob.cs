@@ -326,7 +326,7 @@ namespace Kingdee.BOS.App.LogService
                         if (endTime == null)
                         {
                             // A still-open session counts as lasting 20 minutes here.
-                            endTime = detail.FLoginTime.AddMinutes(20);
+                            endTime = detail.FLoginTime.AddMinutes(SESSION_TIMEOUT);
                         }
                     }
                     else
