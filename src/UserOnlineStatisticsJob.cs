@@ -147,8 +147,7 @@ namespace Kingdee.BOS.App.LogService
                 ) T
                 WHERE RID = 2";
 
-            var ds = DBUtils.ExecuteDataSet(ctx, sql);
-            return ds;
+            return DBUtils.ExecuteDataSet(ctx, sql);
         }
         private DataSet QueryUserOnlineDetails(Context ctx)
         {
@@ -170,8 +169,7 @@ namespace Kingdee.BOS.App.LogService
                 , _time_start
                 , _time_end
             );
-            var ds = DBUtils.ExecuteDataSet(ctx, sql);
-            return ds;
+            return DBUtils.ExecuteDataSet(ctx, sql);
         }
         // 读取每个用户的倒数第二次登录时间
         private Dictionary<int, DateTime> ReadUserLoginTimeLast(DataSet dataset)
@@ -427,8 +425,7 @@ namespace Kingdee.BOS.App.LogService
                 if (detail.FOnlineDuration < 0) detail.FOnlineDuration = 0;
             }
 
-            nextLoginTime = detail.FLoginTime;
-            return nextLoginTime;
+            return detail.FLoginTime;
         }
 
         // 生成用户在线行为统计数据DataTable
