@@ -63,14 +63,14 @@ namespace Kingdee.BOS.App.LogService.LocalData
             try
             {
                 DateTime fexecuteDay = DateTime.Today.AddDays(-1);  //执行日期为前一天
-                DateTime tomorrow = DateTime.Today;  //结束时间为今天零点
+                DateTime today = DateTime.Today;  //结束时间为今天零点
 
                 // Counts yesterday's operations per user and form; blank form ids and
                 // BOS_MainConsole are left out.
                 string sqlM = $@"insert into T_BAS_OPERATIVETRACK (FID,FUSERID,FOBJECTTYPEID,FCOUNTS,FDATE) 
                                         select newid(),fuserid,fobjecttypeid,count(1) as fcounts,{{ts'{fexecuteDay.ToString("yyyy-MM-dd HH:mm:ss")}'}}
                                         from T_BAS_OPERATELOG where fobjecttypeid <> ' ' and fobjecttypeid <> 'BOS_MainConsole' 
-                                        and fdatetime>={{ts'{fexecuteDay.ToString("yyyy-MM-dd HH:mm:ss")}'}} and fdatetime<{{ts'{tomorrow.ToString("yyyy-MM-dd HH:mm:ss")}'}}
+                                        and fdatetime>={{ts'{fexecuteDay.ToString("yyyy-MM-dd HH:mm:ss")}'}} and fdatetime<{{ts'{today.ToString("yyyy-MM-dd HH:mm:ss")}'}}
                                         group by fuserid,fobjecttypeid order by fcounts desc";
                 if (DBServiceHelper.Execute(ctx, sqlM) >= 0)
                 {
