@@ -28,9 +28,9 @@ namespace Kingdee.BOS.App.LogService.LocalData
             string[] paras = schedule.ParameterFormId.Split(',');
             // ParameterFormId looks like "MonthStart:05,Other:x". A duplicate key makes
             // ToDictionary throw, and an item without ':' maps to itself.
-            Dictionary<string, string> paraDic1 = paras.ToDictionary(s => s.Split(':').FirstOrDefault(), s => s.Split(':').LastOrDefault());
+            Dictionary<string, string> paraDic = paras.ToDictionary(s => s.Split(':').FirstOrDefault(), s => s.Split(':').LastOrDefault());
             string monthStartDay = "03";
-            if (!paraDic1.TryGetValue("MonthStart", out monthStartDay))
+            if (!paraDic.TryGetValue("MonthStart", out monthStartDay))
             {
                 monthStartDay = "03";
             }
