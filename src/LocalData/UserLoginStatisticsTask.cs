@@ -91,14 +91,14 @@ namespace Kingdee.BOS.App.LogService.LocalData
 
                     foreach (var r in exp)
                     {
-                        rep.FUSERID = Convert.ToInt64(((object)r["FUSERID"]).ToString());
-                        DateTime tempStart = Convert.ToDateTime(((object)r["FLOGINTIME"]).ToString());
+                        rep.FUSERID = Convert.ToInt64(r["FUSERID"].ToString());
+                        DateTime tempStart = Convert.ToDateTime(r["FLOGINTIME"].ToString());
                         // Login days are counted by the 6 a.m. cycle, so a 02:00 login counts
                         // toward the day before.
                         daysHashSet.Add(tempStart.AddHours(-6).ToString("yyyyMMdd"));
-                        if (!string.IsNullOrWhiteSpace(((object)r["FLOGOFFTIME"]).ToString()))
+                        if (!string.IsNullOrWhiteSpace(r["FLOGOFFTIME"].ToString()))
                         {
-                            DateTime tempEnd = Convert.ToDateTime(((object)r["FLOGOFFTIME"]).ToString());
+                            DateTime tempEnd = Convert.ToDateTime(r["FLOGOFFTIME"].ToString());
                             if (tempEnd >= tempStart)
                             {
                                 // Sessions whose logoff is before login are ignored. Minutes are
