@@ -71,13 +71,13 @@ namespace Kingdee.BOS.App.LogService.LocalData
                 // 06:00, matching the 6 a.m. cycle.
                 string sqlM = $"select FUSERID, FLOGINTIME,FLOGOFFTIME from T_BAS_USERLOGINSTATISTICS where FLOGINTIME>={{ts'{preMonth.AddHours(6).ToString("yyyy-MM-dd HH:mm:ss")}'}} and FLOGINTIME<{{ts'{curMonth.AddHours(6).ToString("yyyy-MM-dd HH:mm:ss")}'}} ";
 
-                DataSet ds1 = DBServiceHelper.ExecuteDataSet(ctx, sqlM);
+                DataSet ds = DBServiceHelper.ExecuteDataSet(ctx, sqlM);
                 // Rows are round-tripped through JSON so the columns can be read by name; a null
                 // logoff time becomes an empty string in the check below.
-                JArray jArray = (JArray)JsonConvert.DeserializeObject(JsonConvert.SerializeObject(ds1.Tables[0]));
+                JArray jArray = (JArray)JsonConvert.DeserializeObject(JsonConvert.SerializeObject(ds.Tables[0]));
 
                 var groups = jArray.GroupBy(r => r["FUSERID"]);
-                foreach (var exp in groups)
+                foreach (var userRows in groups)
                 {
                     UserLoginMonthRep rep = new UserLoginMonthRep();
                     repItems.Add(rep);
@@ -89,7 +89,7 @@ namespace Kingdee.BOS.App.LogService.LocalData
                     // replaces it.
                     DateTime earListTime = DateTime.ParseExact(curMonth.ToString("yyyy-MM-dd") + " " + CYCLEEND, "yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.CurrentCulture);
 
-                    foreach (var r in exp)
+                    foreach (var r in userRows)
                     {
                         rep.FUSERID = Convert.ToInt64(r["FUSERID"].ToString());
                         DateTime tempStart = Convert.ToDateTime(r["FLOGINTIME"].ToString());
