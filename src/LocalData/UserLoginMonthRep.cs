@@ -37,7 +37,7 @@ namespace Kingdee.BOS.App.LogService.LocalData
         public DataTable PrepareDataTable()
         {
             // The column names and types must match the target table for the bulk insert.
-            DataTable dtTraceKey = new DataTable("T_BAS_USERLOGINMONTH")
+            return new DataTable("T_BAS_USERLOGINMONTH")
             {
                 Columns =
                 {
@@ -51,7 +51,6 @@ namespace Kingdee.BOS.App.LogService.LocalData
                     new DataColumn("FPUSHED", typeof (int)),
                 }
             };
-            return dtTraceKey;
         }
 
         /// <summary>
