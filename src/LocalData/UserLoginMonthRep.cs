@@ -61,20 +61,20 @@ namespace Kingdee.BOS.App.LogService.LocalData
             DataTable tmpDt = this.PrepareDataTable();
             for (int i = 0; i < repItems.Count; i++)
             {
-                DataRow dr3 = tmpDt.NewRow();
+                DataRow dr = tmpDt.NewRow();
                 // The row is added before its fields are set; the columns have no constraints, so
                 // the empty row is accepted.
-                tmpDt.Rows.Add(dr3);
+                tmpDt.Rows.Add(dr);
                 UserLoginMonthRep rep = repItems[i];
               
-                dr3["FID"] = fIds[i];
-                dr3["FMONTH"] = rep.FMONTH;
-                dr3["FUSERID"] = rep.FUSERID;
-                dr3["FLOGINDAYS"] = rep.FLOGINDAYS;
-                dr3["FTOTALDURATION"] = rep.FTOTALDURATION;
-                dr3["FEARLISTTIME"] = rep.FEARLISTTIME;
-                dr3["FTOPCOUNTS"] = rep.FTOPCOUNTS;
-                dr3["FPUSHED"] = rep.FPUSHED;
+                dr["FID"] = fIds[i];
+                dr["FMONTH"] = rep.FMONTH;
+                dr["FUSERID"] = rep.FUSERID;
+                dr["FLOGINDAYS"] = rep.FLOGINDAYS;
+                dr["FTOTALDURATION"] = rep.FTOTALDURATION;
+                dr["FEARLISTTIME"] = rep.FEARLISTTIME;
+                dr["FTOPCOUNTS"] = rep.FTOPCOUNTS;
+                dr["FPUSHED"] = rep.FPUSHED;
             }
             return tmpDt;
         }
