@@ -104,24 +104,20 @@ namespace Kingdee.BOS.App.LogService.LocalData
 
         private DataSet QueryUserUsedModules(Context ctx)
         {
-            var t1 = TABLE_OPERATELOG;
-            var t2 = TABLE_OPERATELOGBK;
-            var t3 = TABLE_OBJECTTYPE;
-
             // The union reads both the live log and its backup table, so a day split across them
             // is still counted once per user, object type and day.
             var sql_use_modules = $@"select distinct FUserId, FYear, FMonth, FDay, mo.FSubSysId from
                 (select distinct 
                     FUSERID, FOBJECTTYPEID, YEAR(FDATETIME) FYEAR, MONTH(FDATETIME) FMonth, DAYOFMONTH(FDATETIME) FDay
-                    from {t1} 
+                    from {TABLE_OPERATELOG} 
                     where FDATETIME between {{ts'{_time_start}'}} and {{ts'{_time_end}'}} 
                   union 
                 select distinct 
                     FUSERID, FOBJECTTYPEID, YEAR(FDATETIME) FYEAR, MONTH(FDATETIME) FMonth, DAYOFMONTH(FDATETIME) FDay 
-                    from {t2} 
+                    from {TABLE_OPERATELOGBK} 
                     where FDATETIME between {{ts'{_time_start}'}} and {{ts'{_time_end}'}}
                 ) ol 
-                left join {t3} mo on ol.FOBJECTTYPEID = mo.FID ";
+                left join {TABLE_OBJECTTYPE} mo on ol.FOBJECTTYPEID = mo.FID ";
 
 
             // Object types with no matching row in the object-type table come back with a null
@@ -206,27 +202,21 @@ namespace Kingdee.BOS.App.LogService.LocalData
 
         private void CleanUserUsedModules(Context ctx)
         {
-            var t4 = TABLE_USERUSEDMODULE;
             // The delete uses the same window as the read, so rerunning the job on the same day
             // replaces rather than duplicates those days.
-            var sql_clean_user_used_modules = $" delete {t4} where FDate between {{ts'{_time_start}'}} and {{ts'{_time_end}'}} ";
+            var sql_clean_user_used_modules = $" delete {TABLE_USERUSEDMODULE} where FDate between {{ts'{_time_start}'}} and {{ts'{_time_end}'}} ";
             DBUtils.Execute(ctx, sql_clean_user_used_modules);
         }
 
         private void FillInUserUsedModules(Context ctx, DataTable dt)
         {
-            var t4 = TABLE_USERUSEDMODULE;
-            var sql_insert = $" insert into {t4}(FID, FUSERID, FDATE, FSUBSYS) values(@FID, @FUSERID, @FDATE, @FSUBSYS) ";
+            var sql_insert = $" insert into {TABLE_USERUSEDMODULE}(FID, FUSERID, FDATE, FSUBSYS) values(@FID, @FUSERID, @FDATE, @FSUBSYS) ";
             DBUtils.BulkInserts(ctx, sql_insert, "", dt);
         }
 
 
         private DataTable QueryUserOnlineStatistics(Context ctx)
         {
-            var t1 = TABLE_USERONLINE_DETAIL;
-            var t2 = TABLE_USERUSEDMODULE;
-            var t3 = TABLE_USER;
-
             // The full outer join keeps users who were online with no module use and users with
             // module use but no online record; the case expressions fill the missing side with 0
             // or ''.
@@ -242,12 +232,12 @@ namespace Kingdee.BOS.App.LogService.LocalData
 	                (
 		                select 
 			                FUserId, FDate, sum(FOnlineDuration) as FOnlineDuration, FAppGroups
-		                from (select FUserId, FDate, FOnlineDuration, FAppGroups from {t1} where FDate between {{ts'{_time_start}'}} and {{ts'{_time_end}'}} ) t
+		                from (select FUserId, FDate, FOnlineDuration, FAppGroups from {TABLE_USERONLINE_DETAIL} where FDate between {{ts'{_time_start}'}} and {{ts'{_time_end}'}} ) t
 		                group by FUserId, FDate, FAppGroups
 	                ) detail 
-	                full outer join {t2} uum on detail.FUserId = uum.FUserId and detail.FDate = uum.FDate
+	                full outer join {TABLE_USERUSEDMODULE} uum on detail.FUserId = uum.FUserId and detail.FDate = uum.FDate
                 ) td
-                left join {t3} u on td.FUserId = u.FUSERID
+                left join {TABLE_USER} u on td.FUserId = u.FUSERID
                 order by fdate desc ";
 
 
@@ -302,8 +292,7 @@ namespace Kingdee.BOS.App.LogService.LocalData
 
         private void CleanUserOnlineStatistics(Context ctx)
         {
-            var t5 = TABLE_USERONLINE_STATISTICS;
-            var sql_clean_user_online_statistics = $" delete from {t5} where FDate between {{ts'{_time_start}'}} and {{ts'{_time_end}'}} ";
+            var sql_clean_user_online_statistics = $" delete from {TABLE_USERONLINE_STATISTICS} where FDate between {{ts'{_time_start}'}} and {{ts'{_time_end}'}} ";
             DBUtils.Execute(ctx, sql_clean_user_online_statistics);
         }
 
