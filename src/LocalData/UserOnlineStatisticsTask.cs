@@ -122,8 +122,7 @@ namespace Kingdee.BOS.App.LogService.LocalData
 
             // Object types with no matching row in the object-type table come back with a null
             // FSubSysId from the left join.
-            var query_result = DBUtils.ExecuteDataSet(ctx, sql_use_modules);
-            return query_result;
+            return DBUtils.ExecuteDataSet(ctx, sql_use_modules);
         }
 
         private List<UserUsedModule> ReadUserUsedModules(DataSet dataset)
@@ -175,7 +174,7 @@ namespace Kingdee.BOS.App.LogService.LocalData
         {
             // Column names match the insert's @ parameters in FillInUserUsedModules, so renaming
             // one requires renaming the other.
-            var dt = new DataTable(TABLE_USERUSEDMODULE)
+            return new DataTable(TABLE_USERUSEDMODULE)
             {
                 Columns = {
                     new DataColumn("FID", typeof(long)),
@@ -184,7 +183,6 @@ namespace Kingdee.BOS.App.LogService.LocalData
                     new DataColumn("FSUBSYS", typeof(string))
                 }
             };
-            return dt;
         }
 
         private void BuildUserUsedModulesDataTable(List<UserUsedModule> useds_group, DataTable dt)
@@ -242,10 +240,7 @@ namespace Kingdee.BOS.App.LogService.LocalData
 
 
 
-            var query_result = DBUtils.ExecuteDataSet(ctx, sql_user_online_statistics);
-            var table = query_result.Tables[0];
-
-            return table;
+            return DBUtils.ExecuteDataSet(ctx, sql_user_online_statistics).Tables[0];
         }
 
 
