@@ -33,10 +33,10 @@ namespace Kingdee.BOS.App.LogService.LocalData
                 monthStart = "03";
             }
 
-            var curMonth = DateTime.Today;
+            var today = DateTime.Today;
             // Compares today's yyyyMMdd to this month's yyyyMM plus the configured day; the day
             // must be two digits, e.g. "3" never matches "20240503".
-            if (curMonth.ToString("yyyyMMdd") == DateTime.Today.ToString("yyyyMM") + monthStart)
+            if (today.ToString("yyyyMMdd") == DateTime.Today.ToString("yyyyMM") + monthStart)
             {
                 // The first of the current month is passed on; the statistics then cover the whole
                 // previous month.
