@@ -108,7 +108,7 @@ namespace Kingdee.BOS.App.LogService.OSSLogs
         /// <returns></returns>
         private string[] GetUserOrgList(Context ctx, DataSet ds, DataRow dr)
         {
-            string[] user;
+            string[] orgIds;
             // On DM, KingbaseES and DB2 the id columns come back as Int64, elsewhere as Int32;
             // Field<T> throws if the wrong type is used, so both branches are needed.
             if (ctx.DatabaseType == DatabaseType.DM || ctx.DatabaseType == DatabaseType.KINGBASEDB || ctx.DatabaseType == DatabaseType.DB2)
@@ -116,17 +116,17 @@ namespace Kingdee.BOS.App.LogService.OSSLogs
 
                 // Ids are compared as strings so the row value, whatever its numeric type, matches
                 // the DataRow's column.
-                user = ds.Tables["userorg"].AsEnumerable()
+                orgIds = ds.Tables["userorg"].AsEnumerable()
                    .Where(uo => uo.Field<Int64>("FUSERID").ToString() == dr["FUSERID"].ToString())
                    .Select(s => s.Field<Int64>("FORGID").ToString()).ToArray();
             }
             else
             {
-                user = ds.Tables["userorg"].AsEnumerable()
+                orgIds = ds.Tables["userorg"].AsEnumerable()
                     .Where(uo => uo.Field<Int32>("FUSERID").ToString() == dr["FUSERID"].ToString())
                     .Select(s => s.Field<Int32>("FORGID").ToString()).ToArray();
             }
-            return user;
+            return orgIds;
 
         }
 
