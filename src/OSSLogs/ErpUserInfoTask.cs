@@ -60,7 +60,7 @@ namespace Kingdee.BOS.App.LogService.OSSLogs
                         ScanErpUserProperty(ctx, orgUserDs, dr, organistions, usergroups, roles, s);
                     }
                     usergroups.AddRange(orgUserDs.Tables["group"].AsEnumerable().Where(go => go["FPKID"].ToString() == dr["FPRIMARYGROUP"].ToString()).Select(s => s.Field<String>("FNAME")));
-                    string dot = '\u0003'.ToString();
+                    string separator = '\u0003'.ToString();
                     ErpUserInfoLog log = new ErpUserInfoLog(LOGITEM)
                     {
                         UserAccount = dr["FUSERACCOUNT"].ToString(),
@@ -68,9 +68,9 @@ namespace Kingdee.BOS.App.LogService.OSSLogs
                         Phone = dr["FPHONE"].ToString(),
                         Email = dr["FEMAIL"].ToString(),
                         PassportId = dr["FPASSPORTID"].ToString(),
-                        OrgList = string.Join(dot, organistions),
-                        RoleList = string.Join(dot, roles),
-                        GroupList = string.Join(dot, usergroups),
+                        OrgList = string.Join(separator, organistions),
+                        RoleList = string.Join(separator, roles),
+                        GroupList = string.Join(separator, usergroups),
                     };
                     logService.Put(ctx, log);
                 }
