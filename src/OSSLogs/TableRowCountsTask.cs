@@ -27,8 +27,8 @@ namespace Kingdee.BOS.App.LogService.OSSLogs
             if (!logService.IsOpen(ctx, LogType.ErpLogItemSetting, LOGITEM)) { return; }
 
             var paramList = new List<BaseLogInfo>();
-            List<string> tablePrefList = GetTables4Statistics(ctx);
-            foreach (string table in tablePrefList)
+            List<string> tableNames = GetTables4Statistics(ctx);
+            foreach (string table in tableNames)
             {
                 // Table names come from a table and are put into SQL text, so only plain
                 // identifiers such as T_BAS_X pass; others are skipped.
