@@ -32,13 +32,13 @@ namespace Kingdee.BOS.App.LogService.LocalData
             // FMONTH between the two timestamps is inclusive at both ends, so a month row stamped
             // at the first instant of the upper bound is counted as well.
             string sql2 = @" select count(1) as counts from ( select distinct FUSERID from T_BAS_USERLOGINMONTH where FMONTH between {ts'2017-01-01 00:00:00'} and {ts'2018-01-01 00:00:00'} ) Ta ";
-            DynamicObject exists = DBUtils.ExecuteDynamicObject(ctx, sql1).FirstOrDefault();
+            DynamicObject reportCounts = DBUtils.ExecuteDynamicObject(ctx, sql1).FirstOrDefault();
             DynamicObject userCounts = DBUtils.ExecuteDynamicObject(ctx, sql2).FirstOrDefault();
             // The task counts as done when the report table has at least as many rows as there are
             // distinct users logged in the window. A null first row or a null count leaves the
             // result false, so the statistics run again and rebuild the table. Example: 120 report
             // rows against 118 distinct users gives true; 0 rows against 0 users also gives true.
-            if (exists != null && userCounts != null && exists["counts"] != null && userCounts["counts"] != null && Convert.ToInt32(exists["counts"]) >= Convert.ToInt32(userCounts["counts"]))
+            if (reportCounts != null && userCounts != null && reportCounts["counts"] != null && userCounts["counts"] != null && Convert.ToInt32(reportCounts["counts"]) >= Convert.ToInt32(userCounts["counts"]))
             {
                 result = true;
             }
