@@ -10,7 +10,7 @@ namespace Kingdee.BOS.App.LogService
     {
         public string InfoCollectorKey => "IDEBehavior";
 
-        public InfoCollectorEnum InfoCollector => (InfoCollectorEnum)3;
+        public InfoCollectorEnum InfoCollector => InfoCollectorEnum.IDEBehavior;
 
         public bool IsCollectByManager => true;
 

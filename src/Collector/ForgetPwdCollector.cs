@@ -17,7 +17,7 @@ namespace Kingdee.BOS.App.LogService.Collector
     /// </summary>
     public class ForgetPwdCollector : IInfoCollector
     {
-        public InfoCollectorEnum InfoCollector => (InfoCollectorEnum)181;
+        public InfoCollectorEnum InfoCollector => InfoCollectorEnum.SafeConfirm;
 
         /// <summary>
         /// False keeps this collector out of manager-driven collection; its data comes only from
@@ -92,7 +92,7 @@ namespace Kingdee.BOS.App.LogService.Collector
                     jsonobject_groups.Add("contents", jsonArrayRows);
                     userBehaviors.Add(new UserBehavior()
                     {
-                        InfoCollector = (InfoCollectorEnum)181,
+                        InfoCollector = InfoCollectorEnum.SafeConfirm,
                         Content = jsonobject_groups.ToJSONString()
                     });
                     // A fresh array is needed because the previous one is now owned by the batch
@@ -110,7 +110,7 @@ namespace Kingdee.BOS.App.LogService.Collector
                 jsonobject_groups.Add("contents", jsonArrayRows);
                 userBehaviors.Add(new UserBehavior()
                 {
-                    InfoCollector = (InfoCollectorEnum)181,
+                    InfoCollector = InfoCollectorEnum.SafeConfirm,
                     Content = jsonobject_groups.ToJSONString()
                 });
             }
