@@ -42,26 +42,26 @@ namespace Kingdee.BOS.App.LogService.Collector
             ProductModelContainer productModelContainer = ProductModelContainerFactory.TryGetCurrent(ctx);
             // On public cloud the tenant id serves as the registration code; otherwise it comes
             // from the data center service.
-            bool isCloudOrOnPremise = productModelContainer.KDProduct.IsPublicCloud;
+            bool isPublicCloud = productModelContainer.KDProduct.IsPublicCloud;
             string prod_inst_code = productModelContainer.KDProduct.K3CloudProductInstanceID;
             IDataCenterService service = ServiceHelper.GetService<IDataCenterService>();
             string prod_reg_code = string.Empty;
-            prod_reg_code = isCloudOrOnPremise ? ctx.TenantId : service.GetUserRegistrationCode(ctx, false);
+            prod_reg_code = isPublicCloud ? ctx.TenantId : service.GetUserRegistrationCode(ctx, false);
             IDBService dbService = ServiceFactory.GetDBService(ctx);
             // Reads at most 540000 rows in FID order; the delete below takes no row past the
             // largest FID read here.
             string sqlcom = @"select top 540000 FID, FUSERID, FCLIENTTYPE, FSENDMETHOR, FISRESETPWD, FSTCTIME from T_BAS_FORGETPWDSTATISTIC order by FID asc";
-            var dynamicObjectCoolection = dbService.ExecuteDynamicObject(ctx, sqlcom, (IDataEntityType)null, (IDictionary<string, System.Type>)null, CommandType.Text);
+            var rows = dbService.ExecuteDynamicObject(ctx, sqlcom, (IDataEntityType)null, (IDictionary<string, System.Type>)null, CommandType.Text);
             // Rows sharing one FSTCTIME string form one group, and that string becomes the batch's
             // stcdate.
-            var ctrrGroups = dynamicObjectCoolection.GroupBy(d => d["FSTCTIME"].ToString());
-            foreach(var ctrr in ctrrGroups)
+            var groups = rows.GroupBy(d => d["FSTCTIME"].ToString());
+            foreach(var group in groups)
             {
-                AppendUserBehavior(prod_inst_code, prod_reg_code, ctrr, ref userBehaviors);
+                AppendUserBehavior(prod_inst_code, prod_reg_code, group, ref userBehaviors);
             }
             // Runs after all batches are built, so a failure while building leaves the rows to be
             // read again next time.
-            CollectorHelper.DeleteReadRows(ctx, "T_BAS_FORGETPWDSTATISTIC", dynamicObjectCoolection);
+            CollectorHelper.DeleteReadRows(ctx, "T_BAS_FORGETPWDSTATISTIC", rows);
             return userBehaviors;
         }
         
@@ -70,11 +70,11 @@ namespace Kingdee.BOS.App.LogService.Collector
         /// </summary>
         private void AppendUserBehavior(string prod_inst_code, string regCode, IGrouping<object, DynamicObject> group, ref List<UserBehavior> userBehaviors)
         {
-            int num = 0;
+            int rowCount = 0;
             JSONArray jsonArrayRows = new JSONArray();
             foreach (DynamicObject dynamicObject in group)
             {
-                ++num;
+                ++rowCount;
                 JSONObject jsonObjectRows = new JSONObject();
                 jsonObjectRows.Add("userid", Convert.ToInt64(dynamicObject["FUSERID"]));
                 jsonObjectRows.Add("clienttype", Convert.ToInt32(dynamicObject["FCLIENTTYPE"]));
@@ -83,7 +83,7 @@ namespace Kingdee.BOS.App.LogService.Collector
                 jsonObjectRows.Add("isresetpwd", dynamicObject["FISRESETPWD"] == null ? "" : Convert.ToString(dynamicObject["FISRESETPWD"]));
                 jsonObjectRows.Add("stctime", Convert.ToString(dynamicObject["FSTCTime"]));
                 jsonArrayRows.Add(jsonObjectRows);
-                if (num % 50 == 0)
+                if (rowCount % 50 == 0)
                 {
                     JSONObject jsonobject_groups = new JSONObject();
                     jsonobject_groups.Add("productregno", regCode);
