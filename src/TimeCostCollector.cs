@@ -26,8 +26,6 @@ namespace Kingdee.BOS.App.LogService
         /// </summary>
         private DataTable PrepareDataTCTable()
         {
-            List<string> collumnNames = new List<string>();
-
             //准备数据
             DataTable dataTable = new DataTable("T_BAS_SQLTIMECOST");
 
@@ -55,17 +53,17 @@ namespace Kingdee.BOS.App.LogService
             DataTable dataTable = PrepareDataTCTable();
             // Only entries flagged IsOnlyRecordTimeConst are stored; the leading 0 is a
             // placeholder replaced by an allocated ID below.
-            var arr = counterInfos.Where((info)=>
+            var rows = counterInfos.Where((info)=>
             {
                 return info.IsOnlyRecordTimeConst;
             }).Select((info) =>
             {
                 return new object[] { 0, info.FunctionKey, info.ExecuteTime, info.ProcessTime}; }).ToArray();
-            var len = arr.Length;
+            var len = rows.Length;
             // Returns before allocating IDs so that an empty batch neither consumes IDs nor issues
             // an insert.
             if (len == 0) return;
-            // Requests exactly len IDs, so slots[i] lines up with arr[i]; with 3 records, three
+            // Requests exactly len IDs, so slots[i] lines up with rows[i]; with 3 records, three
             // IDs are taken for the three rows.
             var slots = Utils.GetEntryIds(ctx, len, "T_BAS_SQLTIMECOST");
             // BeginLoadData suspends constraint checks and index upkeep until EndLoadData, while
@@ -73,7 +71,7 @@ namespace Kingdee.BOS.App.LogService
             dataTable.BeginLoadData();
             for (int i = 0; i < len; i++)
             {
-                var data = arr[i];
+                var data = rows[i];
                 data[0] = slots[i];    //入口分录使用连续的ID    
                 dataTable.LoadDataRow(data, true);
             }
@@ -123,13 +121,13 @@ namespace Kingdee.BOS.App.LogService
             }
             // Only the first configuration is read; any others are ignored.
             CollectorConfig conf = configs[0];
-            JSONArray c = conf.Config;
-            JSONArray jSONArray = new JSONArray();
+            JSONArray tableNames = conf.Config;
+            JSONArray tableCounts = new JSONArray();
             // Entries that are not strings are skipped, and so are tables that do not exist in the
             // current database.
-            for (int i = 0; i < c.Count; i++)
+            for (int i = 0; i < tableNames.Count; i++)
             {
-                string item = c[i] as string;
+                string item = tableNames[i] as string;
                 int count = 0;
                 if (item != null)
                 {
@@ -148,14 +146,14 @@ namespace Kingdee.BOS.App.LogService
                     }
                     // Each entry holds table name, row count as text, customer name, database ID
                     // and collection time, in that order.
-                    JSONArray jSONArray2 = new JSONArray();
-                    jSONArray2.Add(item);
-                    jSONArray2.Add(count.ToString());
-                    jSONArray2.Add(ctx.CustomName);
-                    jSONArray2.Add(ctx.DBId);
-                    jSONArray2.Add(DateTime.Now);
-                    jSONArray2.ToJSONString();
-                    jSONArray.Add(jSONArray2);
+                    JSONArray entry = new JSONArray();
+                    entry.Add(item);
+                    entry.Add(count.ToString());
+                    entry.Add(ctx.CustomName);
+                    entry.Add(ctx.DBId);
+                    entry.Add(DateTime.Now);
+                    entry.ToJSONString();
+                    tableCounts.Add(entry);
                 }
             }
             // One behavior is always returned when configs is non-empty, even if no table was
@@ -163,7 +161,7 @@ namespace Kingdee.BOS.App.LogService
             behaviors.Add(new UserBehavior()
             {
                 InfoCollector = InfoCollectorEnum.ICINFOFILESTATUS,
-                Content = jSONArray
+                Content = tableCounts
             });
             return behaviors;
         }
