@@ -83,7 +83,7 @@ namespace Kingdee.BOS.App.LogService
         {
             JSONObject obj = new JSONObject();
             obj["url"] = string.Format(curURL, PassportConst.ClientId, PassportConst.ClientSecret);
-            obj["message"] = GetLicDetail(ctx);
+            obj["message"] = GetUserListDetail(ctx);
             result.Add(obj);
         }
 
@@ -92,7 +92,7 @@ namespace Kingdee.BOS.App.LogService
         /// </summary>
         /// <param name="ctx"></param>
         /// <returns></returns>
-        private List<UserBehavior> GetLicDetail(Context ctx)
+        private List<UserBehavior> GetUserListDetail(Context ctx)
         {
             // When not due, an empty list goes into the message, so the entry still carries the
             // URL with no user data.
@@ -101,7 +101,7 @@ namespace Kingdee.BOS.App.LogService
                 return new List<UserBehavior>();
             }
             List<UserBehavior> behaviors = new List<UserBehavior>();
-            StringBuilder usss = new StringBuilder();
+            StringBuilder userRecords = new StringBuilder();
             int i = 0;
             List<string> sqllist = new List<string>();
             List<string> tablename = new List<string>();
@@ -156,14 +156,14 @@ namespace Kingdee.BOS.App.LogService
                 {
                     // Nine comma-separated fields per user, each record ending with a pipe. Name
                     // lists inside a field are joined with "、", as in the background collection.
-                    usss.AppendFormat("{0},{1},{2},{3},{4},{5},{6},{7},{8}|", item.FUSERACCOUNT,item.FName,item.FPHONE,item.FEMAIL,item.FPASSPORTID,item.ORFNAME,item.ROFNAME, item.GRFNAME,item.FDESCRIPTION);
+                    userRecords.AppendFormat("{0},{1},{2},{3},{4},{5},{6},{7},{8}|", item.FUSERACCOUNT,item.FName,item.FPHONE,item.FEMAIL,item.FPASSPORTID,item.ORFNAME,item.ROFNAME, item.GRFNAME,item.FDESCRIPTION);
                     i++;
                     // Every 10 records are sent as one batch. For example, 23 records give batches
                     // of 10, 10 and 3; the last 3 are sent after the loop.
                     if (i%10==0)
                     {
                         JSONObject obj = new JSONObject();
-                        obj.Add("usermsg", usss.ToString());
+                        obj.Add("usermsg", userRecords.ToString());
                         obj.Add("customername", ctx.CustomName);
                         obj.Add("dbid", ctx.DBId);
                         behaviors.Add(new UserBehavior
@@ -171,16 +171,16 @@ namespace Kingdee.BOS.App.LogService
                             InfoCollector = InfoCollectorEnum.UserList,
                             Content = obj.ToJSONString()
                         });
-                        usss.Clear();
+                        userRecords.Clear();
                     }
                 }
             }
             // Sends the leftover records when the count is not a multiple of 10. When no rows
             // exist, no batch is sent.
-            if (usss.Length > 0)
+            if (userRecords.Length > 0)
             {
                 JSONObject obj = new JSONObject();
-                obj.Add("usermsg", usss.ToString());
+                obj.Add("usermsg", userRecords.ToString());
                 obj.Add("customername", ctx.CustomName);
                 obj.Add("dbid", ctx.DBId);
                 behaviors.Add(new UserBehavior
@@ -188,7 +188,7 @@ namespace Kingdee.BOS.App.LogService
                     InfoCollector = InfoCollectorEnum.UserList,
                     Content = obj.ToJSONString()
                 });
-                usss.Clear();
+                userRecords.Clear();
             }
             return behaviors;
         }
@@ -222,7 +222,7 @@ namespace Kingdee.BOS.App.LogService
             {
                 return UserListbehaviors;
             }
-            StringBuilder usss = new StringBuilder();
+            StringBuilder userRecords = new StringBuilder();
             List<string> sqllist = new List<string>();
             List<string> tablename = new List<string>();
             string groupSql = "SELECT DISTINCT FPKID,FNAME FROM T_SEC_USERGROUP_L WHERE FLOCALEID=2052 and FPKID IS NOT NULL";
@@ -259,10 +259,10 @@ namespace Kingdee.BOS.App.LogService
                     // Before appending the next user, the pending text is wrapped and measured.
                     // The batch is flushed early once its serialized form passes 2560 characters,
                     // so a batch can overshoot that size by the records already in it.
-                    if (usss.Length > 0)
+                    if (userRecords.Length > 0)
                     {
                         JSONObject obj1 = new JSONObject();
-                        obj1.Add("usermsg", usss.ToString());
+                        obj1.Add("usermsg", userRecords.ToString());
                         obj1.Add("customername", ctx.CustomName);
                         obj1.Add("dbid", ctx.DBId);
                         var behavior = new UserBehavior
@@ -276,7 +276,7 @@ namespace Kingdee.BOS.App.LogService
                             // Resetting the count here keeps the ten-record rule counted from the
                             // start of the new batch.
                             i = 0;
-                            usss.Clear();
+                            userRecords.Clear();
                         }
                     }
                     string[] arrorgid;
@@ -313,7 +313,7 @@ namespace Kingdee.BOS.App.LogService
                     groupnames.AddRange(ds.Tables["group"].AsEnumerable().Where(go => go["FPKID"].ToString() == dr["FPRIMARYGROUP"].ToString()).Select(s => s.Field<string>("FNAME")).ToArray());
                     // Eight fields per user, each record ending with a pipe. Lists within a field
                     // are joined with "、" so they stay apart from the comma field separators.
-                    usss.AppendFormat("{0},{1},{2},{3},{4},{5},{6},{7}|",
+                    userRecords.AppendFormat("{0},{1},{2},{3},{4},{5},{6},{7}|",
 dr["FUSERACCOUNT"].ToString()//0
 ,dr["FNAME"].ToString()//1
 ,dr["FPHONE"].ToString()//2
@@ -334,7 +334,7 @@ dr["FUSERACCOUNT"].ToString()//0
                     if (i % 10 == 0)
                     {
                         JSONObject obj = new JSONObject();
-                        obj.Add("usermsg", usss.ToString());
+                        obj.Add("usermsg", userRecords.ToString());
                         obj.Add("customername", ctx.CustomName);
                         obj.Add("dbid", ctx.DBId);
                         UserListbehaviors.Add(new UserBehavior
@@ -343,7 +343,7 @@ dr["FUSERACCOUNT"].ToString()//0
                             Content = obj.ToJSONString()
                         });
                         i = 0;
-                        usss.Clear();
+                        userRecords.Clear();
                     }
                 }
             }
@@ -352,7 +352,7 @@ dr["FUSERACCOUNT"].ToString()//0
             if (i>0)
             {
                 JSONObject obj = new JSONObject();
-                obj.Add("usermsg", usss.ToString());
+                obj.Add("usermsg", userRecords.ToString());
                 obj.Add("customername", ctx.CustomName);
                 obj.Add("dbid", ctx.DBId);
                 UserListbehaviors.Add(new UserBehavior
@@ -360,7 +360,7 @@ dr["FUSERACCOUNT"].ToString()//0
                     InfoCollector = InfoCollectorEnum.UserList,
                     Content = obj.ToJSONString()
                 });
-                usss.Clear();
+                userRecords.Clear();
             }
             return UserListbehaviors;
         }
