@@ -64,7 +64,7 @@ namespace Kingdee.BOS.App.LogService.Collector
             var dbService = ServiceFactory.GetDBService(ctx);
             // Reads at most 540000 rows by FID ascending; the delete below takes no row past the
             // largest FID read here, so rows stored meanwhile stay for the next run.
-            string querySql= string.Format(@"select top 540000 FID, FUSERID, FPASSPORTID, FCLIENTTYPE, FUIPATTERN, FSTCDATE from T_BAS_UIPATTERNSTATISTIC order by FID asc");
+            string querySql= @"select top 540000 FID, FUSERID, FPASSPORTID, FCLIENTTYPE, FUIPATTERN, FSTCDATE from T_BAS_UIPATTERNSTATISTIC order by FID asc";
             var pageData = dbService.ExecuteDynamicObject(ctx, querySql);
             // Each distinct FSTCDATE value becomes its own series of reports, with the date
             // written as "stcdate".
@@ -85,11 +85,11 @@ namespace Kingdee.BOS.App.LogService.Collector
         /// <param name="userBehaviors">行为集合</param>
         private void AppendUserBehavior(string prod_inst_code,string regCode, IGrouping<object, DynamicObject> group, ref List<UserBehavior> userBehaviors)
         {            
-            int num = 0;
+            int rowCount = 0;
             JSONArray contents = new JSONArray();
             foreach (DynamicObject d in group)
             {
-                num++;
+                rowCount++;
                 JSONObject content = new JSONObject();
                 // Convert.ToInt64 and Convert.ToInt32 turn a null field into 0, while a DBNull
                 // value throws.
@@ -100,7 +100,7 @@ namespace Kingdee.BOS.App.LogService.Collector
                 contents.Add(content);
                 // A full batch of 50 is emitted here, so a group of exactly 100 rows yields two
                 // reports and no remainder.
-                if (num % 50 == 0)
+                if (rowCount % 50 == 0)
                 {                    
                     JSONObject docContent = new JSONObject();
                     docContent.Add("productregno", regCode);
