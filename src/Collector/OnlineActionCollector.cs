@@ -56,9 +56,9 @@ namespace Kingdee.BOS.App.LogService.Collector
         {
             List<UserBehavior> behaviors = new List<UserBehavior>();
 
-            ProductModelContainer productInfo1 = ProductModelContainerFactory.TryGetCurrent(ctx);
-            bool isPUBC = productInfo1.KDProduct.IsPublicCloud;//是否公有云
-            string prodInstCode = productInfo1.KDProduct.K3CloudProductInstanceID;//产品实例编码
+            ProductModelContainer productModel = ProductModelContainerFactory.TryGetCurrent(ctx);
+            bool isPUBC = productModel.KDProduct.IsPublicCloud;//是否公有云
+            string prodInstCode = productModel.KDProduct.K3CloudProductInstanceID;//产品实例编码
             IDataCenterService dataCenterService = ServiceHelper.GetService<IDataCenterService>();//获取注册码、租户编码
             string regCode = string.Empty;
             // Public cloud deployments report the tenant id in place of a product registration
@@ -76,15 +76,15 @@ namespace Kingdee.BOS.App.LogService.Collector
             // Counts rows for each action type and date. Every date still in the table is sent,
             // not only today's.
             var sql = " select FACTIONTYPE, FSTCDATE, count(1) as counts from T_BAS_ONLINEACTIONSTATISTIC group by FACTIONTYPE, FSTCDATE ";
-            DynamicObjectCollection dos = dbService.ExecuteDynamicObject(ctx, sql);
-            foreach (DynamicObject bcobj in dos)
+            DynamicObjectCollection rows = dbService.ExecuteDynamicObject(ctx, sql);
+            foreach (DynamicObject row in rows)
             {
                 var jsonObject = new JSONObject();
                 // FACTIONTYPE is converted through its string form, so a value that is not numeric
                 // throws here and no records are returned.
-                jsonObject["actionType"] = Convert.ToInt32(bcobj["FACTIONTYPE"].ToString());//操作类型
-                jsonObject["date"] = Convert.ToString(bcobj["FSTCDATE"]);//统计日期
-                jsonObject["counts"] = Convert.ToInt32(bcobj["counts"]);//点击次数
+                jsonObject["actionType"] = Convert.ToInt32(row["FACTIONTYPE"].ToString());//操作类型
+                jsonObject["date"] = Convert.ToString(row["FSTCDATE"]);//统计日期
+                jsonObject["counts"] = Convert.ToInt32(row["counts"]);//点击次数
 
                 jsonObject["productregno"] = regCode;
                 jsonObject["prodinstcode"] = prodInstCode;
