@@ -33,8 +33,7 @@ namespace Kingdee.BOS.App.LogService.Collector
 
         public List<UserBehavior> CollectInBackground(Context ctx, List<CollectorConfig> configs)
         {
-            var tmpBehaviors = GetUserBehaviors(ctx);
-            return tmpBehaviors;
+            return GetUserBehaviors(ctx);
         }
 
         private List<UserBehavior> GetUserBehaviors(Context ctx)
@@ -52,11 +51,11 @@ namespace Kingdee.BOS.App.LogService.Collector
                 {
                     if ((tmpObjList.Count + 1) % 50 == 0)
                     {
-                        JSONObject jsonObj2 = new JSONObject();
-                        jsonObj2["type"] = "r"; // r表示角色 l 表示财务用户列表
-                        jsonObj2["content"] = tmpObjList;
-                        jsonObj2["prodinstcode"] = prodinstcode;
-                        UserBehavior ub = new UserBehavior() { InfoCollector = InfoCollectorEnum.财务授权用户, Content = jsonObj2.ToJSONString() };
+                        JSONObject batch = new JSONObject();
+                        batch["type"] = "r"; // r表示角色 l 表示财务用户列表
+                        batch["content"] = tmpObjList;
+                        batch["prodinstcode"] = prodinstcode;
+                        UserBehavior ub = new UserBehavior() { InfoCollector = InfoCollectorEnum.财务授权用户, Content = batch.ToJSONString() };
                         userBehaviorList.Add(ub);
                         tmpObjList = new JSONArray();
                     }
@@ -69,11 +68,11 @@ namespace Kingdee.BOS.App.LogService.Collector
                 };
                 if (tmpObjList.Count > 0)
                 {
-                    JSONObject jsonObj2 = new JSONObject();
-                    jsonObj2["type"] = "r"; // r表示角色 l 表示财务用户列表
-                    jsonObj2["content"] = tmpObjList;
-                    jsonObj2["prodinstcode"] = prodinstcode;
-                    UserBehavior ub = new UserBehavior() { InfoCollector = InfoCollectorEnum.财务授权用户, Content = jsonObj2.ToJSONString() };
+                    JSONObject batch = new JSONObject();
+                    batch["type"] = "r"; // r表示角色 l 表示财务用户列表
+                    batch["content"] = tmpObjList;
+                    batch["prodinstcode"] = prodinstcode;
+                    UserBehavior ub = new UserBehavior() { InfoCollector = InfoCollectorEnum.财务授权用户, Content = batch.ToJSONString() };
                     userBehaviorList.Add(ub);
                     tmpObjList = new JSONArray();
                 }
@@ -83,11 +82,11 @@ namespace Kingdee.BOS.App.LogService.Collector
                 {
                     if ((tmpObjList.Count + 1) % 50 == 0)
                     {
-                        JSONObject jsonObj2 = new JSONObject();
-                        jsonObj2["type"] = "l"; // r表示角色 l 表示财务用户列表
-                        jsonObj2["content"] = tmpObjList;
-                        jsonObj2["prodinstcode"] = prodinstcode;
-                        UserBehavior ub = new UserBehavior() { InfoCollector = InfoCollectorEnum.财务授权用户, Content = jsonObj2.ToJSONString() };
+                        JSONObject batch = new JSONObject();
+                        batch["type"] = "l"; // r表示角色 l 表示财务用户列表
+                        batch["content"] = tmpObjList;
+                        batch["prodinstcode"] = prodinstcode;
+                        UserBehavior ub = new UserBehavior() { InfoCollector = InfoCollectorEnum.财务授权用户, Content = batch.ToJSONString() };
                         userBehaviorList.Add(ub);
                         tmpObjList = new JSONArray();
                     }
@@ -107,11 +106,11 @@ namespace Kingdee.BOS.App.LogService.Collector
             {
                 if ((tmpObjList.Count + 1) % 50 == 0)
                 {
-                    JSONObject jsonObj2 = new JSONObject();
-                    jsonObj2["type"] = "l"; // r表示角色 l 表示财务用户列表
-                    jsonObj2["content"] = tmpObjList;
-                    jsonObj2["prodinstcode"] = prodinstcode;
-                    UserBehavior ub = new UserBehavior() { InfoCollector = InfoCollectorEnum.财务授权用户, Content = jsonObj2.ToJSONString() };
+                    JSONObject batch = new JSONObject();
+                    batch["type"] = "l"; // r表示角色 l 表示财务用户列表
+                    batch["content"] = tmpObjList;
+                    batch["prodinstcode"] = prodinstcode;
+                    UserBehavior ub = new UserBehavior() { InfoCollector = InfoCollectorEnum.财务授权用户, Content = batch.ToJSONString() };
                     userBehaviorList.Add(ub);
                     tmpObjList = new JSONArray();
                 }
@@ -124,11 +123,11 @@ namespace Kingdee.BOS.App.LogService.Collector
 
             if (tmpObjList.Count > 0)
             {
-                JSONObject jsonObj2 = new JSONObject();
-                jsonObj2["type"] = "l"; // r表示角色 l 表示财务用户列表
-                jsonObj2["content"] = tmpObjList;
-                jsonObj2["prodinstcode"] = prodinstcode;
-                UserBehavior ub = new UserBehavior() { InfoCollector = InfoCollectorEnum.财务授权用户, Content = jsonObj2.ToJSONString() };
+                JSONObject batch = new JSONObject();
+                batch["type"] = "l"; // r表示角色 l 表示财务用户列表
+                batch["content"] = tmpObjList;
+                batch["prodinstcode"] = prodinstcode;
+                UserBehavior ub = new UserBehavior() { InfoCollector = InfoCollectorEnum.财务授权用户, Content = batch.ToJSONString() };
                 userBehaviorList.Add(ub);
             }
 
@@ -227,8 +226,7 @@ namespace Kingdee.BOS.App.LogService.Collector
 
             var queryParams = new SqlParam[] { };
 
-            var tblResult = DBUtils.ExecuteDynamicObject(ctx, sql, null, null, System.Data.CommandType.Text, queryParams);
-            return tblResult;
+            return DBUtils.ExecuteDynamicObject(ctx, sql, null, null, System.Data.CommandType.Text, queryParams);
         }
     }
 
