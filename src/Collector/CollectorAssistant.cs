@@ -88,12 +88,12 @@ namespace Kingdee.BOS.App.LogService.Collector
 
         private DataRow InitObj(long curTypeId, DataTable dt)
         {
-            DataRow drRule = dt.NewRow();
-            drRule["FID"] = System.Guid.NewGuid().ToString();
-            drRule["FTYPE"] = curTypeId;
-            drRule["FDATETIME"] = DateTime.Now;
+            DataRow row = dt.NewRow();
+            row["FID"] = System.Guid.NewGuid().ToString();
+            row["FTYPE"] = curTypeId;
+            row["FDATETIME"] = DateTime.Now;
 
-            return drRule;
+            return row;
         }
 
         public void EndCollect()
@@ -112,13 +112,13 @@ namespace Kingdee.BOS.App.LogService.Collector
         }
 
         #region 数据采集和压缩，用了DES算法加密信息
-        private string Encrypt(string decUrl)
+        private string Encrypt(string content)
         {
             try
             {
                 Byte[] byKey = System.Text.UTF8Encoding.UTF8.GetBytes("KEY8BYTE");
                 Byte[] byIV = { 0x12, 0x34, 0x56, 0x78, 0x90, 0xAB, 0xCD, 0xEF };
-                Byte[] inputByteArray = System.Text.UTF8Encoding.UTF8.GetBytes(decUrl);
+                Byte[] inputByteArray = System.Text.UTF8Encoding.UTF8.GetBytes(content);
                 DESCryptoServiceProvider des = new DESCryptoServiceProvider();
                 using (MemoryStream ms = new MemoryStream())
                 {
@@ -130,16 +130,16 @@ namespace Kingdee.BOS.App.LogService.Collector
             }
             catch
             {
-                return GZipCompress(System.Text.UTF8Encoding.UTF8.GetBytes(decUrl));
+                return GZipCompress(System.Text.UTF8Encoding.UTF8.GetBytes(content));
             }
         }
 
         /// <summary>
         /// GZip压缩
         /// </summary>
-        /// <param name="url"></param>
+        /// <param name="data"></param>
         /// <returns></returns>
-        public string GZipCompress(byte[] url)
+        public string GZipCompress(byte[] data)
         {
             try
             {
@@ -147,7 +147,7 @@ namespace Kingdee.BOS.App.LogService.Collector
                 {
                     using (GZipStream gz = new GZipStream(stream, CompressionMode.Compress))
                     {
-                        gz.Write(url, 0, url.Length);
+                        gz.Write(data, 0, data.Length);
                         gz.Close();
                     }
                     return Convert.ToBase64String(stream.ToArray());
@@ -155,7 +155,7 @@ namespace Kingdee.BOS.App.LogService.Collector
             }
             catch
             {
-                return Convert.ToBase64String(url);
+                return Convert.ToBase64String(data);
             }
         }
         #endregion
