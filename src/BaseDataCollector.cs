@@ -90,11 +90,11 @@ namespace Kingdee.BOS.App.LogService
 			}
 			// Only the first config is read; any further entries are ignored.
 			CollectorConfig collectorConfig = configs[0];
-			JSONArray arrays=collectorConfig.Config;
-			for (int i = 0; i < arrays.Count; i++)
+			JSONArray tableNames=collectorConfig.Config;
+			for (int i = 0; i < tableNames.Count; i++)
 			{
 				// Non-string entries come back as null and are skipped.
-				string tableName = arrays[i] as string;
+				string tableName = tableNames[i] as string;
 				int totleCount = 0;
 				if (tableName != null && DBUtils.IsExistTable(ctx, tableName))
 				{
