@@ -552,8 +552,7 @@ namespace Kingdee.BOS.App.LogService
                     return;
                 }
             }
-            int behaviorsCount = behaviors.Count();
-            if (behaviorsCount == 0)
+            if (behaviors.Count() == 0)
             {
                 return;
             }
