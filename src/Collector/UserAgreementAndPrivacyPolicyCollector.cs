@@ -37,8 +37,8 @@ namespace Kingdee.BOS.App.LogService.Collector
             
         }
         /// <summary>
-        /// Reads every consent row in FID order, groups them by FOperationTime, and then truncates
-        /// the whole table.
+        /// Reads every consent row in FID order, groups them by FOperationTime, and then deletes
+        /// the rows it read.
         /// </summary>
         public List<UserBehavior> CollectInBackground(Context ctx, List<CollectorConfig> configs)
         {
